@@ -1,0 +1,47 @@
+using System;
+using System.Configuration;
+using System.Xml;
+
+namespace Mivirio.Object.Domain
+{
+	public class ObjectDomainSectionHandler : IConfigurationSectionHandler
+	{     
+		public ObjectDomainSectionHandler()
+		{
+		}
+
+		#region IConfigurationSectionHandler Members
+		object IConfigurationSectionHandler.Create(object parent, object configContext, XmlNode section)
+		{
+			foreach (XmlNode nodeDomain in section.SelectNodes("*"))
+			{
+				Domain.ObjectDomain dbd = new Domain.ObjectDomain( null);
+
+				dbd.Name = nodeDomain.LocalName;
+
+				XmlNode nodeAssemblyName = nodeDomain.SelectSingleNode("AssemblyName");
+				
+				if (nodeAssemblyName == null)
+					throw new Exception("AssemblyName not found");
+
+				dbd.AssemblyName = nodeAssemblyName.InnerText;
+
+				XmlNode nodeMapFileName = nodeDomain.SelectSingleNode("MapFileName");
+				
+				if (nodeMapFileName == null)
+					throw new Exception("MapFileName not found");
+
+				dbd.MapFileName = nodeMapFileName.InnerText;
+				
+				foreach (XmlNode nodeReference in nodeDomain.SelectNodes("References/*"))
+				{
+					dbd.References.Add(nodeReference.LocalName);
+				}
+			}
+
+			return null;
+		}
+		#endregion
+
+	}
+}

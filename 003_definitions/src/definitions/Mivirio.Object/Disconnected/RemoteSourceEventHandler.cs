@@ -1,0 +1,4 @@
+namespace Mivirio.Object.Disconnected {
+
+	public delegate void RemoteSourceEventHandler( object sender, RemoteSourceEventArgs e );
+}

@@ -1,0 +1,5 @@
+namespace Mivirio.Object.Domain {
+	public interface IInverseReference {
+        void InitInverseReference();
+	}
+}

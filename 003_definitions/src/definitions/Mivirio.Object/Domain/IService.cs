@@ -1,0 +1,6 @@
+namespace Mivirio.Object.Domain {
+
+	public interface IService {
+		void Initialize();
+	}
+}

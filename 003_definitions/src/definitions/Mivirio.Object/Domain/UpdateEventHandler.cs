@@ -1,0 +1,4 @@
+namespace Mivirio.Object.Domain {
+
+	public delegate void UpdateEventHandler( object sender, UpdateEventArgs e );
+}

@@ -1,0 +1,9 @@
+namespace Mivirio.Object.Entity {
+	public interface IEntity {
+		IEntityState State {
+			get;
+		}
+
+		void OnValidate();
+	}
+}

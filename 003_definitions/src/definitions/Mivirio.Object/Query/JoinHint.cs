@@ -1,0 +1,8 @@
+namespace Mivirio.Object.Query {
+	public enum JoinHint {
+		None,
+		Merge,
+		Loop,
+		Hash
+	}
+}

@@ -1,0 +1,8 @@
+namespace Mivirio.Object.Query {
+	public enum QueryType {
+		Select,
+		Insert,
+		Update,
+		Delete
+	}
+}

@@ -1,0 +1,28 @@
+using System;
+
+namespace Mivirio.Object.Disconnected {
+	public class RemoteSourceRetryEventArgs:EventArgs {
+		private bool retry;
+		private bool handled;
+		private Exception ex;
+		public RemoteSourceRetryEventArgs( bool retry, Exception ex) {
+			this.retry = retry;
+            this.ex = ex;
+            this.handled = false;
+		}
+
+        public bool Retry {
+            get { return retry; }
+            set { retry = value; }
+        }
+
+        public bool Handled {
+            get { return handled; }
+            set { handled = value; }
+        }
+
+        public Exception Exception {
+            get { return ex; }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Mivirio.Relational
+{
+	public delegate void CommandEventHandler(object sender, CommandEventArgs e);
+}

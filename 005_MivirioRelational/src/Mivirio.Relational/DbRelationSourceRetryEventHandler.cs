@@ -1,0 +1,4 @@
+namespace Mivirio.Relational
+{
+	public delegate void DbRelationSourceRetryEventHandler(object sender, DbRelationSourceRetryEventArgs e);
+}

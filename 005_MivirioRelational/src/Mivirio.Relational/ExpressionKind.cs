@@ -1,0 +1,10 @@
+namespace Mivirio.Relational
+{
+	public enum ExpressionKind
+	{
+		Select,
+		Delete,
+		Count,
+		Aggregate
+	}
+}

@@ -1,0 +1,10 @@
+namespace Mivirio.Relational
+{
+	public enum JoinHint
+	{
+		None,
+		Merge,
+		Loop,
+		Hash
+	}
+}

@@ -1,0 +1,9 @@
+namespace Mivirio.Relational.SqlDriver
+{
+	public enum LockMode
+	{
+		Default,
+		NoLock,
+		RowLock
+	}
+}

@@ -1,0 +1,4 @@
+namespace Mivirio.Relational
+{
+	public delegate void QueryEventHandler(object sender, QueryEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Mivirio.Relational
+{
+	public delegate void QueryTraceEventHandler(object sender, QueryTraceEventArgs e);
+}

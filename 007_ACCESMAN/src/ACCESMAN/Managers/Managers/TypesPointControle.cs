@@ -1,0 +1,11 @@
+namespace Norvatro.Access.Manager
+{
+    public enum TypesPointControle
+    {
+        AX500 = 1,
+        PMR = 2,
+        POCKETPC = 3,
+        IR = 4,
+        DILAX = 5
+    }
+}

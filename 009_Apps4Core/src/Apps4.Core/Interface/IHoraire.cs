@@ -1,0 +1,11 @@
+using System;
+
+namespace Norvatro.Norverex.Apps4.Core.Acces
+{
+    public interface IHoriaire : IIndexed, IComparable
+    {
+        string Date14 { get; }
+        byte[] Date3 { get; }
+        DateTime Heure { get; set; }
+    }
+}
