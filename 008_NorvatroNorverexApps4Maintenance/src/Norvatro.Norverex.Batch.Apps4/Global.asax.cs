@@ -66,7 +66,7 @@ namespace Norvatro.Norverex.Apps4
         {
             try
             {
-                string base64Req = Request.Params[Common.NorverexConstant.Norverex_QueryKey_d];
+                string base64Req = Request.Params[global::Common.NorverexConstant.Norverex_QueryKey_d];
                 var requestWithSpace = base64Req.Replace(" ", "+");
                 byte[] data = System.Convert.FromBase64String(requestWithSpace);
                 string thisChanged = System.Text.ASCIIEncoding.ASCII.GetString(data);

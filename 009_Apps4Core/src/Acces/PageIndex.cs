@@ -11,7 +11,7 @@ using System.Configuration;
 using Common;
 using Norvatro.Norverex.DataProvider;
 using Norvatro.Norverex.Apps4.Core.Actions;
-using Norvatro.Norverex.Apps4.Core.Common.Logger;
+using static Norvatro.Norverex.Apps4.Core.Common.Logger;
 using System.Threading;
 using System.Text;
 using Norvatro.Norverex.Apps4.Core.WsAccesNorvatro;

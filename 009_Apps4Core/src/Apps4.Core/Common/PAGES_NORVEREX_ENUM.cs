@@ -16,6 +16,8 @@ namespace Common
 
         P51 = 51,
 
+        P52 = 52,
+
         P53 = 53,
 
         P61 = 61,

@@ -7,7 +7,7 @@ using Norvatro.Norverex.Apps4.Core.Acces;
 using Norvatro.Norverex.Apps4.Core.Dump;
 using Norvatro.Norverex.Apps4.Core.Common;
 using Norvatro.Norverex.DataProvider;
-using Norvatro.Norverex.Apps4.Core.Common.Logger;
+using static Norvatro.Norverex.Apps4.Core.Common.Logger;
 using System.Data;
 
 using Common;

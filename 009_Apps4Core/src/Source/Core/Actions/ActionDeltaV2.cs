@@ -12,7 +12,7 @@ using log4net;
 
 using Norvatro.Norverex.Apps4.Core.Dump;
 using Norvatro.Norverex.Apps4.Core.Common;
-using Norvatro.Norverex.Apps4.Core.Common.Logger;
+using static Norvatro.Norverex.Apps4.Core.Common.Logger;
 using Norvatro.Norverex.Apps4.Core.Acces;
 using Norvatro.Norverex.DataProvider;
 

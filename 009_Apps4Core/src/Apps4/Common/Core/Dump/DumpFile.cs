@@ -7,7 +7,7 @@ using System.Text;
 using Norvatro.Norverex.Apps4.Core.Acces;
 using Norvatro.Norverex.Apps4.Core.Common;
 using Norvatro.Norverex.Common;
-using Norvatro.Norverex.Apps4.Core.Common.Logger;
+using static Norvatro.Norverex.Apps4.Core.Common.Logger;
 using Common;
 
 namespace Norvatro.Norverex.Apps4.Core.Dump

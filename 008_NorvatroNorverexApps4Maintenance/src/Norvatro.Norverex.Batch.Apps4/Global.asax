@@ -1,0 +1,1 @@
+<%@ Application Language="C#" CodeBehind="Global.asax.cs" Inherits="Norvatro.Norverex.Apps4.Global" %>

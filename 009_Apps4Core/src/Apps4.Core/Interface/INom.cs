@@ -1,0 +1,6 @@
+namespace Norvatro.Norverex.Apps4.Core.Acces
+{
+    public interface INom : ILabel
+    {
+    }
+}
