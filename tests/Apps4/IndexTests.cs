@@ -123,16 +123,23 @@ namespace Backend.Tests.Apps4
         }
 
         [Fact]
-        public void P53_DumpV2_AvecLesCompostagesRestants()
+        public void P53_DumpV2_CompostagesRestantsNomsEtBilletsHorsLigne()
         {
             string ip = Donnees.PointControle(53);
+            Donnees.Scalar("INSERT INTO Billet (CodeBarre, CleNorverex, IdTarif, IsOffLine, IdCaisse, CreeLe, ModifieLe)"
+                + " VALUES (?, 5300, 53000, 1, 42, NOW() - INTERVAL 1 MINUTE, NOW() - INTERVAL 1 MINUTE)", DumpHelper.ComputeBarCodeMibevel(1, 5300, 42));
 
-            List<KeyValuePair<Type_Bloc, byte[]>> blocs = Blocs(Get("pa=53&se=P53&fakeIp=" + ip).Content.ReadAsByteArrayAsync().Result);
+            List<KeyValuePair<Type_Bloc, byte[]>> blocs = Blocs(Get("pa=53&se=P53&na=1&fakeIp=" + ip).Content.ReadAsByteArrayAsync().Result);
 
             Assert.Equal(2, BitConverter.ToInt16(blocs[0].Value, 0));
             byte[] billets = blocs.Single(b => b.Key == Type_Bloc.BILLETS).Value;
             Assert.Equal(1, billets[1]);
             Assert.True(Contient(billets, Encoding.ASCII.GetBytes(Donnees.CodeBarre(53))));
+            Assert.Equal("DUPONT\0", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.LABEL_NOMS).Value));
+            Assert.Equal("JEAN\0", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.LABEL_PRENON).Value));
+            // le billet vendu hors ligne à la caisse 42 : la caisse et son fichier de billets
+            Assert.Equal(42, BitConverter.ToInt16(blocs.Single(b => b.Key == Type_Bloc.ID_CAISSE).Value, 0));
+            Assert.Contains(blocs, b => b.Key == Type_Bloc.BILLETS_MODE_DEGRADE);
         }
 
         [Fact]
