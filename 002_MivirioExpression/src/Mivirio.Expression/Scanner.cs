@@ -330,6 +330,11 @@ namespace Mivirio.Expression
 								token = ScannerToken.Left;
 								break;
 							}
+							case "RIGHT":
+							{
+								token = ScannerToken.Right;
+								break;
+							}
 							case "LIKE":
 							{
 								token = ScannerToken.Like;

@@ -78,5 +78,24 @@ namespace Mivirio.Expression
         Loop,
         Merge,
         Hash,
+        Right,
+        LeftBracket,
+
+        // noms sous lesquels les appelants écrivent les jetons ci-dessus
+        DESC = Desc,
+        EQUAL = Eq,
+        Equal = Eq,
+        INTEGER = Integer,
+        NUM = Integer,
+        Number = Integer,
+        Parameter = Params,
+        Eof = End,
+        Identifier = Name,
+        LeftPar = LeftParen,
+        OpenParen = LeftParen,
+        RightPar = RightParen,
+        CloseParen = RightParen,
+        Dot = Period,
+        ReferenceFilter = Exclamation,
     }
 }

@@ -5,6 +5,16 @@ namespace Mivirio.Object.Domain
 {
 	public class ObjectDomainCollection : CollectionBase
 	{
+		/// <summary>
+		/// Les domaines enregistrés par leur nom.
+		/// </summary>
+		public static readonly ObjectDomainCollection Default = new ObjectDomainCollection();
+
+		public ObjectDomain Get(string name)
+		{
+			return ObjectDomain.Get(name);
+		}
+
 		public ObjectDomain this[int index]
 		{
 			get

@@ -7,7 +7,6 @@ using log4net;
 using Mivirio.Expression;
 using Mivirio.Object.Entity;
 using Mivirio.Object.Query;
-using Mivirio.Object.Disconnected.Metadata;
 
 namespace Mivirio.Object.Domain
 {

@@ -6,7 +6,6 @@ using Mivirio.Expression;
 using Mivirio.Object;
 using Mivirio.Object.Query;
 using Mivirio.Object.Domain;
-using Mivirio.Object.Metadata;
 
 namespace Mivirio.Object.Query
 {

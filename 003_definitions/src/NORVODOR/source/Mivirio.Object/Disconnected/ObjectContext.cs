@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using Mivirio.Expression;
 using Mivirio.Object.Domain;
 using Mivirio.Object.Entity;
-using Mivirio.Object.Mapping;
 using Mivirio.Object.Query;
 using log4net;
 
