@@ -1300,6 +1300,8 @@ namespace Mivirio.Relational.SqlDriver
 					return "loop ";
 				case JoinHint.Hash:
 					return "hash ";
+				case JoinHint.Remote1:
+					return "remote ";
 				default:
 					throw new NotSupportedException();
 			}

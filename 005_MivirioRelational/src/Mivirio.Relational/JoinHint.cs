@@ -5,6 +5,9 @@ namespace Mivirio.Relational
 		None,
 		Merge,
 		Loop,
-		Hash
+		Hash,
+		Remote1,
+		Default = None,
+		Unknown = None
 	}
 }

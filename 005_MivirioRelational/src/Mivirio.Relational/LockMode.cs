@@ -4,6 +4,8 @@ namespace Mivirio.Relational.SqlDriver
 	{
 		Default,
 		NoLock,
-		RowLock
+		RowLock,
+		RecordLock = Default,
+		PageLock = RowLock
 	}
 }

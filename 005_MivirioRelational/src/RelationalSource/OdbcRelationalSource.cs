@@ -178,7 +178,7 @@ namespace Mivirio.Relational.RelationalSource
 		}
 		#endregion
 
-		public void OnRowUpdating(Object sender, OdbcRowUpdatingEventArgs args)
+		public void OnRowUpdating(object sender, OdbcRowUpdatingEventArgs args)
 		{
 			if (log.IsDebugEnabled)
 				log.Debug(Tracer.GetTrace(args.Command.CommandText, args.Command));

@@ -157,13 +157,13 @@ namespace Mivirio.Relational
 
         [XmlArrayItem(typeof(SelectExpression))]
         [XmlArray("Columns")]
-        public Object[] ColumnInfos
+        public object[] ColumnInfos
         {
             get
             {
-                object[] result = new Object[columns2.Count];
+                object[] result = new object[columns2.Count];
                 int j = 0;
-                foreach (Object o in columns2)
+                foreach (object o in columns2)
                     result[j++] = o;
                 return result;
             }
@@ -415,7 +415,10 @@ namespace Mivirio.Relational
         {
             Update = 0,
             Delete = 1,
-            Insert = 2
+            Insert = 2,
+            UPDATE = Update,
+            SET = Insert,
+            SUBSTRACT = Delete
         }
 
         private IList innerQueries;
