@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds everything, starts the private MariaDB and the web application (scripts/web.sh), then runs the tests.
+# Builds everything, starts the private MariaDB and the web application (scripts/web.sh), then runs the tests
+# (under Xvfb: some open WinForms dialogs).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 scripts/db.sh --reset
@@ -7,4 +8,4 @@ scripts/web.sh
 export NORVEREX_URL="http://127.0.0.1:${NORVEREX_PORT:-8080}/"
 export NORVEREX_CONNECTION="Driver={MariaDB Unicode};Server=127.0.0.1;Port=${NORVEREX_DB_PORT:-3307};Database=norverex;User=norverex;Password=norverex;"
 export NORVEREX_SITE="$PWD/.run/site"
-dotnet test Backend.sln -nologo
+xvfb-run -a dotnet test Backend.sln -nologo
