@@ -11,7 +11,13 @@ namespace Backend.Tests.Apps4
     /// </summary>
     public class NorverexDataProviderTests
     {
-        private readonly NorverexDataProvider _Provider = new NorverexDataProvider(Donnees.ConnectionString);
+        private readonly NorverexDataProvider _Provider;
+
+        public NorverexDataProviderTests()
+        {
+            DataProviderFactory.Initialise(Donnees.ConnectionString, DataBaseType.MySql);
+            _Provider = DataProviderFactory.GetDataProvider();
+        }
 
         [Fact]
         public void Representations_OuvertesDemandeesOuDuJour()

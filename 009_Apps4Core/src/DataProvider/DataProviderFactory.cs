@@ -1,4 +1,5 @@
 using System;
+using Mivirio.Data.Odbc;
 
 namespace Norvatro.Norverex.DataProvider
 {
@@ -14,9 +15,12 @@ namespace Norvatro.Norverex.DataProvider
             get { return _Provider != null; }
         }
 
+        /// <summary>
+        /// Les connexions viennent de la source de données Mivirio du type de base : ODBC pour MySql.
+        /// </summary>
         public static void Initialise(string pConnectionString, DataBaseType pDataBaseType)
         {
-            _Provider = new NorverexDataProvider(pConnectionString);
+            _Provider = new NorverexDataProvider(new OdbcDataSource(pConnectionString));
         }
 
         public static NorverexDataProvider GetDataProvider()

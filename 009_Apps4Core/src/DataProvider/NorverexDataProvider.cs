@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Odbc;
 using System.Linq;
 
+using Mivirio.Data;
 using Norvatro.Norverex.Apps4.Core.Common;
 
 namespace Norvatro.Norverex.DataProvider
@@ -13,11 +13,11 @@ namespace Norvatro.Norverex.DataProvider
     /// </summary>
     public class NorverexDataProvider
     {
-        private readonly string _ConnectionString;
+        private readonly IDataSource _DataSource;
 
-        public NorverexDataProvider(string pConnectionString)
+        public NorverexDataProvider(IDataSource pDataSource)
         {
-            _ConnectionString = pConnectionString;
+            _DataSource = pDataSource;
         }
 
         #region Requêtes
@@ -207,15 +207,14 @@ namespace Norvatro.Norverex.DataProvider
 
         private IDbConnection CreateConnection()
         {
-            IDbConnection connection = new OdbcConnection(_ConnectionString);
+            IDbConnection connection = _DataSource.CreateConnection();
             connection.Open();
             return connection;
         }
 
         private IDbCommand CreateCommand(IDbConnection pConnection, string pSql, object[] pParameters)
         {
-            IDbCommand command = pConnection.CreateCommand();
-            command.CommandText = pSql;
+            IDbCommand command = _DataSource.CreateCommand(pSql, pConnection);
             foreach (object value in pParameters)
             {
                 IDbDataParameter parameter = command.CreateParameter();
