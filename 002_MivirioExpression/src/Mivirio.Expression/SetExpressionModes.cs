@@ -8,5 +8,10 @@ namespace Mivirio.Expression
 		Assign,
 		Add,
 		Remove,
+
+		// noms sous lesquels les appelants écrivent les modes ci-dessus
+		Set = Assign,
+		PlusSet = Add,
+		MinusSet = Remove,
 	}
 }
