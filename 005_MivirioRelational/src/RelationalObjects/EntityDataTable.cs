@@ -70,6 +70,7 @@ namespace Mivirio.Relational
         {
             DataColumnCollection dcc = Columns;
             System.Reflection.FieldInfo fi = typeof(DataColumnCollection).GetField("columnFromName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            if (fi == null) return;
             System.Collections.IDictionary oldHash = fi.GetValue(dcc) as System.Collections.IDictionary;
             fi.SetValue(dcc,System.Collections.Specialized.CollectionsUtil.CreateCaseInsensitiveHashtable(oldHash));
         }
