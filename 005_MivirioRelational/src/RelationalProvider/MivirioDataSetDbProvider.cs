@@ -550,7 +550,7 @@ namespace Mivirio.Relational
                     {
                         string name = column.ColumnName;
                         int sep = name.IndexOf('.');
-                        if (sep != -1)
+                        if (sep != -1 && !table.Columns.Contains(name.Substring(sep + 1)))
                         {
                             column.ColumnName = name.Substring(sep + 1);
                         }
