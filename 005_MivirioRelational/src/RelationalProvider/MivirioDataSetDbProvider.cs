@@ -1339,9 +1339,7 @@ namespace Mivirio.Relational
                             else
                             {
                                 col = (ExpressionName) ((ExpressionFunction) node).Parameters[0];
-                                sc = ExpressionStringizer.Evaluate(col);
-
-                                sourceCol = SourceTable.Columns[sc];
+                                sourceCol = SourceTable.Columns[ExpressionStringizer.Evaluate(col)];
 
                                 if (sourceCol != null )
                                 {
