@@ -899,7 +899,7 @@ namespace Mivirio.Relational
 							sortExpr.Append(", ");
 						}
 						sortExpr.Append(ex.Qualifier);
-						sortExpr.Append(".");
+						if (!string.IsNullOrEmpty(ex.Qualifier)) sortExpr.Append(".");
 						sortExpr.Append(ex.Value);
 
 						if (se.SortType == ScannerToken.DESC)
