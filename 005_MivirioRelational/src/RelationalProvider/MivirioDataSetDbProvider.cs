@@ -1279,7 +1279,8 @@ namespace Mivirio.Relational
 
 				private object Min(object a, object b)
 				{
-					if ((a is DBNull) || (b is DBNull)) return DBNull.Value;
+					if (a is DBNull) return b;
+					if (b is DBNull) return a;
 					if (((IComparable)a).CompareTo(b) == -1) return a;
 					return b;
 				}
