@@ -550,7 +550,7 @@ namespace Mivirio.Relational
                     {
                         string name = column.ColumnName;
                         int sep = name.IndexOf('.');
-                        if (sep != -1)
+                        if (sep != -1 && !table.Columns.Contains(name.Substring(sep + 1)))
                         {
                             column.ColumnName = name.Substring(sep + 1);
                         }
@@ -899,7 +899,7 @@ namespace Mivirio.Relational
 							sortExpr.Append(", ");
 						}
 						sortExpr.Append(ex.Qualifier);
-						sortExpr.Append(".");
+						if (!string.IsNullOrEmpty(ex.Qualifier)) sortExpr.Append(".");
 						sortExpr.Append(ex.Value);
 
 						if (se.SortType == ScannerToken.DESC)
@@ -1279,7 +1279,8 @@ namespace Mivirio.Relational
 
 				private object Min(object a, object b)
 				{
-					if ((a is DBNull) || (b is DBNull)) return DBNull.Value;
+					if (a is DBNull) return b;
+					if (b is DBNull) return a;
 					if (((IComparable)a).CompareTo(b) == -1) return a;
 					return b;
 				}
@@ -1339,9 +1340,7 @@ namespace Mivirio.Relational
                             else
                             {
                                 col = (ExpressionName) ((ExpressionFunction) node).Parameters[0];
-                                sc = ExpressionStringizer.Evaluate(col);
-
-                                sourceCol = SourceTable.Columns[sc];
+                                sourceCol = SourceTable.Columns[ExpressionStringizer.Evaluate(col)];
 
                                 if (sourceCol != null )
                                 {
