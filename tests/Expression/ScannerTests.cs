@@ -102,7 +102,7 @@ namespace Backend.Tests.Expression
         [Fact]
         public void Scan_LitteralMalForme_LeveUneErreur()
         {
-            foreach (string texte in new[] { "'abc", "\"abc", "[abc" })
+            foreach (string texte in new[] { "'abc", "\"abc", "[abc", "a = [" })
             {
                 Assert.Equal("invalid string", Assert.Throws<Exception>(() => Jetons(texte)).Message);
             }

@@ -117,7 +117,6 @@ namespace Mivirio.Expression
 				}
 				case '[':
 				{
-					pos += 1;
 					ScanEscapedName(']');
 					break;
 				}
