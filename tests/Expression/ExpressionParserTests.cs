@@ -89,8 +89,13 @@ namespace Backend.Tests.Expression
             Assert.Equal("[[a + [b * c]] = [[d * e] - f]]", Forme.De(Condition("a + b * c = d * e - f")));
 
             ExpressionParser parser = new ExpressionParser();
+            Assert.Equal("[[a - b] + c]", Forme.De(parser.ParseExpression("a - b + c")));
             Assert.Equal("[[a / b] / c]", Forme.De(parser.ParseExpression("a / b / c")));
-            Assert.Equal("[([a + b]) * c]", Forme.De(parser.ParseExpression("(a + b) * c")));
+            Assert.Equal("[[([a + b]) * c] - d]", Forme.De(parser.ParseExpression("(a + b) * c - d")));
+            // Une parenthèse au milieu s'arrête à sa ')' : ce qui suit ne passe pas dedans.
+            Assert.Equal("[[a / (b)] * c]", Forme.De(parser.ParseExpression("a / (b) * c")));
+            Assert.Equal("[[-(a)] + b]", Forme.De(parser.ParseExpression("-(a) + b")));
+            Assert.Equal("f([[(a) - b] + c])", Forme.De(parser.ParseExpression("f((a) - b + c)")));
         }
 
         [Fact]

@@ -117,7 +117,7 @@ namespace Mivirio.Expression
                 {
                     ScannerToken t = scanner.Token;
                     scanner.Scan();
-                    node = new ExpressionBinary(t, node, ParseValueExpression(scanner));
+                    node = new ExpressionBinary(t, node, ParseTerm(scanner));
                 }
 
                 return node;
@@ -412,7 +412,7 @@ namespace Mivirio.Expression
             {
                 ScannerToken t = scanner.Token;
                 scanner.Scan();
-                node = new ExpressionBinary(t, node, ParseValueExpression(scanner));
+                node = new ExpressionBinary(t, node, ParseTerm(scanner));
             }
 
             return node;
@@ -479,7 +479,14 @@ namespace Mivirio.Expression
             switch (scanner.Token)
             {
                 case ScannerToken.LeftParen:
-                    return ParseValueExpression(scanner);
+                    scanner.Scan();
+                    ExpressionNode inner = ParseValueExpression(scanner);
+                    if (scanner.Token != ScannerToken.RightParen)
+                    {
+                        throw new Exception(" ')' error");
+                    }
+                    scanner.Scan();
+                    return new ExpressionParen(inner);
                 case ScannerToken.Integer:
                 case ScannerToken.Double:
                 case ScannerToken.String:
