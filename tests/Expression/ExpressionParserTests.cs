@@ -124,12 +124,16 @@ namespace Backend.Tests.Expression
         [Fact]
         public void ParseCondition_Primaires_ParametresDatesChainesNomsEchappesEtEchappements()
         {
-            Func<string, ExpressionPrimary> valeur = t => Assert.IsType<ExpressionPrimary>(((ExpressionBinary)Condition("x = " + t)).Exp2);
-            Assert.Equal((ScannerToken.Params, "@p"), (valeur("@p").Type, valeur("@p").Value));
-            Assert.Equal((ScannerToken.QuestionMark, "?"), (valeur("?").Type, valeur("?").Value));
-            Assert.Equal((ScannerToken.Date, "#2020-01-02#"), (valeur("#2020-01-02#").Type, valeur("#2020-01-02#").Value));
-            Assert.Equal((ScannerToken.String, "'a b'"), (valeur("'a b'").Type, valeur("'a b'").Value));
-            Assert.Equal((ScannerToken.Single, "1.5"), (valeur("1.5").Type, valeur("1.5").Value));
+            Func<string, (ScannerToken, string)> valeur = t =>
+            {
+                ExpressionPrimary primaire = Assert.IsType<ExpressionPrimary>(((ExpressionBinary)Condition("x = " + t)).Exp2);
+                return (primaire.Type, primaire.Value);
+            };
+            Assert.Equal((ScannerToken.Params, "@p"), valeur("@p"));
+            Assert.Equal((ScannerToken.QuestionMark, "?"), valeur("?"));
+            Assert.Equal((ScannerToken.Date, "#2020-01-02#"), valeur("#2020-01-02#"));
+            Assert.Equal((ScannerToken.String, "'a b'"), valeur("'a b'"));
+            Assert.Equal((ScannerToken.Single, "1.5"), valeur("1.5"));
 
             ExpressionBinary noms = (ExpressionBinary)Condition("[ma col] = [t].[c]");
             Assert.Equal(("", "ma col"), (((ExpressionName)noms.Exp1).Qualifier, ((ExpressionName)noms.Exp1).Value));
