@@ -159,7 +159,7 @@ namespace Mivirio.Relational.SqlDriver
             for (i = 0; i < names.Count; ++i)
             {
                 if (i > 0) sb.Append(", ");
-                sb.Append("={");
+                sb.Append("{");
                 sb.Append(i);
                 sb.Append("}");
             }
