@@ -55,6 +55,7 @@ namespace Mivirio.Relational
 
 			if (this.source2query != null)
 				this.source2query.Parent = this;
+			this.Source2 = new AliasOperator(source2query, alias);
 
 			this.joinCondition = joinCondition;
 			this.isOuterJoin = isOuterJoin;
