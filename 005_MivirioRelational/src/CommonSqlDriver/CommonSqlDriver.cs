@@ -290,7 +290,7 @@ namespace Mivirio.Relational.SqlDriver
 			{
 				StringBuilder sb = new StringBuilder(); 
 				sb.Append("delete "); 
-				sb.Append(Escape(d.SourceName));
+				sb.Append(Escape("mainr"));
 				
 				sb.Append(" from "); 
 				sb.Append(Escape(d.SourceName));
@@ -365,10 +365,12 @@ namespace Mivirio.Relational.SqlDriver
 							sb.Append(" = "); 
 							sb.Append(GenerateExpression(set2.ValueExpression)); 
 						}
-						sb.Append(" from "); 
+						sb.Append(" where "); 
 
-						sb.Append(Escape(u.SourceName));
-						sb.Append(" inner join ( select * "); 
+						sb.Append(GenerateExpression(new ExpressionName(u.SourceName,set.SetExpressionName.Value))); 
+						sb.Append(" in ( select ");
+						sb.Append(GenerateExpression(new ExpressionName("subreq",set.SetExpressionName.Value))); 
+						sb.Append(" from ( select * "); 
 					
 						u.RelationOperator.EvaluateFrom(this); 
 						string s; 
@@ -377,11 +379,7 @@ namespace Mivirio.Relational.SqlDriver
 						Result.Length = 0; 
 						sb.Append(" ) ");
 						sb.Append(Escape("subreq")); 
-						sb.Append(" on ");
-					
-						sb.Append(GenerateExpression(new ExpressionName("subreq",set.SetExpressionName.Value))); 
-						sb.Append(" = ");
-						sb.Append(GenerateExpression(new ExpressionName(u.SourceName,set.SetExpressionName.Value))); 
+						sb.Append(" )");
 				
 						results.Add(sb.ToString()); 
 						break; 
@@ -414,7 +412,7 @@ namespace Mivirio.Relational.SqlDriver
 						sb = new StringBuilder(); 
 						sb.Append("delete "); 
 
-						sb.Append(Escape(u.SourceName));
+						sb.Append(Escape("mainr"));
 
 						sb.Append(" from "); 
 						sb.Append(Escape(u.SourceName));
@@ -520,7 +518,7 @@ namespace Mivirio.Relational.SqlDriver
 			{
 				result = new StringBuilder(); 
 				result.Append("delete ");
-				result.Append(t);
+				result.Append(string.IsNullOrEmpty(alias) ? t : Escape(alias));
 			}
 			else
 			{

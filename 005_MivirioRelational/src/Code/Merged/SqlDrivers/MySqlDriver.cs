@@ -440,7 +440,7 @@ namespace Mivirio.Relational.SqlDriver
 			if (mode == SqlMode.Delete)
 			{
 				Result = new StringBuilder("delete ");
-				Result.Append(tableName);
+				Result.Append(alias == "" ? tableName : Escape(alias));
 			}
 			else
 			{
