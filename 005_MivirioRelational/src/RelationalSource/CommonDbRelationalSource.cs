@@ -253,29 +253,30 @@ namespace Mivirio.Relational.RelationalSource
 		}
 
 		/// <summary>
-		/// Un paramètre par argument, dans l'ordre des marqueurs {n} du driver ; un argument tableau
-		/// (liste IN, clé composée) prend un marqueur par valeur.
+		/// Un paramètre par marqueur {n} du driver, dans l'ordre du texte (ODBC et OLE DB lient les ? par position),
+		/// de valeur l'argument n ; un argument tableau (liste IN, clé composée) prend un marqueur par valeur.
 		/// </summary>
 		private IDbCommand CreateCommand(string commandText, ICollection args)
 		{
 			IDbCommand command = CreateNewCommand();
 			if (args != null && args.Count > 0)
 			{
-				string[] markers = new string[args.Count];
-				int i = 0;
-				foreach (object arg in args)
+				object[] values = new object[args.Count];
+				args.CopyTo(values, 0);
+				commandText = Regex.Replace(commandText, @"\{\{|\}\}|\{(\d+)\}", m =>
 				{
-					object[] values = arg as object[] ?? new object[] { arg };
-					string[] valueMarkers = new string[values.Length];
-					for (int j = 0; j < values.Length; j++)
+					if (!m.Groups[1].Success)
+						return m.Value;
+					object arg = values[int.Parse(m.Groups[1].Value)];
+					object[] items = arg as object[] ?? new object[] { arg };
+					string[] markers = new string[items.Length];
+					for (int j = 0; j < items.Length; j++)
 					{
-						valueMarkers[j] = "{" + command.Parameters.Count + "}";
-						AddParameter(command, null, values[j]);
+						markers[j] = "{" + command.Parameters.Count + "}";
+						AddParameter(command, "@p" + (command.Parameters.Count + 1), items[j]);
 					}
-					markers[i++] = string.Join(", ", valueMarkers);
-				}
-				commandText = Regex.Replace(commandText, @"\{\{|\}\}|\{(\d+)\}",
-					m => m.Groups[1].Success ? markers[int.Parse(m.Groups[1].Value)] : m.Value);
+					return string.Join(", ", markers);
+				});
 			}
 			EscapeCommandText(ref commandText, command.Parameters);
 			command.CommandText = commandText;
@@ -283,26 +284,28 @@ namespace Mivirio.Relational.RelationalSource
 		}
 
 		/// <summary>
-		/// Arguments nommés : un paramètre par clé (@nom).
+		/// Arguments nommés : chaque @nom du texte (?nom pour MySQL) devient un marqueur de l'argument de clé @nom.
 		/// </summary>
 		private IDbCommand CreateCommand(string commandText, IDictionary args)
 		{
-			IDbCommand command = CreateNewCommand();
+			ArrayList values = new ArrayList();
 			if (args != null)
 			{
-				foreach (DictionaryEntry arg in args)
-					AddParameter(command, (string) arg.Key, arg.Value);
+				commandText = Regex.Replace(commandText, @"[@?](\w+)", m =>
+				{
+					if (!args.Contains("@" + m.Groups[1].Value))
+						return m.Value;
+					values.Add(args["@" + m.Groups[1].Value]);
+					return "{" + (values.Count - 1) + "}";
+				});
 			}
-			EscapeCommandText(ref commandText, command.Parameters);
-			command.CommandText = commandText;
-			return command;
+			return CreateCommand(commandText, values);
 		}
 
 		private static void AddParameter(IDbCommand command, string name, object value)
 		{
 			IDbDataParameter parameter = command.CreateParameter();
-			if (name != null)
-				parameter.ParameterName = name;
+			parameter.ParameterName = name;
 			if (value != null && Type2DbType(value.GetType()) != DbType.Object)
 				parameter.DbType = Type2DbType(value.GetType());
 			parameter.Value = value ?? DBNull.Value;
