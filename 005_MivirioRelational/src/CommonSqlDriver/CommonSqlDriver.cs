@@ -223,6 +223,20 @@ namespace Mivirio.Relational.SqlDriver
 		}
 
         /// <summary>
+        /// Get the select command of a sub-query, its parameters numbered after those already generated
+        /// </summary>
+        /// <param name="query">The sub-query</param>
+        /// <returns>The sql command</returns>
+		protected string SubSelectCommand(RelationalQuery query)
+		{
+			CommonSqlDriver driver = Clone();
+			string[] result;
+			driver.Evaluate(SqlMode.Select, query, null, null, long.MaxValue, "", null, null, out result);
+			paramCount = driver.paramCount;
+			return result[0];
+		}
+
+        /// <summary>
         /// Get the update command corresponding to a query
         /// </summary>
         /// <param name="query">The relational query (RelationalQuery instance)</param>
@@ -1149,8 +1163,7 @@ namespace Mivirio.Relational.SqlDriver
 			else 
 				result.Append(" inner "+GetJoinHintSql(j.JoinHint)+"join  ("); 
 
-			CommonSqlDriver driver2 = Clone();
-			result.Append(driver2.SelectCommand(j.Source2Query)[0]);
+			result.Append(SubSelectCommand(j.Source2Query));
 
 			result.Append(" ) as ");
 			result.Append(j.Alias);
@@ -1245,8 +1258,7 @@ namespace Mivirio.Relational.SqlDriver
 			}
 			result.Append(" from ("); 
 
-			CommonSqlDriver driver = Clone();
-			result.Append(driver.SelectCommand(s.ScanQuery)[0]);
+			result.Append(SubSelectCommand(s.ScanQuery));
 
 			result.Append(" ) as ");
 			result.Append(s.Alias);
@@ -1466,12 +1478,11 @@ namespace Mivirio.Relational.SqlDriver
 
         void IRelationalOperatorEvaluator.EvaluateIntersect(IntersectOperator i)
         {
-            CommonSqlDriver driver = Clone();
-            string exists=driver.SelectCommand(
+            string exists=SubSelectCommand(
                 i.Source2.Filter("[" +i.Correlation1 + "].["+i.Column1+"] = [" +i.Correlation2 + "].["+i.Column2+"]").
                 Project(new SelectExpression[]
                 {
-                }))[0];
+                }));
 
 
             string tmpFilter = this.filter; 
@@ -1816,8 +1827,7 @@ namespace Mivirio.Relational.SqlDriver
                 StringBuilder result = new StringBuilder();
 
                 result.Append(" ( ");
-                CommonSqlDriver driver = context.Clone();
-                string sqlCommand = driver.SelectCommand(s.ScanQuery)[0];
+                string sqlCommand = context.SubSelectCommand(s.ScanQuery);
                 result.Append(sqlCommand);
                 result.Append(" ) as ");
                 result.Append(Escape(s.Alias));
@@ -1873,8 +1883,7 @@ namespace Mivirio.Relational.SqlDriver
                 else
                     result.Append(" inner join  (");
 
-                CommonSqlDriver driver = context.Clone();
-                string sqlCommand = driver.SelectCommand(j.Source2Query) [0];
+                string sqlCommand = context.SubSelectCommand(j.Source2Query);
                 result.Append(sqlCommand);
 
                 result.Append(" ) as ");

@@ -854,8 +854,7 @@ namespace Mivirio.Relational.SqlDriver
 			else
 				Result.Append(" inner join  (");
 
-			CommonSqlDriver drv2 = Clone();
-			Result.Append(drv2.SelectCommand(j.Source2Query)[0]);
+			Result.Append(SubSelectCommand(j.Source2Query));
 
 			Result.Append(" ) as ");
 			Result.Append(j.Alias);
@@ -959,8 +958,7 @@ namespace Mivirio.Relational.SqlDriver
 
 			Result.Append(" from (");
 
-			CommonSqlDriver drv = Clone();
-			Result.Append(drv.SelectCommand(s.ScanQuery)[0]);
+			Result.Append(SubSelectCommand(s.ScanQuery));
 
 			Result.Append(" ) as ");
 			Result.Append(s.Alias);
