@@ -1802,10 +1802,7 @@ namespace Mivirio.Relational.SqlDriver
                 barRes += " on " + Escape(j.Alias) + "." + j.Column2 + " = " + Escape(j.Correlation) + "." + j.Column1;
                 if (f1 != "")
                 {
-                    if (j.IsOuterJoin)
-                        barRes += " where ";
-                    else
-                        barRes += " and ";
+                    barRes += " and ";
                     barRes += f1;
                 }
 
@@ -1867,10 +1864,7 @@ namespace Mivirio.Relational.SqlDriver
                     f1 += f2;
                 }
 
-                if (f1 != "")
-                    barRes += " where " + f1;
-
-                condition = "";
+                condition = f1;
                 result = barRes;
             }
 
