@@ -1032,7 +1032,7 @@ namespace Mivirio.Relational.SqlDriver
 			if (j.IsOuterJoin)
 				result.Append(" left outer "+GetJoinHintSql(j.JoinHint)+"join "); 
 			else 
-				result.Append(" "+GetJoinHintSql(j.JoinHint)+"join  "); 
+				result.Append(" inner "+GetJoinHintSql(j.JoinHint)+"join  "); 
 	
 			string filter = driver.Condition; 
 			driver.Evaluate(j.Source2, j.Alias); 
