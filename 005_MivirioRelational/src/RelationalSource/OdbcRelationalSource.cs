@@ -68,7 +68,7 @@ namespace Mivirio.Relational.RelationalSource
 			OdbcCommand command = (OdbcCommand) CreateNewCommand();
 			foreach (DataColumn dc in dataColumns)
 			{
-				if (dc.Expression != "" || IsInPrimaryKey(dc, table))
+				if (dc.ReadOnly || dc.Expression != "" || IsInPrimaryKey(dc, table))
 				{
 					continue;
 				}
@@ -112,7 +112,7 @@ namespace Mivirio.Relational.RelationalSource
 
 			foreach (DataColumn dc in dataColumns)
 			{
-				if (dc.Expression != "")
+				if (dc.ReadOnly || dc.Expression != "")
 				{
 					continue;
 				}
