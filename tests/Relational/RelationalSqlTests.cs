@@ -1,0 +1,177 @@
+using System.Data;
+using Mivirio.Expression;
+using Mivirio.Relational;
+using Mivirio.Relational.SqlDriver;
+using Xunit;
+
+namespace Backend.Tests.Relational
+{
+    /// <summary>
+    /// Les tables du schéma Norverex vues par les arbres de requêtes des tests.
+    /// </summary>
+    internal static class Arbres
+    {
+        public static ScanQuery Manifestations()
+        {
+            return new ScanQuery("Manifestation", new[] { new DataColumn("IdManifestation", typeof(int)), new DataColumn("Libelle", typeof(string)) });
+        }
+
+        public static ScanQuery Representations()
+        {
+            return new ScanQuery("Representation", new[] { new DataColumn("CleNorverex", typeof(int)), new DataColumn("IdManifestation", typeof(int)), new DataColumn("LibelleSeance", typeof(string)) });
+        }
+
+        public static ScanQuery Liens()
+        {
+            return new ScanQuery("PointControleManifestation", new[] { new DataColumn("ClePointControl", typeof(int)), new DataColumn("IdManifestation", typeof(int)) });
+        }
+
+        public static ExpressionNode Expression(string pTexte)
+        {
+            return new ExpressionParser().ParseExpression(pTexte);
+        }
+
+        public static ExpressionNode Condition(string pTexte)
+        {
+            return new ExpressionParser().ParseCondition(pTexte);
+        }
+
+        public static SortExpression[] Tri(string pCorrelation, string pColonne, ScannerToken pSens)
+        {
+            return new[] { new SortExpression(new ExpressionName(pCorrelation, pColonne), pSens) };
+        }
+
+        /// <summary>
+        /// Ajout de liens (SET) ou retrait (SUBSTRACT) : le point de contrôle donné par l'argument pour chaque manifestation filtrée.
+        /// </summary>
+        public static UpdateQuery MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes pType, string pFiltre)
+        {
+            return new UpdateQuery("PointControleManifestation", new[]
+            {
+                new SetExpression(new ExpressionName("m", "IdManifestation"), null, SetExpressionModes.Assign),
+                new SetExpression(new ExpressionName("IdManifestation", "ClePointControl"), Expression("?"), SetExpressionModes.Assign)
+            }, pType, Manifestations().Rename("m").Filter(pFiltre));
+        }
+
+        /// <summary>
+        /// Nouveau libellé (argument 0) des manifestations filtrées.
+        /// </summary>
+        public static UpdateQuery Renommage(string pFiltre)
+        {
+            return new UpdateQuery("Manifestation", new[]
+            {
+                new SetExpression(new ExpressionName("Manifestation", "IdManifestation"), null, SetExpressionModes.Assign),
+                new SetExpression(new ExpressionName("", "Libelle"), Expression("?"), SetExpressionModes.Assign)
+            }, UpdateQuery.UpdateQueryTypes.UPDATE, Manifestations().Rename("m").Filter(pFiltre));
+        }
+    }
+
+    /// <summary>
+    /// Le texte SQL des arbres de requêtes et des commandes par table dans les trois dialectes.
+    /// </summary>
+    public class RelationalSqlTests
+    {
+        private readonly ISqlDriver _Tsql = new TransactSqlDriver();
+        private readonly ISqlDriver _MySql = new MySqlDriver();
+        private readonly ISqlDriver _PlSql = new PlSql8Driver(0);
+
+        [Fact]
+        public void SelectCommand_ProjectionTriFiltreEtJointure_DansLesTroisDialectes()
+        {
+            RelationalQuery requete = Arbres.Manifestations().Rename("m")
+                .Join(false, "IdManifestation", Arbres.Representations(), "IdManifestation", "m", "r", JoinHint.None)
+                .Filter("r.CleNorverex > ?").Sort(Arbres.Tri("r", "LibelleSeance", ScannerToken.Desc))
+                .Project(new SelectExpression("Seance", new ExpressionName("r", "LibelleSeance")));
+
+            Assert.Equal("select [r].LibelleSeance [Seance] from Manifestation [m] inner join  Representation [r] on [r].IdManifestation = [m].IdManifestation"
+                + " where [r].CleNorverex > {0} order by [r].LibelleSeance desc", _Tsql.SelectCommand(requete)[0]);
+            Assert.Equal("select `r`.LibelleSeance `Seance` from Manifestation `m` join Representation `r` on `r`.IdManifestation = `m`.IdManifestation"
+                + " where `r`.CleNorverex > {0} order by `r`.LibelleSeance desc", _MySql.SelectCommand(requete)[0]);
+            Assert.Equal("SELECT r.LibelleSeance Seance FROM Manifestation m, Representation r WHERE r.IdManifestation = m.IdManifestation"
+                + " AND r.CleNorverex > {0} ORDER BY r.LibelleSeance DESC", _PlSql.SelectCommand(requete)[0]);
+        }
+
+        [Fact]
+        public void SelectEtCountCommand_TopEtDistinct_TopEnTsqlLimitEnMySql()
+        {
+            RelationalQuery requete = Arbres.Manifestations().Rename("m").Filter("m.Libelle like ?").AsQuery();
+            requete.TopCount = 2;
+            requete.Distinct = true;
+
+            Assert.Equal("select distinct TOP 2 IdManifestation,Libelle from Manifestation [m] where [m].Libelle like {0}", _Tsql.SelectCommand(requete)[0]);
+            Assert.Equal("select count(*) from (SELECT DISTINCT IdManifestation,Libelle from Manifestation `m` where `m`.Libelle like {0} LIMIT 2) C",
+                _MySql.CountCommand(requete));
+        }
+
+        [Fact]
+        public void CommandesParTable_MarqueursDansLOrdreDesColonnes_InsertSansEgal()
+        {
+            DataTable table = new DataTable("Manifestation");
+            table.Columns.Add("IdManifestation", typeof(int));
+            table.Columns.Add("Libelle", typeof(string));
+            table.Columns.Add("Calcule", typeof(string), "Libelle + 'x'");
+            table.PrimaryKey = new[] { table.Columns[0] };
+
+            foreach (ISqlDriver driver in new[] { _Tsql, _MySql, _PlSql })
+            {
+                Assert.Equal("SELECT IdManifestation, Libelle FROM Manifestation", driver.GetSelectCommand(table, table.Columns));
+                Assert.Equal("UPDATE Manifestation SET Libelle={0} WHERE IdManifestation={1}", driver.GetUpdateCommand(table, false, table.Columns, LockMode.Default));
+                Assert.Equal("INSERT INTO Manifestation (IdManifestation,Libelle) VALUES ({0}, {1})", driver.GetInsertCommand(table, table.Columns, LockMode.Default));
+                Assert.Equal("DELETE FROM Manifestation WHERE IdManifestation={0}", driver.GetDeleteCommand(table, false, table.Columns, LockMode.Default));
+            }
+        }
+
+        [Fact]
+        public void Jointures_RequeteEnSecondeSourceIndiceEtConditionsImbriquees()
+        {
+            // croisement avec une requête (et non un opérateur) : jointe sous son alias
+            RelationalOperator croisement = new CrossOperator(Arbres.Manifestations().Rename("m"), Arbres.Representations(), "r",
+                Arbres.Condition("r.IdManifestation = m.IdManifestation"), false, JoinHint.None);
+            Assert.Equal(5, croisement.Columns.Count);
+            Assert.EndsWith(" from Manifestation [m] inner join  Representation [r] on [r].IdManifestation = [m].IdManifestation",
+                _Tsql.SelectCommand(croisement.AsQuery())[0]);
+
+            // T-SQL n'admet un indice qu'après INNER, LEFT, RIGHT ou FULL
+            RelationalQuery indice = Arbres.Manifestations().Rename("m").Join(false, "IdManifestation", Arbres.Representations(), "IdManifestation", "m", "r", JoinHint.Merge).AsQuery();
+            Assert.Contains(" from Manifestation [m] inner merge join  Representation [r] on ", _Tsql.SelectCommand(indice)[0]);
+
+            // la condition d'une jointure ou d'un croisement imbriqués reste hors du FROM
+            RelationalQuery imbrique = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ?")
+                .Join(true, "IdManifestation", Arbres.Representations(), "IdManifestation", "m", "r", JoinHint.None)
+                .Cross(Arbres.Liens().Rename("p").Filter("p.ClePointControl = ?"), "p", null, false, JoinHint.None).AsQuery();
+            Assert.EndsWith(" from Manifestation `m` left outer join Representation `r` on `r`.IdManifestation = `m`.IdManifestation and `m`.IdManifestation > {0}"
+                + " inner join PointControleManifestation `p` on 1 = 1 where `p`.ClePointControl = {1}", _MySql.SelectCommand(imbrique)[0]);
+        }
+
+        [Fact]
+        public void SousRequetes_NumerotentLeursMarqueursApresCeuxDeLaRequete()
+        {
+            RelationalQuery croisement = Arbres.Manifestations().Rename("m")
+                .CrossQuery(Arbres.Representations().Rename("r").Filter("r.CleNorverex = ?").AsQuery(), "x", Arbres.Condition("x.IdManifestation = m.IdManifestation"), false, JoinHint.None)
+                .Filter("m.Libelle = ?").AsQuery();
+            Assert.Equal("select [m].IdManifestation [IdManifestation],[m].Libelle [Libelle] from Manifestation [m] inner join  (select CleNorverex,IdManifestation,LibelleSeance"
+                + " from Representation [r] where [r].CleNorverex = {1} ) as x on [x].IdManifestation = [m].IdManifestation where [m].Libelle = {0}", _Tsql.SelectCommand(croisement)[0]);
+
+            RelationalQuery sousSelection = new ScanQueryOperator(Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ?").AsQuery(), "s").Filter("s.Libelle = ?").AsQuery();
+            Assert.Equal("select `s`.IdManifestation `IdManifestation`,`s`.Libelle `Libelle` from (SELECT IdManifestation,Libelle from Manifestation `m`"
+                + " where `m`.IdManifestation > {1} ) as s where `s`.Libelle = {0}", _MySql.SelectCommand(sousSelection)[0]);
+
+            RelationalQuery difference = Arbres.Manifestations().Rename("m")
+                .Minus("m", "IdManifestation", Arbres.Representations().Rename("r").Filter("r.CleNorverex > ?"), "r", "IdManifestation").Filter("m.Libelle <> ?").AsQuery();
+            Assert.Equal("select IdManifestation,Libelle from Manifestation [m] where [m].Libelle <> {0} and not exists (select 1 from Representation [r]"
+                + " where [m].IdManifestation = [r].IdManifestation and [r].CleNorverex > {1})", _Tsql.SelectCommand(difference)[0]);
+        }
+
+        [Fact]
+        public void NonQuery_SuppressionParLAliasEtMiseAJourParIn_EnTsql()
+        {
+            Assert.Equal("delete [m] from Manifestation [m] where [m].IdManifestation = {0}",
+                _Tsql.DeleteCommand(Arbres.Manifestations().Rename("m").Filter("m.IdManifestation = ?").AsQuery()));
+            Assert.Equal("delete [mainr] from [PointControleManifestation] as [mainr] inner join (  select [m].IdManifestation as [IdManifestation],{0} as [ClePointControl]"
+                + " from Manifestation [m] where [m].IdManifestation = {1} ) as [subr] on   [subr].IdManifestation = [mainr].IdManifestation and [subr].ClePointControl = [mainr].ClePointControl",
+                _Tsql.NonQueryCommand(Arbres.MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes.SUBSTRACT, "m.IdManifestation = ?"))[0]);
+            Assert.Equal("update [Manifestation] set [Libelle] = {0} where [Manifestation].IdManifestation in ( select [subreq].IdManifestation"
+                + " from ( select *  from Manifestation [m] where [m].IdManifestation = {1} ) [subreq] )", _Tsql.NonQueryCommand(Arbres.Renommage("m.IdManifestation = ?"))[0]);
+        }
+    }
+}
