@@ -159,7 +159,7 @@ namespace Mivirio.Relational.SqlDriver
             for (i = 0; i < names.Count; ++i)
             {
                 if (i > 0) sb.Append(", ");
-                sb.Append("={");
+                sb.Append("{");
                 sb.Append(i);
                 sb.Append("}");
             }
@@ -220,6 +220,20 @@ namespace Mivirio.Relational.SqlDriver
             string[] result;
             Evaluate(SqlMode.Select, query, null, null, long.MaxValue, "", null, null, out result);
 			return result;
+		}
+
+        /// <summary>
+        /// Get the select command of a sub-query, its parameters numbered after those already generated
+        /// </summary>
+        /// <param name="query">The sub-query</param>
+        /// <returns>The sql command</returns>
+		protected string SubSelectCommand(RelationalQuery query)
+		{
+			CommonSqlDriver driver = Clone();
+			string[] result;
+			driver.Evaluate(SqlMode.Select, query, null, null, long.MaxValue, "", null, null, out result);
+			paramCount = driver.paramCount;
+			return result[0];
 		}
 
         /// <summary>
@@ -290,7 +304,7 @@ namespace Mivirio.Relational.SqlDriver
 			{
 				StringBuilder sb = new StringBuilder(); 
 				sb.Append("delete "); 
-				sb.Append(Escape(d.SourceName));
+				sb.Append(Escape("mainr"));
 				
 				sb.Append(" from "); 
 				sb.Append(Escape(d.SourceName));
@@ -365,10 +379,12 @@ namespace Mivirio.Relational.SqlDriver
 							sb.Append(" = "); 
 							sb.Append(GenerateExpression(set2.ValueExpression)); 
 						}
-						sb.Append(" from "); 
+						sb.Append(" where "); 
 
-						sb.Append(Escape(u.SourceName));
-						sb.Append(" inner join ( select * "); 
+						sb.Append(GenerateExpression(new ExpressionName(u.SourceName,set.SetExpressionName.Value))); 
+						sb.Append(" in ( select ");
+						sb.Append(GenerateExpression(new ExpressionName("subreq",set.SetExpressionName.Value))); 
+						sb.Append(" from ( select * "); 
 					
 						u.RelationOperator.EvaluateFrom(this); 
 						string s; 
@@ -377,11 +393,7 @@ namespace Mivirio.Relational.SqlDriver
 						Result.Length = 0; 
 						sb.Append(" ) ");
 						sb.Append(Escape("subreq")); 
-						sb.Append(" on ");
-					
-						sb.Append(GenerateExpression(new ExpressionName("subreq",set.SetExpressionName.Value))); 
-						sb.Append(" = ");
-						sb.Append(GenerateExpression(new ExpressionName(u.SourceName,set.SetExpressionName.Value))); 
+						sb.Append(" )");
 				
 						results.Add(sb.ToString()); 
 						break; 
@@ -414,7 +426,7 @@ namespace Mivirio.Relational.SqlDriver
 						sb = new StringBuilder(); 
 						sb.Append("delete "); 
 
-						sb.Append(Escape(u.SourceName));
+						sb.Append(Escape("mainr"));
 
 						sb.Append(" from "); 
 						sb.Append(Escape(u.SourceName));
@@ -520,7 +532,7 @@ namespace Mivirio.Relational.SqlDriver
 			{
 				result = new StringBuilder(); 
 				result.Append("delete ");
-				result.Append(t);
+				result.Append(string.IsNullOrEmpty(alias) ? t : Escape(alias));
 			}
 			else
 			{
@@ -1020,7 +1032,7 @@ namespace Mivirio.Relational.SqlDriver
 			if (j.IsOuterJoin)
 				result.Append(" left outer "+GetJoinHintSql(j.JoinHint)+"join "); 
 			else 
-				result.Append(" "+GetJoinHintSql(j.JoinHint)+"join  "); 
+				result.Append(" inner "+GetJoinHintSql(j.JoinHint)+"join  "); 
 	
 			string filter = driver.Condition; 
 			driver.Evaluate(j.Source2, j.Alias); 
@@ -1151,8 +1163,7 @@ namespace Mivirio.Relational.SqlDriver
 			else 
 				result.Append(" inner "+GetJoinHintSql(j.JoinHint)+"join  ("); 
 
-			CommonSqlDriver driver2 = Clone();
-			result.Append(driver2.SelectCommand(j.Source2Query)[0]);
+			result.Append(SubSelectCommand(j.Source2Query));
 
 			result.Append(" ) as ");
 			result.Append(j.Alias);
@@ -1247,8 +1258,7 @@ namespace Mivirio.Relational.SqlDriver
 			}
 			result.Append(" from ("); 
 
-			CommonSqlDriver driver = Clone();
-			result.Append(driver.SelectCommand(s.ScanQuery)[0]);
+			result.Append(SubSelectCommand(s.ScanQuery));
 
 			result.Append(" ) as ");
 			result.Append(s.Alias);
@@ -1468,12 +1478,11 @@ namespace Mivirio.Relational.SqlDriver
 
         void IRelationalOperatorEvaluator.EvaluateIntersect(IntersectOperator i)
         {
-            CommonSqlDriver driver = Clone();
-            string exists=driver.SelectCommand(
+            string exists=SubSelectCommand(
                 i.Source2.Filter("[" +i.Correlation1 + "].["+i.Column1+"] = [" +i.Correlation2 + "].["+i.Column2+"]").
                 Project(new SelectExpression[]
                 {
-                }))[0];
+                }));
 
 
             string tmpFilter = this.filter; 
@@ -1793,10 +1802,7 @@ namespace Mivirio.Relational.SqlDriver
                 barRes += " on " + Escape(j.Alias) + "." + j.Column2 + " = " + Escape(j.Correlation) + "." + j.Column1;
                 if (f1 != "")
                 {
-                    if (j.IsOuterJoin)
-                        barRes += " where ";
-                    else
-                        barRes += " and ";
+                    barRes += " and ";
                     barRes += f1;
                 }
 
@@ -1818,8 +1824,7 @@ namespace Mivirio.Relational.SqlDriver
                 StringBuilder result = new StringBuilder();
 
                 result.Append(" ( ");
-                CommonSqlDriver driver = context.Clone();
-                string sqlCommand = driver.SelectCommand(s.ScanQuery)[0];
+                string sqlCommand = context.SubSelectCommand(s.ScanQuery);
                 result.Append(sqlCommand);
                 result.Append(" ) as ");
                 result.Append(Escape(s.Alias));
@@ -1859,10 +1864,7 @@ namespace Mivirio.Relational.SqlDriver
                     f1 += f2;
                 }
 
-                if (f1 != "")
-                    barRes += " where " + f1;
-
-                condition = "";
+                condition = f1;
                 result = barRes;
             }
 
@@ -1875,8 +1877,7 @@ namespace Mivirio.Relational.SqlDriver
                 else
                     result.Append(" inner join  (");
 
-                CommonSqlDriver driver = context.Clone();
-                string sqlCommand = driver.SelectCommand(j.Source2Query) [0];
+                string sqlCommand = context.SubSelectCommand(j.Source2Query);
                 result.Append(sqlCommand);
 
                 result.Append(" ) as ");
