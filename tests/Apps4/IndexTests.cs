@@ -120,14 +120,16 @@ namespace Backend.Tests.Apps4
             Assert.True(Contient(blocs.Single(b => b.Key == Type_Bloc.INC_BILLETS).Value, Encoding.ASCII.GetBytes("00000000051999")));
             Assert.False(Contient(blocs.Single(b => b.Key == Type_Bloc.INC_BILLETS).Value, codeBarre));
             Assert.Contains(Donnees.CodeBarre(51), Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.INC_MODIFICATIONS).Value));
+            // l'agent d'un accès est le point de contrôle qui l'a enregistré
+            Assert.Contains("PORTE 51", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.INC_AGENT).Value));
         }
 
         [Fact]
         public void P53_DumpV2_CompostagesRestantsNomsEtBilletsHorsLigne()
         {
             string ip = Donnees.PointControle(53);
-            Donnees.Scalar("INSERT INTO Billet (CodeBarre, CleNorverex, IdTarif, IsOffLine, IdCaisse, CreeLe, ModifieLe)"
-                + " VALUES (?, 5300, 53000, 1, 42, NOW() - INTERVAL 1 MINUTE, NOW() - INTERVAL 1 MINUTE)", DumpHelper.ComputeBarCodeMibevel(1, 5300, 42));
+            Donnees.Scalar("INSERT INTO Billet (CodeBarre, CleNorverex, IdTarif, IsOffLine, IdCaisse, Agent, CreeLe, ModifieLe)"
+                + " VALUES (?, 5300, 53000, 1, 42, 'Caisse', NOW() - INTERVAL 1 MINUTE, NOW() - INTERVAL 1 MINUTE)", DumpHelper.ComputeBarCodeMibevel(1, 5300, 42));
 
             List<KeyValuePair<Type_Bloc, byte[]>> blocs = Blocs(Get("pa=53&se=P53&na=1&fakeIp=" + ip).Content.ReadAsByteArrayAsync().Result);
 

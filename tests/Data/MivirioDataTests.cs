@@ -38,7 +38,7 @@ namespace Backend.Tests.Data
         [Fact]
         public void OdbcDataSourceBuilder_SourceRelationnelleMySqlSurMariaDB()
         {
-            Donnees.Scalar("INSERT INTO Manifestation VALUES (302, 'Ballet'), (303, 'Cirque')");
+            Donnees.Scalar("INSERT INTO Manifestation VALUES (302, 'Ballet'), (303, 'Marionnettes')");
             IDataSourceBuilder builder = new OdbcDataSourceBuilder(Donnees.ConnectionString);
             IDbRelationalSource source = builder.CreateRelationalSource();
 

@@ -58,7 +58,7 @@ namespace Backend.Tests.Relational
         [Fact]
         public void Fill_FiltreEtTri_RendLesLignes()
         {
-            RelationalOperator manifestations = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ? and m.Libelle like ?");
+            RelationalOperator manifestations = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ? and m.Libelle like ? and m.IdManifestation < 300");
             DataSet donnees = new DataSet();
 
             _Source.Fill(manifestations.Sort(Arbres.Tri("m", "Libelle", ScannerToken.Desc)).AsQuery(), new object[] { 200, "%e%" }, donnees, "M");
@@ -69,7 +69,7 @@ namespace Backend.Tests.Relational
         [Fact]
         public void ExecuteReaderCountEtScalar_SurLaMemeSelection()
         {
-            RelationalOperator manifestations = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation >= ?");
+            RelationalOperator manifestations = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation >= ? and m.IdManifestation < 300");
             List<string> lues = new List<string>();
 
             using (IDataReader lecteur = _Source.ExecuteReader(manifestations.Sort(Arbres.Tri("m", "IdManifestation", ScannerToken.Asc)).AsQuery(), new object[] { 202 }))
@@ -89,7 +89,7 @@ namespace Backend.Tests.Relational
         public void ExecuteNonQuery_InsertionPuisMiseAJour_EtExecuteDelete()
         {
             _Source.ExecuteNonQuery(new InsertQuery("Manifestation", Arbres.Manifestations().DataColumns, new[] { Arbres.Expression("?"), Arbres.Expression("?") }), new object[] { 204, "Opéra" });
-            _Source.ExecuteNonQuery(Arbres.Renommage("m.IdManifestation >= ?"), new object[] { "Ballet", 203 });
+            _Source.ExecuteNonQuery(Arbres.Renommage("m.IdManifestation >= ? and m.IdManifestation < 300"), new object[] { "Ballet", 203 });
             _Source.ExecuteDelete(Arbres.Manifestations().Rename("m").Filter("m.IdManifestation = ?"), new object[] { 203 });
 
             Assert.Equal("201:Concert,202:Théâtre,204:Ballet", Manifestations());
@@ -98,7 +98,7 @@ namespace Backend.Tests.Relational
         [Fact]
         public void ExecuteNonQuery_LiensAjoutesPuisRetires_EtSuppressionParRequete()
         {
-            _Source.ExecuteNonQuery(Arbres.MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes.SET, "m.IdManifestation > ?"), new object[] { 220, 200 });
+            _Source.ExecuteNonQuery(Arbres.MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes.SET, "m.IdManifestation > ? and m.IdManifestation < 300"), new object[] { 220, 200 });
             Assert.Equal(3L, Liens());
 
             _Source.ExecuteNonQuery(Arbres.MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes.SUBSTRACT, "m.IdManifestation = ?"), new object[] { 220, 202 });
@@ -115,7 +115,7 @@ namespace Backend.Tests.Relational
         private void Enregistrer(bool pValider)
         {
             DataTable table = new DataTable("Manifestation");
-            _Source.Fill(Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ?").AsQuery(), new object[] { 200 }, table);
+            _Source.Fill(Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ? and m.IdManifestation < 300").AsQuery(), new object[] { 200 }, table);
             table.PrimaryKey = new[] { table.Columns["IdManifestation"] };
             table.Rows.Find(201)["Libelle"] = "Récital";
             table.Rows.Add(205, "Nouveau");

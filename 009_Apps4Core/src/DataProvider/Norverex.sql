@@ -38,7 +38,7 @@ CREATE TABLE Tarif (
 );
 
 -- Billet : vendu en ligne, ou hors ligne à une caisse (IsOffLine, IdCaisse ; code barre d'au moins 20 chiffres,
--- [2..8] IdRep, [9..13] IdCaisse, [14..19] numéro). ModifieLe change à chaque modification (annulation, duplicata).
+-- [2..8] IdRep, [9..13] IdCaisse, [14..19] numéro), par un agent. ModifieLe change à chaque modification (annulation, duplicata).
 CREATE TABLE Billet (
     CodeBarre VARCHAR(30) NOT NULL PRIMARY KEY,
     CleNorverex INT NOT NULL REFERENCES Representation (CleNorverex),
@@ -49,7 +49,7 @@ CREATE TABLE Billet (
     Prenom VARCHAR(50) NULL,
     Placement VARCHAR(50) NULL,
     Telephone VARCHAR(20) NULL,
-    Agent VARCHAR(50) NOT NULL DEFAULT '',
+    Agent VARCHAR(50) NOT NULL,
     Duplicata SMALLINT NOT NULL DEFAULT 0,
     Annule SMALLINT NOT NULL DEFAULT 0,
     CreeLe DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,

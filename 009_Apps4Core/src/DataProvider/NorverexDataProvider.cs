@@ -76,22 +76,22 @@ namespace Norvatro.Norverex.DataProvider
 
         /// <summary>
         /// Billets des représentations listées modifiés dans [pMinDate, pMaxDate[ (IsNew = 1 pour ceux créés dans la période),
-        /// puis historique des accès enregistrés dans [pLowLimit, pMaxDate[ (IsNew = 0).
+        /// puis historique des accès enregistrés dans [pLowLimit, pMaxDate[ (IsNew = 0), l'agent étant le point de contrôle de l'accès.
         /// </summary>
         public DataTable GetBillets(int pClePointControl, DateTime pMinDate, DateTime pMaxDate, bool pBilletDuJour, bool pRepresentationDuJour, int pCleNorverex, string pSeanceOids, DateTime pLowLimit)
         {
             string colonnes = "b.CodeBarre, b.IsOffLine, b.CleNorverex, t.LibelleCourt, b.Nom AS nom, b.Prenom AS prenom, b.Placement AS placement,"
-                + " b.Telephone, b.Agent, b.Duplicata AS duplicata, b.Annule AS suppression, r.NbreAccesPossibles,"
+                + " b.Telephone, b.Duplicata AS duplicata, b.Annule AS suppression, r.NbreAccesPossibles,"
                 + " r.NbreAccesPossibles - (SELECT COUNT(*) FROM Acces c WHERE c.CodeBarre = b.CodeBarre AND c.Annule = 0) AS NbCompostageRestant,";
             string jointures = " JOIN Tarif t ON t.IdTarif = b.IdTarif JOIN Representation r ON r.CleNorverex = b.CleNorverex";
             string oids = InList(pSeanceOids);
-            return Fill("SELECT " + colonnes + " b.CreeLe >= ? AS IsNew,"
+            return Fill("SELECT " + colonnes + " b.Agent, b.CreeLe >= ? AS IsNew,"
                 + " EXISTS (SELECT 1 FROM Acces c WHERE c.CodeBarre = b.CodeBarre AND c.Annule = 0) AS compostage,"
                 + " EXISTS (SELECT 1 FROM Acces c WHERE c.CodeBarre = b.CodeBarre AND c.Annule = 0 AND c.ClePointControl = ?) AS compostagelocal,"
                 + " b.ModifieLe FROM Billet b" + jointures
                 + " WHERE b.CleNorverex IN (" + oids + ") AND b.ModifieLe >= ? AND b.ModifieLe < ?"
-                + " UNION ALL SELECT " + colonnes + " 0, a.Annule = 0, a.ClePointControl = ?, a.ModifieLe FROM Acces a"
-                + " JOIN Billet b ON b.CodeBarre = a.CodeBarre" + jointures
+                + " UNION ALL SELECT " + colonnes + " p.Libelle, 0, a.Annule = 0, a.ClePointControl = ?, a.ModifieLe FROM Acces a"
+                + " JOIN PointControle p ON p.ClePointControl = a.ClePointControl JOIN Billet b ON b.CodeBarre = a.CodeBarre" + jointures
                 + " WHERE b.CleNorverex IN (" + oids + ") AND a.ModifieLe >= ? AND a.ModifieLe < ?",
                 pMinDate, pClePointControl, pMinDate, pMaxDate, pClePointControl, pLowLimit, pMaxDate);
         }
