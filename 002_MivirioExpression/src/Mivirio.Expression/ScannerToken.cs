@@ -84,6 +84,7 @@ namespace Mivirio.Expression
         // noms sous lesquels les appelants écrivent les jetons ci-dessus
         DESC = Desc,
         EQUAL = Eq,
+        AND = And,
         Equal = Eq,
         INTEGER = Integer,
         NUM = Integer,

@@ -4,10 +4,7 @@ using Mivirio.Data;
 using Mivirio.Expression;
 using Mivirio.Object.Domain;
 using Mivirio.Object.Entity;
-using Mivirio.Object.Schema;
 using Mivirio.Relational;
-using Mivirio.Schema;
-using Mivirio.Schema.Sql;
 
 namespace Mivirio.Object.Relational
 {

@@ -8,8 +8,8 @@ using Mivirio.Object.Domain;
 using Mivirio.Object.Disconnected;
 using Mivirio.Object.Entity;
 using Mivirio.Object.Query;
-using Mivirio.Object.Schema;
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 
 namespace Mivirio.Object.Relational
 {

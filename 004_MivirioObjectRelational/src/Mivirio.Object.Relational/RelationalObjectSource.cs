@@ -10,16 +10,14 @@ namespace Mivirio.Object.Relational
 	using Mivirio.Data;
 	using Mivirio.Object.Domain;
 	using Mivirio.Object.Entity;
-	using Mivirio.Object.Classes;
 	using Mivirio.Object.Disconnected;
-	using Mivirio.Object.Schema;
 	using Mivirio.Object.Query;
 
 	using Mivirio.Relational;
 	using Mivirio.Relational.RelationalSource;
 
 	public class RelationalObjectSource
-		: Component, ITransactional, IObjectSource
+		: Component, ITransactional, IObjectSource, IRelationalObjectSource
 	{
 		private string rootDomainName = "";
 		private ObjectDomain _rootDomain = null;

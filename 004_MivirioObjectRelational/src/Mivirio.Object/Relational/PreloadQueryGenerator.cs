@@ -3,6 +3,7 @@ using Mivirio.Object;
 using Mivirio.Object.Domain;
 using Mivirio.Object.Query;
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 namespace Mivirio.Object.Relational {
 	public class PreloadQueryGenerator : RelationalQueryGenerator {
 		protected string correlation;

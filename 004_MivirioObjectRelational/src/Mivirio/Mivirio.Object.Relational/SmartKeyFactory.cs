@@ -7,9 +7,7 @@ using Mivirio.Object.Disconnected;
 using Mivirio.Object;
 using Mivirio.Object.Domain;
 using Mivirio.Object.Entity;
-using Mivirio.Schema;
 using Mivirio.Expression;
-using Mivirio.Query;
 using Mivirio.Relational;
 using System.Reflection;
 using log4net;
@@ -595,11 +593,5 @@ namespace Mivirio.Object.Relational
 				return _eTypeOid.Value;
 			}
 		}
-	}
-
-	public enum ETypeOID
-	{
-		Old,
-		New
 	}
 }

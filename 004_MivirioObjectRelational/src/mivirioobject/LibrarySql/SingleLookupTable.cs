@@ -8,6 +8,7 @@ using Mivirio.Object.Domain;
 using Mivirio.Object.Query;
 
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 using Mivirio.Expression;
 using Mivirio.Data;
 
@@ -469,7 +470,7 @@ namespace Mivirio.Object.Relational {
 			
 			row.BeginEdit();
 			row[SourceForeignKey] = sourceEntity.State.Oid;
-			row[TargetForeignKey] = (targetEntity != null) ? targetEntity.State.Oid : DBNull.Value;
+			row[TargetForeignKey] = (targetEntity != null) ? (object) targetEntity.State.Oid : DBNull.Value;
 			row.EndEdit();
 
 			sourceEntity.State.Touch();

@@ -7,7 +7,13 @@ namespace Mivirio.Object.Disconnected {
 		public enum PreloadFlags {
 		None = 0,
 		Reference = 1,
-		TargetEntities = 2
+		TargetEntities = 2,
+		OneLevel = 4,
+		Merge = OneLevel | 8,
+		Single = 16,
+		Lite = 32,
+		FetchPartially = 64,
+		PreloadAll = 127
 	}
 
 	public interface IEntityLoader {

@@ -3,6 +3,8 @@ namespace Mivirio.Object.Query {
 		None,
 		Merge,
 		Loop,
-		Hash
+		Hash,
+		Remote1,
+		Default = None
 	}
 }

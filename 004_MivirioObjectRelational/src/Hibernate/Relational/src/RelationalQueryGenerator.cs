@@ -50,7 +50,7 @@ namespace Mivirio.Object.Relational
 		public static RelationalQuery GenerateQueryUpdate(MappingStrategyEnum mappingKind,
 			ObjectQuery query)
 		{
-			ScanPath targetQuery = query.UpdatePath;
+			ScanPath targetQuery = (ScanPath) query.UpdatePath;
 			IEntityMappingStrategyProvider mProvider =
 				(IEntityMappingStrategyProvider) targetQuery.EntityData.GetService(
 				typeof(IEntityMappingStrategyProvider));
@@ -242,7 +242,7 @@ namespace Mivirio.Object.Relational
 
 		public static RelationalQuery GenerateQueryDelete(MappingStrategyEnum mappingKind, ObjectQuery query)
 		{
-			ScanPath targetQuery = query.UpdatePath;
+			ScanPath targetQuery = (ScanPath) query.UpdatePath;
 			IEntityMappingStrategyProvider mProvider =
 				(IEntityMappingStrategyProvider) targetQuery.EntityData.GetService(
 				typeof(IEntityMappingStrategyProvider));
@@ -493,6 +493,8 @@ namespace Mivirio.Object.Relational
 		{
 			switch(joinHint)
 			{
+				case Mivirio.Object.Query.JoinHint.None:
+					return Mivirio.Relational.JoinHint.None;
 				case Mivirio.Object.Query.JoinHint.Loop:
 					return Mivirio.Relational.JoinHint.Loop;
 				case Mivirio.Object.Query.JoinHint.Merge:

@@ -7,6 +7,7 @@ using Mivirio.Object.Domain;
 using Mivirio.Object.Entity;
 using Mivirio.Object.Query;
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 using System.Data;
 
 namespace Mivirio.Object.Relational

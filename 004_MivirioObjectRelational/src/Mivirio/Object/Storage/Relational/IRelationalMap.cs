@@ -5,9 +5,9 @@ using System.Collections;
 using Mivirio.Expression;
 using Mivirio.Object.Disconnected;
 using Mivirio.Object.Entity;
-using Mivirio.Object.Instance;
 using Mivirio.Object.Query;
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 
 
 namespace Mivirio.Object.Relational {
@@ -91,6 +91,11 @@ namespace Mivirio.Object.Relational {
 	public interface IReferenceMappingStrategyProvider
 	{
 		IReferenceMappingStrategy GetMappingStrategy( MappingStrategyEnum ms );
+	}
+
+	public interface IRelationalObjectSource
+	{
+		IDbTransaction GetTransaction(Guid idTransaction);
 	}
 
 	public interface IRelationalEntityState

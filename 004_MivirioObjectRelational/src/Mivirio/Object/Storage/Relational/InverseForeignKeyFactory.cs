@@ -147,8 +147,8 @@ namespace Mivirio.Object.Relational
                     classFName = classFName + "!" + definedParent + " as " + classFName;
                 }
                 ObjectPath path = this.ReferenceData.TargetData.GetPath(this.ReferenceData.TargetData.EntityType.Name).Join("(" + ReferenceData.TargetData.EntityType.Name + "." + classFName + ")").Where(parentFactory.ReferenceData.TargetRole + "=?");
-                SelectExpression column = new SelectExpression(new ExpressionName("", this.ReferenceData.TargetData.EntityType.Name));
-                ObjectQuery query = new ObjectQuery(path, column);
+                SelectExpression column = new SelectExpression(new ExpressionName("", this.ReferenceData.TargetData.EntityType.Name), "");
+                ObjectQuery query = new ObjectQuery(path, new SelectExpression[] { column });
 
                 //preload correctely
                 PreloadFlags preloadMode = PreloadFlags.Reference;
@@ -158,7 +158,7 @@ namespace Mivirio.Object.Relational
                     // preload the entities when necessary
                     if (!sourceEntity.State.IsReferenceComplete(this.ReferenceData.TargetRole, ref preloadMode))
                     {
-                        context.Preload(path, sourceEntity);
+                        context.Preload(path, new object[] { sourceEntity });
                         sourceEntity.State.CompleteReference(this.ReferenceData.TargetRole, (PreloadFlags.Reference | PreloadFlags.Lite));
                     }
 
@@ -172,8 +172,8 @@ namespace Mivirio.Object.Relational
             {
                 //1toN or mutiplicity of N
                 ObjectPath path = this.ReferenceData.TargetData.GetPath(this.ReferenceData.TargetData.EntityType.Name).Join("(" + ReferenceData.TargetData.EntityType.Name + "." + parentFactory.ReferenceData.TargetRole + ")").Where(parentFactory.ReferenceData.TargetRole + "=?");
-                SelectExpression column = new SelectExpression(new ExpressionName("", this.ReferenceData.TargetData.EntityType.Name));
-                ObjectQuery query = new ObjectQuery(path, column);
+                SelectExpression column = new SelectExpression(new ExpressionName("", this.ReferenceData.TargetData.EntityType.Name), "");
+                ObjectQuery query = new ObjectQuery(path, new SelectExpression[] { column });
 
                 //preload correctely
                 PreloadFlags preloadMode = PreloadFlags.Reference;
@@ -183,7 +183,7 @@ namespace Mivirio.Object.Relational
                     // preload the entities when necessary
                     if (!sourceEntity.State.IsReferenceComplete(this.ReferenceData.TargetRole, ref preloadMode))
                     {
-                        context.Preload(path, sourceEntity);
+                        context.Preload(path, new object[] { sourceEntity });
                         sourceEntity.State.CompleteReference(this.ReferenceData.TargetRole, (PreloadFlags.Reference | PreloadFlags.Lite));
                     }
 
@@ -235,15 +235,15 @@ namespace Mivirio.Object.Relational
             // preload the entities when necessary
             if (isGloballyLoaded)
             {
-                SelectExpression column = new SelectExpression(new ExpressionName("", root));
-                ObjectQuery query = new ObjectQuery(path, column);
+                SelectExpression column = new SelectExpression(new ExpressionName("", root), "");
+                ObjectQuery query = new ObjectQuery(path, new SelectExpression[] { column });
                 ICollection items;
                 items = context.LocalStorage.Collect(query, args);
                 foreach (IEntity item in items)
                 {
                     if (item != null)
                     {
-                        EntityFactory factory = item.State.EntityFactory;
+                        IEntityFactory factory = item.State.EntityFactory;
                         item.State.CompleteReference(this.ReferenceData.TargetRole, PreloadFlags.Reference);
                     }
                 }
@@ -266,7 +266,7 @@ namespace Mivirio.Object.Relational
                 {
                 
                 ObjectPath path = this.ReferenceData.TargetData.GetPath( this.ReferenceData.TargetData.EntityType.Name ).Join( "(" + ReferenceData.TargetData.EntityType.Name + "." + parentFactory.ReferenceData.TargetRole + ")" ).Where( parentFactory.ReferenceData.TargetRole + "=?" );
-                    context.Preload( path, sourceEntity );
+                    context.Preload( path, new object[] { sourceEntity } );
                 }
             }
         }

@@ -12,6 +12,7 @@ using Mivirio.Object.Disconnected;
 using Mivirio.Object.Query;
 using Mivirio.Expression;
 using Mivirio.Relational;
+using JoinHint = Mivirio.Relational.JoinHint;
 
 namespace Mivirio.Object.Relational
 {
