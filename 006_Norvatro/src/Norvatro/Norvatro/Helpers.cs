@@ -6,7 +6,6 @@ namespace Norvatro
 	using Mivirio.Object;
 	using Mivirio.Object.Domain;
 	using Mivirio.Object.Query;
-	using Mivirio.Object.Query.Model;
 	using Mivirio.Object.Entity;
 	using Mivirio.Data.SqlClient;
 	using System.Text.RegularExpressions;

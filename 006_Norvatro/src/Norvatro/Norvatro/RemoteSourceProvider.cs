@@ -7,7 +7,6 @@ using Mivirio.Object.Disconnected;
 using Mivirio.Object.Relational;
 using Mivirio.Relational.SqlDriver;
 using Mivirio.Data.SqlClient;
-using Mivirio.Data.SqlDriver;
 
 
 namespace Norvatro

@@ -1,10 +1,5 @@
 using System;
-using Mivirio.Tools;
 using Mivirio.Object;
-using Mivirio.Object.MetaModel;
-using Mivirio.Object.MetaModel.Interface;
-using Mivirio.Configuration;
-using Mivirio.Object.Schema;
 
 namespace Norvatro
 {

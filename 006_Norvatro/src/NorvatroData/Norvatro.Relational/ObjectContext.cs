@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using Mivirio.Object.Entity;
 using Mivirio.Object.Domain;
 using Mivirio.Relational;
-using Mivirio.Utils;
 using Mivirio.Data;
 using Norvatro.Relational.SqlClient;
 using Norvatro.Relational;
@@ -1117,7 +1116,12 @@ namespace Norvatro
         /// <summary>
         /// Clone complet du dataset 
         /// </summary>
-        Full = 2
+        Full = 2,
+
+        /// <summary>
+        /// Nom sous lequel les appelants écrivent NewData
+        /// </summary>
+        UseParentValues = NewData
     }
 
     public enum HistoriqueTableActions

@@ -6,7 +6,8 @@ namespace Mivirio.Object.Entity {
 		Unchanged,
 		Modified,
 		Added,
-		Deleted
+		Deleted,
+		Null
 	}
 
 	public interface IEntityState {

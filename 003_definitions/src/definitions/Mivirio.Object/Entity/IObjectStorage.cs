@@ -8,7 +8,9 @@ namespace Mivirio.Object.Entity {
 		Empty,
 		NoData,
 		NewData,
-		Full
+		Full,
+		Information = NewData,
+		Structure = NoData
 	}
 
 	public interface IObjectStorage : IObjectSource {

@@ -4,7 +4,6 @@ namespace Norvatro.Web
 	using System.Web;
 	using System.Collections;
 	using System.Data.SqlClient;
-	using Mivirio.Tools;
 	using Mivirio.Object;
 	using Mivirio.Object.Domain;
 	using Mivirio.Object.Disconnected;

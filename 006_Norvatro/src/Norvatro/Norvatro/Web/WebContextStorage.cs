@@ -3,8 +3,6 @@ namespace Norvatro.Web
 	using System;
 	using System.Collections;
 	using System.Data.SqlClient;
-	using Mivirio.Tools;
-	using Mivirio.Logging;
 	using Mivirio.Object;
 	using Mivirio.Object.Domain;
 	using Mivirio.Object.Disconnected;

@@ -1,8 +1,7 @@
 namespace Norvatro.Shared.Framework.Web
 {
-	public class WebObjectContextHolder
+	public partial class WebObjectContextHolder
 	{
-		public WebObjectContextHolder() { }
         #region Norvatro Code Generation - "Norvatro Container Holder Postfix"
         // Fin du code généré par Norvatro
         #endregion

@@ -1,6 +1,6 @@
 namespace Norvatro.Shared.Framework.Application
 {
-    public class ApplicationObjectContextHolder
+    public partial class ApplicationObjectContextHolder
     {
         public ApplicationObjectContextHolder() { }
 

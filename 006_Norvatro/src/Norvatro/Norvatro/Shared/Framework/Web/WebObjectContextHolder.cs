@@ -1,6 +1,6 @@
 namespace Norvatro.Shared.Framework.Web
 {
-    public class WebObjectContextHolder
+    public partial class WebObjectContextHolder
     {
         public WebObjectContextHolder() { }
 
