@@ -1,5 +1,8 @@
 using System;
 using System.Data;
+using System.Security.Principal;
+using System.Threading;
+using Exemple;
 using Mivirio.Data.Odbc;
 using Mivirio.Expression;
 using Mivirio.Relational;
@@ -7,7 +10,8 @@ using Mivirio.Relational.SqlDriver;
 
 /// <summary>
 /// Exemple des bibliothèques Mivirio : une condition analysée puis réécrite en texte, une requête relationnelle sur la
-/// table Manifestation, son SQL dans chaque dialecte, et son exécution sur la base MariaDB par ODBC.
+/// table Manifestation, son SQL dans chaque dialecte, et son exécution sur la base MariaDB par ODBC ; puis le mappeur
+/// objet : des salles et des spectacles (Spectacles.xml) créés, enregistrés, relus en OQL, modifiés et relus.
 /// </summary>
 public static class Program
 {
@@ -29,6 +33,33 @@ public static class Program
         foreach (DataRow manifestation in manifestations.Rows)
         {
             Console.WriteLine(manifestation["IdManifestation"] + " " + manifestation["Libelle"]);
+        }
+
+        Thread.CurrentPrincipal = new Norvatro.Security.Principal.Principal(new GenericIdentity("exemple"));
+        Norvatro.ObjectContext.Initialize(new Norvatro.Relational.NamedConnection(args[0] + "InitStmt=SET sql_mode='MSSQL';",
+            "Exemple", typeof(Norvatro.Relational.Odbc.OdbcDataSourceBuilder)), false);
+        Norvatro.ObjectDomain.AddObjectDomain(typeof(Salle).Assembly, "Exemple.Spectacles.xml");
+        Norvatro.ObjectContext contexte = Norvatro.ObjectContext.Current;
+        Salle olympia = (Salle)contexte.LocalStorage.Create(typeof(Salle));
+        olympia.Nom = "Olympia";
+        olympia.Ville = "Paris";
+        Spectacle spectacle = (Spectacle)contexte.LocalStorage.Create(typeof(Spectacle));
+        spectacle.Titre = "Concert du soir";
+        spectacle.Places = 2000;
+        spectacle.Salle = olympia;
+        contexte.Update();
+
+        string oql = "Spectacle s join s.Salle l where l.Ville = ? and s.Places > ?";
+        foreach (Spectacle s in Norvatro.ObjectContext.Current.Collect(oql, "Paris", 100))
+        {
+            Console.WriteLine(s.Titre + " à " + s.Salle.Nom + " : " + s.Places + " places, créée par " + s.Salle.CreePar + " le " + s.Salle.CreeLe);
+            s.Places = 1800;
+        }
+        Norvatro.ObjectContext.Current.Update();
+        Norvatro.ObjectContext.ResetRootContext();
+        foreach (Spectacle s in Norvatro.ObjectContext.Current.Collect(oql, "Paris", 100))
+        {
+            Console.WriteLine(s.Titre + " : " + s.Places + " places, modifié par " + s.ModifiePar + " le " + s.ModifieLe);
         }
     }
 }

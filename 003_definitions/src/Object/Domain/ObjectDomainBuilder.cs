@@ -816,7 +816,7 @@ namespace Mivirio.Object.Domain
 				EntityData entityData = domain.EntityInfos[entityKeyType];
 
 				Type implementationClass = null;
-				if (!generate) {
+				if (generate) {
 					implementationClass = entityKeyType;
 					if (abstractNode != null && abstractNode.Value == "true")
 						implementationClass = null;

@@ -555,7 +555,7 @@ namespace Mivirio.Object.Relational
 			{
 				IDbCommand command = connection.CreateCommand();
 				command.CommandTimeout = 0;
-				command.CommandText = "select Top 1 OID FROM UTILISATEUR";
+				command.CommandText = "select MIN(OID) FROM UTILISATEUR";
 				command.CommandType = CommandType.Text;
 				connection.Open();
 				object res = null;
