@@ -640,7 +640,7 @@ namespace Norvatro.Acces.Managers
         {
             ObjectContext context = ObjectContext.CreateSubcontext(
                 "ProcessTicket"
-                , CloneMode.UseParentValues
+                , CloneMode.NewData
             );
 
             try

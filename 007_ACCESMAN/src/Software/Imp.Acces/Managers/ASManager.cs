@@ -1,6 +1,5 @@
 using System;
 
-using Norvatro.BDTypes;
 using Norvatro.Acces.Managers.Configuration;
 using Norvatro.Common;
 

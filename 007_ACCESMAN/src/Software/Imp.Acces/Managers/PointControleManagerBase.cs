@@ -1,5 +1,4 @@
 using Norvatro.Common;
-using Norvatro.BDTypes;
 using Norvatro.Acces.Managers.Configuration;
 
 namespace Norvatro.Acces.Managers
