@@ -335,8 +335,9 @@ namespace Norvatro.Acces.Managers
                             if (client.Connected)
                             {
 
-                                //lecture d'un caractère
-                                buffer.Read(buff, 0, buff.Length);
+                                //lecture d'un caractère ; 0 : connexion fermée par le serveur GCM
+                                if (buffer.Read(buff, 0, buff.Length) == 0)
+                                    break;
                                 byte b = buff[0];
 
                                 switch (b)
@@ -491,7 +492,7 @@ namespace Norvatro.Acces.Managers
                             string sBatchId = datas["dwBatchID"];
                             if (!string.IsNullOrEmpty(sBatchId))
                             {
-                                List<ScanAx500> lstScans = new List<ScanAx500>(GetScans(sIp));
+                                List<ScanAx500> lstScans = new List<ScanAx500>(GetScans(datas["nEntry"], datas["nReader"]));
                                 foreach (ScanAx500 oScan in lstScans)
                                 {
                                     if (oScan.BatchId == sBatchId)
@@ -734,9 +735,8 @@ namespace Norvatro.Acces.Managers
                 string reader = datas["nReader"];
                 string entry = datas["nEntry"];
                 ScanAx500 oScan = new ScanAx500(entry, reader, ip, datas["dwBatchID"], sBarcode);
-                IEnumerator ieP = pvs.GetEnumerator();
-                if (ieP.MoveNext() && ieP.Current != null)
-                    oScan.Pvs.Add(ieP.Current.ToString());
+                foreach (object pv in pvs)
+                    oScan.Pvs.Add(pv.ToString());
                 
                 // [Ticket groupe] Initialisation du passage groupe
                 if (pvs != null && pvs.Count > 1)
@@ -795,6 +795,7 @@ namespace Norvatro.Acces.Managers
             }
             string sBarcode = oScan.BarCode;
             string sPv = oScan.Pvs[0]; 
+            oScan.Pvs.RemoveAt(0);
             object[] args = new object[] { sBarcode, sPv, isEntree };
             object[] results;
            
