@@ -140,7 +140,7 @@ namespace Norvatro.Acces.Managers
 		// open communication with gate
 		public void OpenConnectionToGate(int gate, int reader, string ipAdress)
 		{
-			LoggerAccesManagerDilax.Current.LogDebug(" trying connect g: " +gate + " r: " + reader + " ip: " + ipAdress);
+			LoggerAcces.Current.LogDebug(" trying connect g: " +gate + " r: " + reader + " ip: " + ipAdress);
 			int res = SetConnection(gate,reader,ipAdress);
 
 			//je garde les connexion en cours
@@ -149,7 +149,7 @@ namespace Norvatro.Acces.Managers
 			g.reader = reader;
 			g.ipAdress = ipAdress;
 			this.newlyConnectedGates.Enqueue(g);
-			LoggerAccesManagerDilax.Current.LogDebug("result: " + res);
+			LoggerAcces.Current.LogDebug("result: " + res);
 		}
 
 		public Queue NewlyConnectedGates

@@ -8,7 +8,7 @@ namespace Norvatro.Acces.Managers
         public static new LoggerAcces Current { get { return GetLogger<LoggerAcces>(); } }
 
         public override string Sender { get { return "Acces"; } }
-        public override string Folder { get { return Path.Combine(LocalSettings.CommonConfigFileFolder, @"Logs\Acces"); } }
+        public override string Folder { get { return Path.Combine(LocalSettings.CommonConfigFileFolder, "Logs", "Acces"); } }
     }
 
     public class LoggerAccesManagers : LoggerAcces
