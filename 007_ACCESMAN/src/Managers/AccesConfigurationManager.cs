@@ -35,7 +35,7 @@ namespace Norvatro.Acces.Managers.Configuration
             set
             {
                 var s = SerialTraductionsMessages(value);
-                ConfigurationManager.AppSettings.Set("AccesTraductionsCodesMessage", s);
+                _lstTraductionsMessages = GetTraductionsMessages(s);
             }
         }
         private static Dictionary<AccesCodesMessage, string> GetTraductionsMessages(string sSerial)
@@ -156,7 +156,7 @@ namespace Norvatro.Acces.Managers.Configuration
             set
             {
                 var s = SerialTraductionsErreurs(value);
-                ConfigurationManager.AppSettings.Set("AccesTraductionsCodesErreur", s);
+                _lstTraductions = GetTraductionsErreurs(s);
             }
         }
         private static Dictionary<AccesCodesErreur, string> GetTraductionsErreurs(string sSerial)
