@@ -1,12 +1,25 @@
 -- Base des billets servie aux platines de contrôle (Norverex Apps4) ; le service Acces y enregistre aussi ses accès.
 
--- Point de contrôle : la platine est reconnue à son adresse IP.
+-- Point de contrôle : la platine est reconnue à son adresse IP ; pour le service Acces, Type (TypesPointControle :
+-- 1 AX500, 2 PMR, 3 platine, 4 compteur IR Quantaflow, 5 DILAX), Cote (côté L ou R du tourniquet AX500 à cette adresse),
+-- sens contrôlé (entrée, sortie, aucun : passage libre), ouverture d'un billet groupe (une seule ouverture pour tout
+-- le groupe, ou une par personne ; secondes par personne), Data (état du pilote) et compteurs d'entrées et de sorties.
 CREATE TABLE PointControle (
     ClePointControl INT NOT NULL PRIMARY KEY,
     Libelle VARCHAR(100) NOT NULL,
-    AdresseIp VARCHAR(45) NOT NULL UNIQUE,
+    AdresseIp VARCHAR(45) NOT NULL,
     IdPlatine VARCHAR(50) NULL,
-    DernierContact DATETIME NULL
+    DernierContact DATETIME NULL,
+    Type INT NOT NULL DEFAULT 3,
+    Cote VARCHAR(1) NOT NULL DEFAULT '',
+    IsEntree SMALLINT NOT NULL DEFAULT 1,
+    IsSortie SMALLINT NOT NULL DEFAULT 0,
+    OuvertureUnique SMALLINT NOT NULL DEFAULT 0,
+    SecondesParPersonne INT NOT NULL DEFAULT 5,
+    Data VARCHAR(500) NULL,
+    NbEntrees INT NOT NULL DEFAULT 0,
+    NbSorties INT NOT NULL DEFAULT 0,
+    UNIQUE (AdresseIp, Cote)
 );
 
 CREATE TABLE Manifestation (
@@ -39,6 +52,7 @@ CREATE TABLE Tarif (
 
 -- Billet : vendu en ligne, ou hors ligne à une caisse (IsOffLine, IdCaisse ; code barre d'au moins 20 chiffres,
 -- [2..8] IdRep, [9..13] IdCaisse, [14..19] numéro), par un agent. ModifieLe change à chaque modification (annulation, duplicata).
+-- CodeBarreGroupe : code barre du billet groupe qui ouvre le tourniquet pour ce billet et les autres places du groupe.
 CREATE TABLE Billet (
     CodeBarre VARCHAR(30) NOT NULL PRIMARY KEY,
     CleNorverex INT NOT NULL REFERENCES Representation (CleNorverex),
@@ -52,6 +66,7 @@ CREATE TABLE Billet (
     Agent VARCHAR(50) NOT NULL,
     Duplicata SMALLINT NOT NULL DEFAULT 0,
     Annule SMALLINT NOT NULL DEFAULT 0,
+    CodeBarreGroupe VARCHAR(30) NULL,
     CreeLe DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     ModifieLe DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
@@ -68,3 +83,4 @@ CREATE TABLE Acces (
 );
 CREATE INDEX IX_Acces_CodeBarre ON Acces (CodeBarre);
 CREATE INDEX IX_Acces_ModifieLe ON Acces (ModifieLe);
+CREATE INDEX IX_Billet_CodeBarreGroupe ON Billet (CodeBarreGroupe);
