@@ -212,6 +212,23 @@ namespace Backend.Tests.Relational
         }
 
         [Fact]
+        public void Fill_GroupByHavingAvecArgument_EvalueSurLesGroupes()
+        {
+            RelationalOperator jointure = CommandesClients();
+            SelectExpression[] champs =
+            {
+                Champ("c", "Ville"),
+                new SelectExpression(new ExpressionFunction("sum", new ExpressionName("o", "Montant")), "Total"),
+                new SelectExpression(new ExpressionFunction("count", new ExpressionName("o", "Id")), "Nombre"),
+            };
+            HavingExpression plusDeCent = new HavingExpression(Arbres.Condition("sum(o.Montant) > ?"));
+
+            DataTable lignes = Remplir(Magasin(), jointure.GroupBy(jointure, champs, new[] { new GroupByExpression(new ExpressionName("c", "Ville")) }, plusDeCent).Project(champs), new object[] { 100 });
+
+            Assert.Equal(new[] { "Lyon:150:2" }, lignes.Select().Select(r => string.Join(":", r.ItemArray)));
+        }
+
+        [Fact]
         public void Fill_Union_AjouteLesLignesDesDeuxRequetes()
         {
             RelationalQuery lyon = Clients().Filter("c.Ville = 'Lyon'").AsQuery();
@@ -270,6 +287,15 @@ namespace Backend.Tests.Relational
             Assert.Equal(new[] { "Dupont", "Dupont", "Martin" }, Colonne(lignes, "Client"));
             Assert.Contains("ambiguous", Assert.Throws<Exception>(() => Remplir(magasin, jointure.Project(Champ("", "Id")))).Message);
             Assert.Contains("not found", Assert.Throws<Exception>(() => Remplir(magasin, jointure.Project(Champ("c", "Age")))).Message);
+        }
+
+        [Fact]
+        public void Fill_Projection_ColonnesDansLOrdreDeLaSelection()
+        {
+            DataTable lignes = Remplir(Magasin(), CommandesClients().Project(Champ("c", "Nom"), Champ("o", "Montant", "Somme")));
+
+            Assert.Equal(new[] { "Nom", "Somme" }, lignes.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { "Dupont:100", "Dupont:50", "Martin:70" }, lignes.Select().Select(r => string.Join(":", r.ItemArray)));
         }
 
         [Fact]

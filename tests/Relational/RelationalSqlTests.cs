@@ -92,6 +92,23 @@ namespace Backend.Tests.Relational
         }
 
         [Fact]
+        public void SelectCommand_GroupByEtHavingSurJointure_DansLesTroisDialectes()
+        {
+            RelationalOperator jointure = Arbres.Representations().Rename("r")
+                .Join(false, "IdManifestation", Arbres.Manifestations(), "IdManifestation", "r", "m", JoinHint.None);
+            SelectExpression[] champs = { new SelectExpression(new ExpressionName("m", "Libelle"), ""), new SelectExpression("Nombre", Arbres.Expression("count(r.CleNorverex)")) };
+            RelationalQuery requete = jointure.GroupBy(jointure, champs, new[] { new GroupByExpression(new ExpressionName("m", "Libelle")) },
+                new HavingExpression(Arbres.Condition("count(r.CleNorverex) > ?"))).Sort(Arbres.Tri("", "Nombre", ScannerToken.Desc)).Project(champs);
+
+            Assert.Equal("select [m].Libelle,count([r].CleNorverex) [Nombre] from Representation [r] inner join  Manifestation [m] on [m].IdManifestation = [r].IdManifestation"
+                + " group by [m].Libelle having count([r].CleNorverex) > {0} order by Nombre desc", _Tsql.SelectCommand(requete)[0]);
+            Assert.Equal("select `m`.Libelle,count(`r`.CleNorverex) `Nombre` from Representation `r` join Manifestation `m` on `m`.IdManifestation = `r`.IdManifestation"
+                + " group by `m`.Libelle having count(`r`.CleNorverex) > {0} order by Nombre desc", _MySql.SelectCommand(requete)[0]);
+            Assert.Equal("SELECT m.Libelle ,count(r.CleNorverex) Nombre FROM Representation r, Manifestation m WHERE m.IdManifestation = r.IdManifestation"
+                + " GROUP BY m.Libelle HAVING count(r.CleNorverex) > {0} ORDER BY Nombre DESC", _PlSql.SelectCommand(requete)[0]);
+        }
+
+        [Fact]
         public void SelectEtCountCommand_TopEtDistinct_TopEnTsqlLimitEnMySql()
         {
             RelationalQuery requete = Arbres.Manifestations().Rename("m").Filter("m.Libelle like ?").AsQuery();

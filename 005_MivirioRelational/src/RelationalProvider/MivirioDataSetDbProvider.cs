@@ -540,7 +540,7 @@ namespace Mivirio.Relational
 					// build groupby data table
 					DataSetHelper helper = new DataSetHelper();
 					helper.CreateColumns(sourceTable, workingTable, g.SelectColumns) ;
-					helper.InsertGroupByInto(workingTable, sourceTable, g.SelectColumns, g.Having, g.GroupByColumns);
+					helper.InsertGroupByInto(workingTable, sourceTable, g.SelectColumns, g.Having == null ? string.Empty : FilterStringizer.Evaluate(workingTable.Locale, g.Having.Expr, args, dicargs), g.GroupByColumns);
 				}
 
                 private static void UnqualifyColumnNames(DataTable table)
@@ -851,6 +851,7 @@ namespace Mivirio.Relational
 							}
 						}
 
+						thisDataColumn.SetOrdinal(returnedColumns.Count);
 						returnedColumns.Add(thisDataColumn.ColumnName, null);
 					}
 
@@ -1165,14 +1166,17 @@ namespace Mivirio.Relational
 				public void InsertGroupByInto(DataTable DestTable,
 					DataTable SourceTable,
 					SelectExpression[] FieldList,
-					HavingExpression RowFilter,
+					string RowFilter,
 					GroupByExpression[] GroupBy)
 				{
 					//Populates the rows with grouped and aggregated   
 					if (FieldList == null || FieldList.Length == 0)
 						throw new ArgumentException("You must specify at least one field in the field list.");
 
-					string filter = RowFilter == null ? string.Empty : ExpressionStringizer.Evaluate(RowFilter.Expr);
+					// the having is evaluated on the grouped rows, where each aggregate of the field list is its alias column
+					foreach (SelectExpression se in FieldList)
+						if (se.Expr is ExpressionFunction) RowFilter = RowFilter.Replace(ExpressionStringizer.Evaluate(se.Expr), se.Alias);
+					DataTable groups = DestTable.Clone();
 
 					StringBuilder sort = new StringBuilder();
 					bool appendCommaNeeded = false;
@@ -1189,7 +1193,7 @@ namespace Mivirio.Relational
 					}
 
 					// produce a sorted subset that contains all the rows we need for the processing.
-					DataRow[] rows = SourceTable.Select(filter, sort.ToString());
+					DataRow[] rows = SourceTable.Select(string.Empty, sort.ToString());
 
 					DataRow newRow = null;
 					DataRow prevRow = null;
@@ -1209,12 +1213,12 @@ namespace Mivirio.Relational
 									break;
 								}
 							}
-							if (!isNewRow) DestTable.Rows.Add(newRow);
+							if (!isNewRow) groups.Rows.Add(newRow);
 						}
 
 						if (!isNewRow)
 						{
-							newRow = DestTable.NewRow();
+							newRow = groups.NewRow();
 							distinctRowCount = 0;
 						}
 						distinctRowCount++;
@@ -1261,7 +1265,9 @@ namespace Mivirio.Relational
 						prevRow = row;
 					}
 
-					if (newRow != null) DestTable.Rows.Add(newRow);
+					if (newRow != null) groups.Rows.Add(newRow);
+					foreach (DataRowView group in new DataView(groups, RowFilter, string.Empty, DataViewRowState.CurrentRows))
+						DestTable.ImportRow(group.Row);
 
 				}
 
@@ -1306,7 +1312,7 @@ namespace Mivirio.Relational
 				public DataTable SelectGroupByInto(string TableName,
 					DataTable SourceTable,
 					SelectExpression[] FieldList,
-					HavingExpression RowFilter,
+					string RowFilter,
 					GroupByExpression[] GroupBy)
 				{
 					DataTable dt = CreateGroupByTable(TableName, SourceTable, FieldList);

@@ -153,6 +153,23 @@ namespace Mivirio.Relational.SqlDriver
                 Result.Append(" AND ");
                 Result.Append(filter);
             }
+            if (groupBy != null)
+            {
+                Result.Append(" GROUP BY ");
+                for (int i = 0; i < groupBy.Length; i++)
+                {
+                    if (i != 0)
+                        Result.Append(", ");
+                    Result.Append(GenerateExpression(groupBy[i].Expr));
+                }
+                if (having != null)
+                {
+                    Result.Append(" HAVING ");
+                    Result.Append(GenerateExpression(having.Expr));
+                }
+            }
+            groupBy = null;
+            having = null;
             if (sort != null)
             {
                 Result.Append(" ORDER BY ");
