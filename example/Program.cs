@@ -49,17 +49,18 @@ public static class Program
         spectacle.Salle = olympia;
         contexte.Update();
 
-        string oql = "Spectacle s join s.Salle l where l.Ville = ? and s.Places > ?";
+        string oql = "Spectacle s, s.Salle l where l.Ville = ? and s.Places > ?";
+        Norvatro.ObjectContext.ResetRootContext();
         foreach (Spectacle s in Norvatro.ObjectContext.Current.Collect(oql, "Paris", 100))
         {
-            Console.WriteLine(s.Titre + " à " + s.Salle.Nom + " : " + s.Places + " places, créée par " + s.Salle.CreePar + " le " + s.Salle.CreeLe);
+            Console.WriteLine(s.Titre + " à " + s.Salle.Nom + " : " + s.Places + " places ; salle créée par " + s.Salle.CreePar + " le " + s.Salle.CreeLe);
             s.Places = 1800;
         }
         Norvatro.ObjectContext.Current.Update();
         Norvatro.ObjectContext.ResetRootContext();
         foreach (Spectacle s in Norvatro.ObjectContext.Current.Collect(oql, "Paris", 100))
         {
-            Console.WriteLine(s.Titre + " : " + s.Places + " places, modifié par " + s.ModifiePar + " le " + s.ModifieLe);
+            Console.WriteLine(s.Titre + " : " + s.Places + " places ; modifié par " + s.ModifiePar + " le " + s.ModifieLe);
         }
     }
 }

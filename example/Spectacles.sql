@@ -12,7 +12,7 @@ CREATE TABLE IF NOT EXISTS Spectacle (
     OID varchar(36) NOT NULL PRIMARY KEY,
     Titre varchar(50) NOT NULL,
     Places int NOT NULL,
-    IdSalle varchar(36) NULL REFERENCES Salle (OID),
+    IdSalle varchar(36) NULL,
     CreePar varchar(50) NULL,
     CreeLe datetime NULL,
     ModifiePar varchar(50) NULL,

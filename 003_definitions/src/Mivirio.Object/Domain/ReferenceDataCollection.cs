@@ -47,7 +47,7 @@ namespace Mivirio.Object.Domain
 
 		public bool Contains(string name)
 		{
-			return factories.Contains(name);
+			return name != null && factories.Contains(name);
 		}
 	}
 }

@@ -641,7 +641,7 @@ namespace Norvatro.Acces.Managers
         {
             ObjectContext context = ObjectContext.CreateSubcontext(
                 "ProcessTicket"
-                , CloneMode.NewData
+                , CloneMode.UseParentValues
             );
 
             try

@@ -474,21 +474,11 @@ namespace Mivirio.Object.Disconnected
 		{
 			ArrayList domains = getAllDomains();
 			IEntityUpdater updater = null;
-			ObjectDomain domain = null;
-			EntityData entityData = null;
 
-			if (domains.Count > 0 && (domain = (domains[0] as ObjectDomain)) != null)
-			{
-				foreach (EntityData entityDataT in domain.EntityInfos)
-				{
-					entityData = entityDataT;
-					break;
-				}
-				if (entityData != null)
-				{
-					updater = (IEntityUpdater)entityData.GetService(typeof(IEntityUpdater));
-				}
-			}
+			foreach (ObjectDomain domain in domains)
+				foreach (EntityData entityData in domain.EntityInfos)
+					if (updater == null)
+						updater = (IEntityUpdater)entityData.GetService(typeof(IEntityUpdater));
 			if (updater != null)
 			{
 				updater.UpdateAll(transactionId, this, domains);

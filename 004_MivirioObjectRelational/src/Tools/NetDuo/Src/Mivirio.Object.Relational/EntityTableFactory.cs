@@ -51,7 +51,7 @@ namespace Mivirio.Object.Relational
 				{
 					throw new Exception("Abstract entity " + this.EntityData.EntityType.FullName + " should not have an implementation type");
 				}
-				this.constructorInfo = this.ImplementationType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] {typeof(IEntityState), typeof(object[])}, null);
+				this.constructorInfo = this.ImplementationType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new Type[] {typeof(IEntityState), typeof(object[])}, null);
 				if (constructorInfo == null)
 				{
 					throw new Exception("Class " + this.ImplementationType.Name + " has no protected constructor");
