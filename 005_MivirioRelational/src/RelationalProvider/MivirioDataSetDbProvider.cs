@@ -150,7 +150,9 @@ namespace Mivirio.Relational
 					query = e.Query;				
 				}
 
-                throw new NotImplementedException();
+                DataTable dtTempo = DataUtils.CreateCaseInsesitiveDataTable();
+                this.Fill(query, args, dtTempo);
+                return dtTempo.CreateDataReader();
 			}
 
 			public IDataReader ExecuteReader(RelationalQuery query, IDictionary args)

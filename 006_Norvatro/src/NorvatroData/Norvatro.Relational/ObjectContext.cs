@@ -98,7 +98,7 @@ namespace Norvatro
         {
             get
             {
-                DataSet ds = ((DataSetObjectStorage)Current.MivirioContext.LocalStorage).DataSet;
+                DataSet ds = ((DataSetObjectStorage)this.MivirioContext.LocalStorage).DataSet;
                 return ds.HasChanges();
             }
         }
@@ -415,6 +415,8 @@ namespace Norvatro
                     foreach (DataRow rc in dt.Rows) 
                     {
 
+                        if (rc.RowState == DataRowState.Deleted)
+                            continue;   // les lignes supprimées passent par sourceDeleted
                         for (int i = 0; i < argCount; i++) 
                         {
                             args[i] = rc[pks[i].Ordinal];

@@ -1,0 +1,194 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using Backend.Tests.Apps4;
+using Norvatro;
+using NvEntites;
+using Xunit;
+
+namespace Backend.Tests.Norvatro
+{
+    /// <summary>
+    /// Norvatro.ObjectContext sur MariaDB : lecture, enregistrement, sous-contextes et tampons d'audit.
+    /// </summary>
+    public class ObjectContextTests
+    {
+        public ObjectContextTests()
+        {
+            Nv.Vider();
+            Nv.Initialiser();
+        }
+
+        private static string[] Noms(IEnumerable pClients)
+        {
+            return pClients.Cast<NvClient>().Select(c => c.Nom).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void Enregistrer_PuisRelireParToutesLesVoies()
+        {
+            NvClient client = Nv.Client("Durand", "Lyon");
+            Nv.Client("Martin", "Lyon");
+            Nv.Client("Petit", "Nantes");
+            ObjectContext.Current.Update();
+            string oid = client.ToString();
+
+            ObjectContext.ResetRootContext();
+            ObjectContext contexte = ObjectContext.Current;
+            NvClient lu = (NvClient)contexte.Find(oid);
+            Assert.Equal("Durand", lu.Nom);
+            Assert.Same(lu, contexte.Find<NvClient>(oid));
+            Assert.Equal(new[] { "Durand", "Martin" }, Noms(contexte.Collect("NvClient c where c.Ville = ?", "Lyon")));
+            Assert.Equal(2, contexte.GetCount("NvClient c where c.Ville = ?", "Lyon"));
+            DataTable table = new DataTable();
+            contexte.Fill(table, "NvClient c where c.Ville = ?", "Nantes");
+            Assert.Equal("Petit", table.Rows.Cast<DataRow>().Single()["Nom"]);
+            using (IDataReader lecteur = contexte.GetReader("NvClient c where c.Ville = ?", "Nantes"))
+            {
+                Assert.True(lecteur.Read());
+                Assert.Equal("Petit", lecteur["Nom"]);
+            }
+            contexte.Preload(typeof(NvClient));
+            Assert.Equal(3, contexte.LocalStorage.Collect(typeof(NvClient)).Count);
+        }
+
+        [Fact]
+        public void Transactions_ValiderFusionneDansLeParentEtAnnulerLaisseLeParent()
+        {
+            ObjectContext racine = ObjectContext.Current;
+            NvClient client = Nv.Client("Durand", "Lyon");
+            racine.Update();
+            Assert.False(racine.IsDirty);
+
+            Guid id = ObjectContext.BeginTransaction("Modification", CloneMode.Full);
+            Assert.Equal(id, ObjectContext.Current.ContextId);
+            ObjectContext.Current.Find<NvClient>(client.ToString()).Ville = "Paris";
+            Assert.True(ObjectContext.Current.IsDirty);
+            Assert.False(racine.IsDirty);
+            ObjectContext.CommitTransaction(true);
+            Assert.Same(racine, ObjectContext.Current);
+            Assert.Equal("Paris", client.Ville);
+
+            ObjectContext.BeginTransaction("Abandon", CloneMode.Full);
+            ObjectContext.Current.Find<NvClient>(client.ToString()).Ville = "Brest";
+            ObjectContext.RollBackTransaction();
+            Assert.Same(racine, ObjectContext.Current);
+            Assert.Equal("Paris", client.Ville);
+
+            racine.Update();
+            Assert.Equal("Paris", Donnees.Scalar("SELECT Ville FROM NvClient"));
+        }
+
+        [Fact]
+        public void Transactions_ValiderSansDepilerPuisEnregistrerLeSousContexte()
+        {
+            ObjectContext racine = ObjectContext.Current;
+            NvClient garde = Nv.Client("Durand", "Lyon");
+            string supprime = Nv.Client("Martin", "Lyon").ToString();
+            racine.Update();
+
+            ObjectContext.BeginTransaction("Suppression", CloneMode.Full);
+            ObjectContext sous = ObjectContext.Current;
+            sous.LocalStorage.Delete(sous.Find<NvClient>(supprime));
+            sous.Find<NvClient>(garde.ToString()).Ville = "Paris";
+            ObjectContext.CommitTransaction(false);
+            Assert.Same(sous, ObjectContext.Current);
+            Assert.Null(racine.LocalStorage.Find<NvClient>(supprime));
+            Assert.Equal("Paris", garde.Ville);
+
+            sous.Update();
+            ObjectContext.DiscardSubcontext();
+            Assert.Same(racine, ObjectContext.Current);
+            Assert.Equal("Durand:Paris", Donnees.Scalar("SELECT GROUP_CONCAT(Nom, ':', Ville) FROM NvClient"));
+        }
+
+        [Theory]
+        [InlineData(CloneMode.Empty, 0, null)]
+        [InlineData(CloneMode.NoData, 1, null)]
+        [InlineData(CloneMode.UseParentValues, 1, DataRowState.Unchanged)]
+        [InlineData(CloneMode.Full, 1, DataRowState.Added)]
+        public void CreateSubcontext_SelonLeMode(CloneMode pMode, int pTables, DataRowState? pEtat)
+        {
+            ObjectContext racine = ObjectContext.Current;
+            Nv.Client("Durand", "Lyon");
+
+            ObjectContext sous = ObjectContext.CreateSubcontext("Copie", pMode);
+
+            Assert.Same(racine, ObjectContext.Current);
+            Assert.Equal("Copie", sous.GetDataSet().DataSetName);
+            DataTable[] tables = sous.GetDataSet().Tables.Cast<DataTable>().Where(t => t.TableName == "NvClient").ToArray();
+            Assert.Equal(pTables, tables.Length);
+            Assert.Equal(pEtat, tables.SelectMany(t => t.Rows.Cast<DataRow>()).Select(r => (DataRowState?)r.RowState).SingleOrDefault());
+        }
+
+        /// <summary>
+        /// Ce qu'écrit AX500Manager.processTicket : un sous-contexte sur les valeurs du parent, que RollBackTransaction referme.
+        /// </summary>
+        [Fact]
+        public void SousContexteDeProcessTicket_LitLesValeursDuParentPuisLaPileRepart()
+        {
+            NvClient client = Nv.Client("Durand", "Lyon");
+            ObjectContext.Current.Update();
+
+            ObjectContext contexte = ObjectContext.CreateSubcontext("ProcessTicket", CloneMode.UseParentValues);
+            try
+            {
+                Assert.Equal("Lyon", contexte.Find<NvClient>(client.ToString()).Ville);
+                Assert.False(contexte.IsDirty);
+            }
+            finally
+            {
+                ObjectContext.RollBackTransaction();
+            }
+
+            Assert.Equal("Lyon", ObjectContext.Current.Find<NvClient>(client.ToString()).Ville);
+        }
+
+        [Fact]
+        public void DiscardSubcontext_RefuseLeContexteRacine()
+        {
+            ObjectContext racine = ObjectContext.Current;
+
+            Assert.Throws<InvalidOperationException>(() => ObjectContext.DiscardSubcontext());
+            Assert.Same(racine, ObjectContext.Current);
+        }
+
+        [Fact]
+        public void AsyncUpdate_EnregistrePuisAppelleLeRappel()
+        {
+            Nv.Client("Durand", "Lyon");
+            ManualResetEvent fini = new ManualResetEvent(false);
+
+            ObjectContext.Current.AsyncUpdate(() => fini.Set());
+
+            Assert.True(fini.WaitOne(TimeSpan.FromSeconds(20)));
+            Assert.Equal(1L, Convert.ToInt64(Donnees.Scalar("SELECT COUNT(*) FROM NvClient WHERE Nom = 'Durand'")));
+            Assert.False(ObjectContext.Current.IsDirty);
+        }
+
+        [Fact]
+        public void TamponsDAudit_CreationPuisModificationAuNomDuPrincipal()
+        {
+            NvClient client = Nv.Client("Durand", "Lyon");
+            ObjectContext.Current.Update();
+            string oid = client.ToString();
+
+            ObjectContext.ResetRootContext();
+            NvClient cree = ObjectContext.Current.Find<NvClient>(oid);
+            Assert.Equal(new[] { "nv-testeur", "nv-testeur" }, new[] { cree.CreePar, cree.ModifiePar });
+            Assert.True(Math.Abs((DateTime.Now - cree.CreeLe).TotalMinutes) < 5);
+
+            Thread.CurrentPrincipal = new global::Norvatro.Security.Principal.Principal(new GenericIdentity("l'éditeur"));
+            cree.Ville = "Paris";
+            ObjectContext.Current.Update();
+
+            ObjectContext.ResetRootContext();
+            NvClient modifie = ObjectContext.Current.Find<NvClient>(oid);
+            Assert.Equal(new[] { "nv-testeur", "l'éditeur", "Paris" }, new[] { modifie.CreePar, modifie.ModifiePar, modifie.Ville });
+            Assert.True(modifie.ModifieLe >= modifie.CreeLe);
+        }
+    }
+}
