@@ -11,7 +11,7 @@ namespace Norvatro
 	{
 		public override bool CanConvertFrom(System.ComponentModel.ITypeDescriptorContext context, Type sourceType)
 		{
-            return context.Instance is Guid || context.Instance is string;
+            return sourceType == typeof(Guid) || sourceType == typeof(string);
 		}
 
 		public override bool CanConvertTo(System.ComponentModel.ITypeDescriptorContext context, Type destinationType)

@@ -311,10 +311,12 @@ namespace Norvatro
         /// <returns>Retourne le texte dont les accents ont été supprimés</returns>
         public static string RemoveDiacritics(string stIn)
         {
-            string stFormD = stIn;
-            byte[] conv = System.Text.Encoding.GetEncoding(1251).GetBytes(stFormD);
-            string res = System.Text.Encoding.ASCII.GetString(conv);
-            return res;
+            string stFormD = stIn.Normalize(System.Text.NormalizationForm.FormD);
+            System.Text.StringBuilder res = new System.Text.StringBuilder();
+            foreach (char c in stFormD)
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                    res.Append(c);
+            return res.ToString();
         }
 
         /// <summary>

@@ -851,7 +851,8 @@ namespace Norvatro
             {
                 return null;
             }
-            return MivirioContext.Find(Helpers.GetTypeFromOid(oid), oid);
+            Type t = Helpers.GetTypeFromOid(oid);
+            return t == null ? null : MivirioContext.Find(t, oid);
         }
 
         /// <summary>
