@@ -104,6 +104,8 @@ namespace Norvatro.Web
                     if(session != null)
                     {
                         contextStack = session[contextStackApplicationKey] as Stack;
+                        if(contextStack == null)
+                            session[contextStackApplicationKey] = contextStack = new Stack(2);
                     }
 
                     if(contextStack != null)
@@ -288,9 +290,9 @@ namespace Norvatro.Web
             {
                 System.Web.SessionState.HttpSessionState session = null;
 
-                if (HttpContext.Current != null && HttpContext.Current.ApplicationInstance != null)
+                if (HttpContext.Current != null)
                 {
-                    session = HttpContext.Current.ApplicationInstance.Session;
+                    session = HttpContext.Current.Session;
                 }
 
                 session = OnQuerySession(session);

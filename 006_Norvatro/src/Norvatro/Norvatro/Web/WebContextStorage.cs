@@ -139,9 +139,9 @@ namespace Norvatro.Web
                 {
                     HttpSessionState session = null;
 
-                    if (HttpContext.Current != null && HttpContext.Current.ApplicationInstance != null)
+                    if (HttpContext.Current != null)
                     {
-                        session = HttpContext.Current.ApplicationInstance.Session;
+                        session = HttpContext.Current.Session;
                     }
 
                     session = OnQuerySession(session);
