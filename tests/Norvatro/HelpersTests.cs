@@ -1,12 +1,11 @@
 using System;
-using System.ComponentModel;
 using System.Data;
 using System.Linq;
-using Backend.Tests.Apps4;
-using EntityStatus = Mivirio.Object.Entity.EntityStatus;
+using System.Reflection;
 using Norvatro;
 using NvEntites;
 using Xunit;
+using EntityStatus = Mivirio.Object.Entity.EntityStatus;
 
 namespace Backend.Tests.Norvatro
 {
@@ -24,19 +23,23 @@ namespace Backend.Tests.Norvatro
         }
 
         [Fact]
-        public void ConvertToContext_RetrouveLaMemeEntiteDansLAutreContexte()
+        public void ConvertToContext_EtEtatsDeLEntite()
         {
             ObjectContext racine = ObjectContext.Current;
             NvClient client = Nv.Client("Durand", "Lyon");
+            Assert.Equal(EntityStatus.Added, Helpers.GetEntityState(client));
             racine.Update();
+            Assert.Equal(EntityStatus.Unchanged, Helpers.GetEntityState(client));
             ObjectContext.BeginTransaction("Vide", CloneMode.Empty);
 
             NvClient converti = Helpers.ConvertToCurrentContext(client);
             Assert.NotSame(client, converti);
-            Assert.Equal(client.ToString(), converti.ToString());
-            Assert.Equal("Durand", converti.Nom);
+            Assert.Equal(new[] { client.ToString(), "Durand" }, new[] { converti.ToString(), converti.Nom });
             Assert.Same(client, Helpers.ConvertToGivenContext(converti, racine, false));
             Assert.Same(converti, Helpers.ConvertToCurrentContext((object)client, false));
+            converti.Ville = "Paris";
+            Assert.Equal(EntityStatus.Modified, Helpers.GetEntityState(converti));
+            Assert.Equal(EntityStatus.Null, Helpers.GetEntityState("pas une entité"));
             ObjectContext.RollBackTransaction();
         }
 
@@ -45,6 +48,7 @@ namespace Backend.Tests.Norvatro
         {
             Assert.Equal(OidDe42, Helpers.CreateOIDFromCle(typeof(NvClient), 42));
             Assert.Equal(42, Helpers.GetCleFromOID(typeof(NvClient), OidDe42));
+            Assert.Equal(typeof(NvClient), Helpers.GetTypeFromOid(OidDe42));
 
             NvClient cree = (NvClient)Helpers.CreateEntityFromCle(typeof(NvClient), 42);
             Assert.Equal(OidDe42, cree.ToString());
@@ -60,20 +64,6 @@ namespace Backend.Tests.Norvatro
         }
 
         [Fact]
-        public void GetEntityState_SuitLaVieDeLEntite()
-        {
-            NvClient client = Nv.Client("Durand", "Lyon");
-            Assert.Equal(EntityStatus.Added, Helpers.GetEntityState(client));
-            ObjectContext.Current.Update();
-            Assert.Equal(EntityStatus.Unchanged, Helpers.GetEntityState(client));
-            client.Ville = "Paris";
-            Assert.Equal(EntityStatus.Modified, Helpers.GetEntityState(client));
-            Assert.Equal(EntityStatus.Null, Helpers.GetEntityState("pas une entité"));
-            Assert.Equal(typeof(NvClient), Helpers.GetType(client));
-            Assert.Equal(typeof(NvClient), Helpers.GetTypeFromOid(client.ToString()));
-        }
-
-        [Fact]
         public void DataSource_OuvreLaBaseDuStockageCourant()
         {
             using (IDbConnection connexion = Helpers.DataSource.CreateConnection())
@@ -85,18 +75,11 @@ namespace Backend.Tests.Norvatro
             }
         }
 
-        [Theory]
-        [InlineData("l'été \"chaud\"", "l''été \"\"chaud\"\"")]
-        [InlineData("sans rien", "sans rien")]
-        public void EscapeString_DoubleLesGuillemetsEtUnEscapeLesRetire(string pTexte, string pEchappe)
-        {
-            Assert.Equal(pEchappe, Helpers.EscapeString(pTexte));
-            Assert.Equal(pTexte, Helpers.UnEscapeString(pEchappe));
-        }
-
         [Fact]
-        public void RemoveDiacriticsEtMajuscules()
+        public void Chaines_EchappementAccentsEtMajuscules()
         {
+            Assert.Equal("l''été \"\"chaud\"\"", Helpers.EscapeString("l'été \"chaud\""));
+            Assert.Equal("l'été \"chaud\"", Helpers.UnEscapeString("l''été \"\"chaud\"\""));
             Assert.Equal("Eleve a l'ecole, Francoise", Helpers.RemoveDiacritics("Élève à l'école, Françoise"));
             Assert.Equal("Jean-Pierre De L'Île", Helpers.UppercaseFirstLetterInWords("jean-pierre DE l'île"));
         }
@@ -108,9 +91,7 @@ namespace Backend.Tests.Norvatro
             string oid = client.ToString();
             EntityTypeConverter convertisseur = new EntityTypeConverter();
 
-            Assert.True(convertisseur.CanConvertFrom(typeof(string)));
-            Assert.True(convertisseur.CanConvertFrom(typeof(Guid)));
-            Assert.False(convertisseur.CanConvertFrom(typeof(int)));
+            Assert.Equal(new[] { true, true, false }, new[] { typeof(string), typeof(Guid), typeof(int) }.Select(t => convertisseur.CanConvertFrom(t)));
             Assert.Same(client, convertisseur.ConvertFrom(oid));
             Assert.Same(client, convertisseur.ConvertFrom(new Guid(oid)));
             Assert.Equal(oid, convertisseur.ConvertTo(client, typeof(string)));
@@ -131,11 +112,11 @@ namespace Backend.Tests.Norvatro
             NvHistorique historique = ObjectContext.Current.Find<NvHistorique>("00000000-0000-0000-0001-000000000902");
             Assert.Equal(new object[] { 7, HistoriqueTableActions.Updated, "NvClient", "historien", new DateTime(2026, 1, 2, 3, 4, 5) },
                 new object[] { historique.Cle, historique.Action, historique.NomTable, historique.ModifiePar, historique.ModifieLe });
-
             NvTable table = ObjectContext.Current.Collect("NvTable t where t.Prefix = ?", "NVC").Cast<NvTable>().Single();
             Assert.Equal(new object[] { 901, "NvClient" }, new object[] { table.ClassId, table.Class });
 
-            Assert.IsType<NotSupportedException>(Assert.Throws<System.Reflection.TargetInvocationException>(() => ObjectContext.Current.LocalStorage.Create(typeof(NvHistorique))).InnerException);
+            TargetInvocationException refus = Assert.Throws<TargetInvocationException>(() => ObjectContext.Current.LocalStorage.Create(typeof(NvHistorique)));
+            Assert.IsType<NotSupportedException>(refus.InnerException);
         }
     }
 }

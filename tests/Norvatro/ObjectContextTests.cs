@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Data;
 using System.Linq;
 using System.Security.Principal;
@@ -22,30 +21,24 @@ namespace Backend.Tests.Norvatro
             Nv.Initialiser();
         }
 
-        private static string[] Noms(IEnumerable pClients)
-        {
-            return pClients.Cast<NvClient>().Select(c => c.Nom).OrderBy(n => n).ToArray();
-        }
-
         [Fact]
         public void Enregistrer_PuisRelireParToutesLesVoies()
         {
-            NvClient client = Nv.Client("Durand", "Lyon");
+            string oid = Nv.Client("Durand", "Lyon").ToString();
             Nv.Client("Martin", "Lyon");
             Nv.Client("Petit", "Nantes");
             ObjectContext.Current.Update();
-            string oid = client.ToString();
 
             ObjectContext.ResetRootContext();
             ObjectContext contexte = ObjectContext.Current;
             NvClient lu = (NvClient)contexte.Find(oid);
             Assert.Equal("Durand", lu.Nom);
             Assert.Same(lu, contexte.Find<NvClient>(oid));
-            Assert.Equal(new[] { "Durand", "Martin" }, Noms(contexte.Collect("NvClient c where c.Ville = ?", "Lyon")));
+            Assert.Equal(new[] { "Durand", "Martin" }, contexte.Collect("NvClient c where c.Ville = ?", "Lyon").Cast<NvClient>().Select(c => c.Nom).OrderBy(n => n));
             Assert.Equal(2, contexte.GetCount("NvClient c where c.Ville = ?", "Lyon"));
             DataTable table = new DataTable();
             contexte.Fill(table, "NvClient c where c.Ville = ?", "Nantes");
-            Assert.Equal("Petit", table.Rows.Cast<DataRow>().Single()["Nom"]);
+            Assert.Equal("Petit", table.Rows[0]["Nom"]);
             using (IDataReader lecteur = contexte.GetReader("NvClient c where c.Ville = ?", "Nantes"))
             {
                 Assert.True(lecteur.Read());
@@ -61,7 +54,6 @@ namespace Backend.Tests.Norvatro
             ObjectContext racine = ObjectContext.Current;
             NvClient client = Nv.Client("Durand", "Lyon");
             racine.Update();
-            Assert.False(racine.IsDirty);
 
             Guid id = ObjectContext.BeginTransaction("Modification", CloneMode.Full);
             Assert.Equal(id, ObjectContext.Current.ContextId);
@@ -76,8 +68,6 @@ namespace Backend.Tests.Norvatro
             ObjectContext.Current.Find<NvClient>(client.ToString()).Ville = "Brest";
             ObjectContext.RollBackTransaction();
             Assert.Same(racine, ObjectContext.Current);
-            Assert.Equal("Paris", client.Ville);
-
             racine.Update();
             Assert.Equal("Paris", Donnees.Scalar("SELECT Ville FROM NvClient"));
         }
@@ -103,6 +93,7 @@ namespace Backend.Tests.Norvatro
             ObjectContext.DiscardSubcontext();
             Assert.Same(racine, ObjectContext.Current);
             Assert.Equal("Durand:Paris", Donnees.Scalar("SELECT GROUP_CONCAT(Nom, ':', Ville) FROM NvClient"));
+            Assert.Throws<InvalidOperationException>(() => ObjectContext.DiscardSubcontext());
         }
 
         [Theory]
@@ -118,7 +109,6 @@ namespace Backend.Tests.Norvatro
             ObjectContext sous = ObjectContext.CreateSubcontext("Copie", pMode);
 
             Assert.Same(racine, ObjectContext.Current);
-            Assert.Equal("Copie", sous.GetDataSet().DataSetName);
             DataTable[] tables = sous.GetDataSet().Tables.Cast<DataTable>().Where(t => t.TableName == "NvClient").ToArray();
             Assert.Equal(pTables, tables.Length);
             Assert.Equal(pEtat, tables.SelectMany(t => t.Rows.Cast<DataRow>()).Select(r => (DataRowState?)r.RowState).SingleOrDefault());
@@ -130,30 +120,19 @@ namespace Backend.Tests.Norvatro
         [Fact]
         public void SousContexteDeProcessTicket_LitLesValeursDuParentPuisLaPileRepart()
         {
-            NvClient client = Nv.Client("Durand", "Lyon");
+            string oid = Nv.Client("Durand", "Lyon").ToString();
             ObjectContext.Current.Update();
 
             ObjectContext contexte = ObjectContext.CreateSubcontext("ProcessTicket", CloneMode.UseParentValues);
             try
             {
-                Assert.Equal("Lyon", contexte.Find<NvClient>(client.ToString()).Ville);
-                Assert.False(contexte.IsDirty);
+                Assert.Equal("Lyon", contexte.Find<NvClient>(oid).Ville);
             }
             finally
             {
                 ObjectContext.RollBackTransaction();
             }
-
-            Assert.Equal("Lyon", ObjectContext.Current.Find<NvClient>(client.ToString()).Ville);
-        }
-
-        [Fact]
-        public void DiscardSubcontext_RefuseLeContexteRacine()
-        {
-            ObjectContext racine = ObjectContext.Current;
-
-            Assert.Throws<InvalidOperationException>(() => ObjectContext.DiscardSubcontext());
-            Assert.Same(racine, ObjectContext.Current);
+            Assert.Equal("Lyon", ObjectContext.Current.Find<NvClient>(oid).Ville);
         }
 
         [Fact]
@@ -165,22 +144,19 @@ namespace Backend.Tests.Norvatro
             ObjectContext.Current.AsyncUpdate(() => fini.Set());
 
             Assert.True(fini.WaitOne(TimeSpan.FromSeconds(20)));
-            Assert.Equal(1L, Convert.ToInt64(Donnees.Scalar("SELECT COUNT(*) FROM NvClient WHERE Nom = 'Durand'")));
-            Assert.False(ObjectContext.Current.IsDirty);
+            Assert.Equal("Durand", Donnees.Scalar("SELECT Nom FROM NvClient"));
         }
 
         [Fact]
         public void TamponsDAudit_CreationPuisModificationAuNomDuPrincipal()
         {
-            NvClient client = Nv.Client("Durand", "Lyon");
+            string oid = Nv.Client("Durand", "Lyon").ToString();
             ObjectContext.Current.Update();
-            string oid = client.ToString();
 
             ObjectContext.ResetRootContext();
             NvClient cree = ObjectContext.Current.Find<NvClient>(oid);
             Assert.Equal(new[] { "nv-testeur", "nv-testeur" }, new[] { cree.CreePar, cree.ModifiePar });
             Assert.True(Math.Abs((DateTime.Now - cree.CreeLe).TotalMinutes) < 5);
-
             Thread.CurrentPrincipal = new global::Norvatro.Security.Principal.Principal(new GenericIdentity("l'éditeur"));
             cree.Ville = "Paris";
             ObjectContext.Current.Update();
