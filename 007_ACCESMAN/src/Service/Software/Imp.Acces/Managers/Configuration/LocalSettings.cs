@@ -138,8 +138,18 @@ namespace Norvatro.Acces.Managers.Configuration
                     commonConfigFilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
                     commonConfigFilePath = Path.Combine(commonConfigFilePath, ApplicationFolderName);
 
-                    if (!Directory.Exists(commonConfigFilePath))
+                    try
+                    {
+                        if (!Directory.Exists(commonConfigFilePath))
+                            Directory.CreateDirectory(commonConfigFilePath);
+                        using (File.Create(Path.Combine(commonConfigFilePath, ".write"), 1, FileOptions.DeleteOnClose)) { }
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                        // Mono: the common folder (/usr/share) is only writable by root; otherwise the temporary folder
+                        commonConfigFilePath = Path.Combine(Path.GetTempPath(), ApplicationFolderName);
                         Directory.CreateDirectory(commonConfigFilePath);
+                    }
                 }
                 return commonConfigFilePath;
             }
