@@ -794,22 +794,27 @@ namespace Norvatro.Acces.Managers
                 return nbValide;
             }
             string sBarcode = oScan.BarCode;
-            string sPv = oScan.Pvs[0]; 
-            oScan.Pvs.RemoveAt(0);
-            object[] args = new object[] { sBarcode, sPv, isEntree };
-            object[] results;
+            // [Ticket groupe] ouverture unique : le premier passage enregistre toutes les places du groupe
+            do
+            {
+                string sPv = oScan.Pvs[0]; 
+                oScan.Pvs.RemoveAt(0);
+                object[] args = new object[] { sBarcode, sPv, isEntree };
+                object[] results;
            
-            pointControleInfo.CreateAcces(args, out results);
-            int nCodeRetour = (int)results[0];
-            if (nCodeRetour == 0)
-            {
-                nbValide = (int)results[1];
-                LoggerAccesManagerAX500.Current.Log("Creation acces réussie count=" + nbValide.ToString(), "Debug_" + ip);
+                pointControleInfo.CreateAcces(args, out results);
+                int nCodeRetour = (int)results[0];
+                if (nCodeRetour == 0)
+                {
+                    nbValide += (int)results[1];
+                    LoggerAccesManagerAX500.Current.Log("Creation acces réussie count=" + nbValide.ToString(), "Debug_" + ip);
+                }
+                else
+                {
+                    LoggerAccesManagerAX500.Current.Log("Erreur creation acces: " + nCodeRetour.ToString(), "Exception_" + ip);
+                }
             }
-            else
-            {
-                LoggerAccesManagerAX500.Current.Log("Erreur creation acces: " + nCodeRetour.ToString(), "Exception_" + ip);
-            }
+            while (instance.IsOuvertureUnique && oScan.Pvs.Count > 0);
             return nbValide;
         }
 
@@ -1188,7 +1193,7 @@ namespace Norvatro.Acces.Managers
         private void AppendTextMessage(NameValueCollection datas, string sText)
         {
             if (string.IsNullOrEmpty(sText) || datas == null) return;
-            ArrayList lstTexts = new ArrayList(sText.Split(Environment.NewLine.ToCharArray(), 3, StringSplitOptions.RemoveEmptyEntries));
+            ArrayList lstTexts = new ArrayList(sText.Split(new char[] { '\r', '\n' }, 3, StringSplitOptions.RemoveEmptyEntries));
             datas["szDisplayTxt2"] = (lstTexts.Count > 0 ? (string)lstTexts[0] : string.Empty);
             datas["szDisplayTxt3"] = (lstTexts.Count > 1 ? (string)lstTexts[1] : string.Empty);
             datas["szDisplayTxt1"] = (lstTexts.Count > 2 ? (string)lstTexts[2] : string.Empty);
