@@ -29,11 +29,15 @@ public static class Program
 
         Timer releve = new Timer(delegate
         {
-            foreach (DataRowView point in points.DefaultView)
+            // un relevé à la fois : celui qui dure plus que l'intervalle ne croise pas le suivant sur les mêmes compteurs
+            lock (points)
             {
-                PointControleManagerBase manager = PointControleManagerFactory.GetManager(point);
-                if (manager != null)
-                    manager.ProcessNewEntries();
+                foreach (DataRowView point in points.DefaultView)
+                {
+                    PointControleManagerBase manager = PointControleManagerFactory.GetManager(point);
+                    if (manager != null)
+                        manager.ProcessNewEntries();
+                }
             }
         }, null, 0, AccesConfigurationManager.IntervalTimer);
         Console.WriteLine("Service Acces démarré : " + points.Rows.Count + " points de contrôle.");
