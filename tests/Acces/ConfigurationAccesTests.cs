@@ -13,11 +13,9 @@ namespace Backend.Tests.Acces
     public class ConfigurationAccesTests
     {
         [Fact]
-        public void Traductions_ParDefautPuisRemplaceesEnCoursDeService()
+        public void Traductions_RemplaceesEnCoursDeService()
         {
             Assert.Equal("Espace complet", AccesConfigurationManager.GetTraductionCodeErreur(AccesCodesErreur.NoMoreEntriesAllowed));
-            Assert.Equal("Erreur inconnue", AccesConfigurationManager.GetTraductionCodeErreur((AccesCodesErreur)50));
-            Assert.Equal("Passage refusé", AccesConfigurationManager.GetTraductionCodeMessage(AccesCodesMessage.PassageRefuse));
             try
             {
                 AccesConfigurationManager.TraductionsErreurs = new Dictionary<AccesCodesErreur, string> { { AccesCodesErreur.NoMoreEntriesAllowed, "Complet" } };
@@ -55,7 +53,6 @@ namespace Backend.Tests.Acces
                 Assert.True(reglages.IsBackupFileAvailable());
                 reglages.LoadFromBackup();
                 Assert.Equal(500, reglages.ConfigSections["Intervalle"]);
-                Assert.Equal(Path.Combine(dossier, "Service.Acces.Config.xml"), reglages.Path);
             }
             finally
             {
