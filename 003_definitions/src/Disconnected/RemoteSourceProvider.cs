@@ -19,6 +19,11 @@ namespace Mivirio.Object.Disconnected
 		#endregion Members
 		private RemoteSourceCollection remoteSources;
 
+		public RemoteSourceCollection RemoteSources
+		{
+			get { return remoteSources; }
+		}
+
 		public virtual IObjectSource FindForDomain(string domain)
 		{
 			return remoteSources[domain];

@@ -735,6 +735,8 @@ namespace Mivirio.Object.Query
 		{
 			get
 			{
+				if (path == null && text != "")
+					Parse();
 				return queryType;
 			}
 		}

@@ -703,6 +703,7 @@ namespace Mivirio.Object.Domain
 
 			cp.ReferencedAssemblies.Add(Assembly.Load("Mivirio.Relational").Location);
 			cp.ReferencedAssemblies.Add(Assembly.Load("Mivirio.Object").Location);
+			cp.ReferencedAssemblies.Add(typeof(XmlNode).Assembly.Location);
 
 			cp.TreatWarningsAsErrors = false;
 			cp.WarningLevel = 4;

@@ -18,7 +18,7 @@ namespace Mivirio.Object.Relational {
 	/// <summary>
 	/// Implementation of the IReferenceReader interface for a lookup tables.
 	/// </summary>
-	public class SingleLookupTableMapping : ISingleReferenceReader, IReferenceMappingStrategyProvider, IReferenceMappingStrategy {
+	public class SingleLookupTableMapping : IService, IReferenceMapping, ISingleReferenceReader, IReferenceMappingStrategyProvider, IReferenceMappingStrategy {
 		ReferenceData	referenceData;
 		ICollection		dataColumns;
 		string			tableName;
@@ -42,6 +42,10 @@ namespace Mivirio.Object.Relational {
 			ReferenceData.RegisterService(typeof(ISingleReferenceReader), this);
 			ReferenceData.RegisterService(typeof(IReferenceMappingStrategyProvider), this);
 			ReferenceData.RegisterService(typeof(IReferenceMappingStrategy), this);
+		}
+
+		public void Initialize() {
+			ReferenceData.RegisterService(typeof(IReferenceMapping), this);
 		}
 
 		/// <summary>
@@ -395,6 +399,8 @@ namespace Mivirio.Object.Relational {
 		/// <param name="targetForeignKey">The target foreign key of the lookup table.</param>
 		/// <param name="tableName">The name of the lookup table.</param>
 		public SingleLookupTableFactory(ReferenceData referenceData, string sourceForeignKey, string targetForeignKey, string tableName) : base(referenceData, sourceForeignKey, targetForeignKey, tableName) {
+			ReferenceData.RegisterService(typeof(IReferenceWriter), this);
+			ReferenceData.RegisterService(typeof(ISingleReferenceWriter), this);
 		}
 
 		/// <summary>

@@ -1,0 +1,47 @@
+using Backend.Tests.Apps4;
+using Mivirio.Data.Odbc;
+using Mivirio.Object.Disconnected;
+using Mivirio.Object.Domain;
+using Mivirio.Object.Relational;
+
+namespace Backend.Tests.ObjectRelational
+{
+    /// <summary>
+    /// Le domaine « ObjetRelationnel » (ObjetRelationnel.xml), sa source objet relationnelle sur MariaDB et ses contextes.
+    /// </summary>
+    internal static class Mappage
+    {
+        public const string Domaine = "ObjetRelationnel";
+
+        /// <summary>Vide les tables Or* et déclare le domaine (de nouveau s'il a été effacé du registre).</summary>
+        public static void Initialiser()
+        {
+            foreach (string table in new[] { "OrClient", "OrCommande", "OrEtiquette", "OrClientEtiquette", "OrClientFavori", "OrVoiture", "OrVelo", "OrTicket", "OrCompteur" })
+            {
+                Donnees.Scalar("DELETE FROM " + table);
+            }
+            CUtilTypeOID.Initialiser(new OdbcDataSourceBuilder(Donnees.ConnectionString));
+            if (ObjectDomain.Get(Domaine) == null)
+            {
+                ObjectDomain domaine = new ObjectDomain(null) { AssemblyName = "Backend.Tests", MapFileName = "Backend.Tests#ObjetRelationnel.xml", Name = Domaine };
+                domaine.RootDomain = domaine;
+            }
+        }
+
+        public static RelationalObjectSource Source(string pConnexion = null)
+        {
+            return new RelationalObjectSource
+            {
+                RelationalSource = new OdbcDataSourceBuilder(pConnexion ?? Donnees.ConnectionString).CreateRelationalSource(),
+                RootDomain = Domaine
+            };
+        }
+
+        public static ObjectContext Contexte()
+        {
+            RemoteSourceProvider fournisseur = new RemoteSourceProvider();
+            fournisseur.RemoteSources.Add(Source());
+            return new ObjectContext(fournisseur) { LocalStorage = new DataSetObjectStorage { RootDomain = Domaine } };
+        }
+    }
+}

@@ -1,0 +1,61 @@
+-- Tables du mappage des tests de l'objet-relationnel (ObjetRelationnel.xml), chargées par scripts/test.sh.
+CREATE TABLE IF NOT EXISTS OrClient (
+    OID varchar(36) NOT NULL PRIMARY KEY,
+    Nom varchar(50) NOT NULL,
+    Solde decimal(10,2) NULL,
+    Actif tinyint NULL,
+    Naissance datetime NULL,
+    Points int NULL,
+    Code varchar(20) NULL DEFAULT 'NOUVEAU'
+);
+CREATE TABLE IF NOT EXISTS OrCommande (
+    OID varchar(36) NOT NULL PRIMARY KEY,
+    Numero varchar(20) NOT NULL,
+    Montant double NOT NULL,
+    IdClient varchar(36) NULL
+);
+CREATE TABLE IF NOT EXISTS OrEtiquette (
+    OID varchar(36) NOT NULL PRIMARY KEY,
+    Libelle varchar(50) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS OrClientEtiquette (
+    IdClient varchar(36) NOT NULL,
+    IdEtiquette varchar(36) NOT NULL,
+    PRIMARY KEY (IdClient, IdEtiquette)
+);
+CREATE TABLE IF NOT EXISTS OrClientFavori (
+    IdClient varchar(36) NOT NULL PRIMARY KEY,
+    IdEtiquette varchar(36) NULL
+);
+CREATE TABLE IF NOT EXISTS OrVoiture (
+    OID varchar(36) NOT NULL PRIMARY KEY,
+    Marque varchar(50) NOT NULL,
+    Portes int NOT NULL
+);
+CREATE TABLE IF NOT EXISTS OrVelo (
+    OID varchar(36) NOT NULL PRIMARY KEY,
+    Marque varchar(50) NOT NULL,
+    Electrique tinyint NOT NULL
+);
+CREATE TABLE IF NOT EXISTS OrTicket (
+    Id int NOT NULL PRIMARY KEY,
+    Libelle varchar(50) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS OrCompteur (
+    Id int NOT NULL PRIMARY KEY,
+    Libelle varchar(50) NOT NULL
+);
+-- Séquences de SmartKeyFactory : ITSEQ_NEXT_VAL(@seqid, @ident_incr, @result OUT) loue un bloc de @ident_incr clés.
+CREATE TABLE IF NOT EXISTS ITSEQ (
+    seqid varchar(128) NOT NULL PRIMARY KEY,
+    nextval int NOT NULL
+);
+DROP PROCEDURE IF EXISTS ITSEQ_NEXT_VAL;
+DELIMITER //
+CREATE PROCEDURE ITSEQ_NEXT_VAL(IN seqid_ varchar(128), IN ident_incr int, OUT result int)
+BEGIN
+    INSERT INTO ITSEQ (seqid, nextval) VALUES (seqid_, 1) ON DUPLICATE KEY UPDATE nextval = nextval;
+    SELECT nextval INTO result FROM ITSEQ WHERE seqid = seqid_ FOR UPDATE;
+    UPDATE ITSEQ SET nextval = nextval + ident_incr WHERE seqid = seqid_;
+END //
+DELIMITER ;
