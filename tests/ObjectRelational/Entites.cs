@@ -68,13 +68,6 @@ namespace Backend.Tests.ObjectRelational
         protected abstract bool m_Electrique { get; set; }
     }
 
-    public abstract class OrTicket
-    {
-        public virtual string Libelle { get { return m_Libelle; } set { m_Libelle = value; } }
-
-        protected abstract string m_Libelle { get; set; }
-    }
-
     public abstract class OrCompteur
     {
         public virtual string Libelle { get { return m_Libelle; } set { m_Libelle = value; } }

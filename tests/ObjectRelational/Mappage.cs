@@ -16,7 +16,7 @@ namespace Backend.Tests.ObjectRelational
         /// <summary>Vide les tables Or* et déclare le domaine (de nouveau s'il a été effacé du registre).</summary>
         public static void Initialiser()
         {
-            foreach (string table in new[] { "OrClient", "OrCommande", "OrEtiquette", "OrClientEtiquette", "OrClientFavori", "OrVoiture", "OrVelo", "OrTicket", "OrCompteur" })
+            foreach (string table in new[] { "OrClient", "OrCommande", "OrEtiquette", "OrClientEtiquette", "OrClientFavori", "OrVoiture", "OrVelo", "OrCompteur" })
             {
                 Donnees.Scalar("DELETE FROM " + table);
             }
@@ -28,11 +28,21 @@ namespace Backend.Tests.ObjectRelational
             }
         }
 
+        /// <summary>OID n de la classe pClasse (suffixe lu par SuffixKeyManager).</summary>
+        public static string Oid(int n, string pClasse)
+        {
+            return "00000000-0000-0000-0000-" + n.ToString("D9") + pClasse;
+        }
+
+        /// <summary>
+        /// Source sur la base ; Option=2 (FOUND_ROWS) fait compter les lignes trouvées par UPDATE, même inchangées (une
+        /// entité touchée sans changement n'est pas une violation de concurrence de l'adaptateur).
+        /// </summary>
         public static RelationalObjectSource Source(string pConnexion = null)
         {
             return new RelationalObjectSource
             {
-                RelationalSource = new OdbcDataSourceBuilder(pConnexion ?? Donnees.ConnectionString).CreateRelationalSource(),
+                RelationalSource = new OdbcDataSourceBuilder((pConnexion ?? Donnees.ConnectionString) + "Option=2;").CreateRelationalSource(),
                 RootDomain = Domaine
             };
         }

@@ -37,25 +37,7 @@ CREATE TABLE IF NOT EXISTS OrVelo (
     Marque varchar(50) NOT NULL,
     Electrique tinyint NOT NULL
 );
-CREATE TABLE IF NOT EXISTS OrTicket (
-    Id int NOT NULL PRIMARY KEY,
-    Libelle varchar(50) NOT NULL
-);
 CREATE TABLE IF NOT EXISTS OrCompteur (
     Id int NOT NULL PRIMARY KEY,
     Libelle varchar(50) NOT NULL
 );
--- Séquences de SmartKeyFactory : ITSEQ_NEXT_VAL(@seqid, @ident_incr, @result OUT) loue un bloc de @ident_incr clés.
-CREATE TABLE IF NOT EXISTS ITSEQ (
-    seqid varchar(128) NOT NULL PRIMARY KEY,
-    nextval int NOT NULL
-);
-DROP PROCEDURE IF EXISTS ITSEQ_NEXT_VAL;
-DELIMITER //
-CREATE PROCEDURE ITSEQ_NEXT_VAL(IN seqid_ varchar(128), IN ident_incr int, OUT result int)
-BEGIN
-    INSERT INTO ITSEQ (seqid, nextval) VALUES (seqid_, 1) ON DUPLICATE KEY UPDATE nextval = nextval;
-    SELECT nextval INTO result FROM ITSEQ WHERE seqid = seqid_ FOR UPDATE;
-    UPDATE ITSEQ SET nextval = nextval + ident_incr WHERE seqid = seqid_;
-END //
-DELIMITER ;

@@ -232,6 +232,10 @@ namespace Mivirio.Object.Relational
             {
                 type = typeof (int);
             }
+            if (typeof (INullable).IsAssignableFrom(type))
+            {
+                type = type.GetProperty("Value").PropertyType;
+            }
             DataColumn dataColumn = new DataColumn(ColumnName, type);
             dataColumn.AllowDBNull = true;
             dataColumn.DefaultValue = DBNull.Value;

@@ -69,6 +69,7 @@ namespace Mivirio.Object.Relational {
 						new DataColumn(sourceForeignKey, source.GetMappingStrategy(MappingStrategyEnum.Remote2).KeyMappingStrategy.DataColumns[0].DataType),
 						new DataColumn(targetForeignKey, target.GetMappingStrategy(MappingStrategyEnum.Remote2).KeyMappingStrategy.DataColumns[0].DataType)
 					};
+					((DataColumn[]) dataColumns)[0].Unique = true;
 				}
 				return dataColumns;
 			}

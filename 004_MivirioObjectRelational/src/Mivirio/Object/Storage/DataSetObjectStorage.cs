@@ -322,9 +322,12 @@ namespace Mivirio.Object.Disconnected
 			return GetDataReader(new ObjectQuery(rootDomain.GetPath(type)), (object[]) null);
 		}
 
+		/// <summary>Lecteur sur les lignes de la requête évaluée localement.</summary>
 		public IDataReader GetDataReader(ObjectQuery query, params object[] args)
 		{
-			return store.ExecuteReader(RelationalQueryGenerator.GenerateQuery(MappingStrategyEnum.Local, query), RelationalQueryGenerator.GenerateArgs(args));
+			DataTable table = DataUtils.CreateCaseInsesitiveDataTable();
+			Fill(table, query, args);
+			return table.CreateDataReader();
 		}
 
 		public IDataReader GetDataReader(string query, params object[] args)

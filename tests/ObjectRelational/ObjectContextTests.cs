@@ -1,0 +1,114 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.Linq;
+using Backend.Tests.Apps4;
+using Mivirio.Object.Disconnected;
+using Mivirio.Object.Domain;
+using Xunit;
+
+namespace Backend.Tests.ObjectRelational
+{
+    /// <summary>
+    /// ObjectContext de Mivirio sur MariaDB : RemoteSourceProvider tenant la source relationnelle, DataSetObjectStorage en
+    /// stockage local ; lecture (Find, Collect, Fill, GetCount, GetReader, Preload) et enregistrement (Update).
+    /// </summary>
+    public class ObjectContextTests
+    {
+        private readonly ObjectContext _Contexte;
+
+        public ObjectContextTests()
+        {
+            Mappage.Initialiser();
+            _Contexte = Mappage.Contexte();
+            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde, Points) VALUES (?, 'Alice', 10.5, 3), (?, 'Bruno', NULL, 7)", Mappage.Oid(1, "201"), Mappage.Oid(2, "201"));
+            Donnees.Scalar("INSERT INTO OrCommande VALUES (?, 'A-1', 20, ?), (?, 'A-2', 30, ?), (?, 'B-1', 5, ?)",
+                Mappage.Oid(1, "202"), Mappage.Oid(1, "201"), Mappage.Oid(2, "202"), Mappage.Oid(1, "201"), Mappage.Oid(3, "202"), Mappage.Oid(2, "201"));
+        }
+
+        private static object Scalaire(string pSql, params object[] pValeurs)
+        {
+            return Donnees.Scalar(pSql, pValeurs);
+        }
+
+        [Fact]
+        public void Lecture_ChargeLeStockageLocal()
+        {
+            OrClient alice = (OrClient)_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201"));
+            ICollection commandes = _Contexte.Collect("OrCommande k, k.Client c where c.Nom = ?", "Alice");
+            DataTable table = new DataTable();
+            _Contexte.Fill(table, "OrClient c where c.Points > ?", 5);
+            long nombre = _Contexte.GetCount("OrCommande k where k.Montant > ?", 10);
+            string lu;
+            using (IDataReader lecteur = _Contexte.GetReader("OrClient c where c.Solde is null"))
+            {
+                lecteur.Read();
+                lu = lecteur["Nom"].ToString();
+            }
+            _Contexte.Preload("OrCommande k where k.Montant < ?", 10);
+            _Contexte.Disconnected = true;
+
+            Assert.Equal("Alice", alice.Nom);
+            Assert.Equal(new[] { "A-1", "A-2" }, commandes.Cast<OrCommande>().Select(k => k.Numero).OrderBy(n => n));
+            Assert.All(commandes.Cast<OrCommande>(), k => Assert.Same(alice, k.Client));
+            Assert.Equal("Bruno", table.Rows.Cast<DataRow>().Single()["Nom"]);
+            Assert.Equal(2L, nombre);
+            Assert.Equal("Bruno", lu);
+            Assert.Equal("B-1", ((OrCommande)_Contexte.Find(typeof(OrCommande), Mappage.Oid(3, "202"))).Numero);
+        }
+
+        [Fact]
+        public void Enregistrement_UneTransactionReessayee()
+        {
+            OrClient client = (OrClient)_Contexte.LocalStorage.Create(typeof(OrClient));
+            client.Nom = "Denise";
+            OrCommande commande = (OrCommande)_Contexte.LocalStorage.Create(typeof(OrCommande));
+            commande.Numero = "D-1";
+            commande.Montant = 12;
+            commande.Client = client;
+            int essais = 0;
+            UpdateEventHandler verrou = (s, e) =>
+            {
+                if (++essais == 1)
+                {
+                    throw new TransactionRetryException("verrou mortel", null);
+                }
+            };
+            EntityData donnees = ObjectDomain.Get(Mappage.Domaine).EntityInfos[typeof(OrCommande)];
+            donnees.Update += verrou;
+            try
+            {
+                _Contexte.Update();
+            }
+            finally
+            {
+                donnees.Update -= verrou;
+            }
+            commande.Montant = 15;
+            _Contexte.LocalStorage.Delete(_Contexte.Find(typeof(OrCommande), Mappage.Oid(3, "202")));
+            _Contexte.Update();
+
+            Assert.Equal(2, essais);
+            Assert.Equal("Denise", Scalaire("SELECT c.Nom FROM OrCommande k JOIN OrClient c ON c.OID = k.IdClient WHERE k.Numero = 'D-1'"));
+            Assert.Equal(15.0, Convert.ToDouble(Scalaire("SELECT Montant FROM OrCommande WHERE Numero = 'D-1'")));
+            Assert.Equal(0L, Convert.ToInt64(Scalaire("SELECT COUNT(*) FROM OrCommande WHERE Numero = 'B-1'")));
+        }
+
+        [Fact]
+        public void AnnulerEtVider_LeStockageLocal()
+        {
+            OrClient alice = (OrClient)_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201"));
+            alice.Nom = "Alicia";
+            ((OrClient)_Contexte.LocalStorage.Create(typeof(OrClient))).Nom = "Eve";
+            _Contexte.LocalStorage.Cancel();
+            _Contexte.Update();
+            string nom = alice.Nom;
+            _Contexte.LocalStorage.Clear();
+            _Contexte.Disconnected = true;
+
+            Assert.Equal("Alice", nom);
+            Assert.Equal("Alice,Bruno", Scalaire("SELECT GROUP_CONCAT(Nom ORDER BY Nom) FROM OrClient"));
+            Assert.Null(_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201")));
+        }
+    }
+}
