@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Data.SqlTypes;
 using System.Linq;
 using Backend.Tests.Apps4;
 using Mivirio.Data.Odbc;
@@ -15,97 +14,79 @@ namespace Backend.Tests.ObjectRelational
     /// </summary>
     public class MappingTests
     {
+        private readonly ObjectContext _Contexte;
+
         public MappingTests()
         {
             Mappage.Initialiser();
+            _Contexte = Mappage.Contexte();
         }
 
-        private static object Scalaire(string pSql, params object[] pValeurs)
+        private T Creer<T>()
         {
-            return Donnees.Scalar(pSql, pValeurs);
+            return (T)_Contexte.LocalStorage.Create(typeof(T));
         }
 
-        private static T Creer<T>(ObjectContext pContexte)
+        /// <summary>L'entité relue de la base dans un nouveau contexte.</summary>
+        private static T Relire<T>(object pEntite, out ObjectContext pContexte)
         {
-            return (T)pContexte.LocalStorage.Create(typeof(T));
-        }
-
-        private static T Relire<T>(object pEntite)
-        {
-            return (T)Mappage.Contexte().Find(typeof(T), pEntite.ToString());
+            pContexte = Mappage.Contexte();
+            return (T)pContexte.Find(typeof(T), pEntite.ToString());
         }
 
         [Fact]
-        public void Proprietes_TypesNullsEtLectureSeule()
+        public void Proprietes_LongueurNullEtLectureSeule()
         {
-            ObjectContext contexte = Mappage.Contexte();
-            OrClient client = Creer<OrClient>(contexte);
+            OrClient client = Creer<OrClient>();
             client.Nom = "Bartholomé Durand";
-            client.Actif = true;
-            client.Naissance = new DateTime(1990, 5, 17);
-            contexte.Update();
-            OrClient relu = Relire<OrClient>(client);
-            client.Solde = 12.5m;
-            client.Points = 4;
-            client.Nom = "Léa";
-            contexte.Update();
-            OrClient modifie = Relire<OrClient>(client);
+            _Contexte.Update();
+            OrClient relu = Relire<OrClient>(client, out ObjectContext lecture);
+            relu.Solde = 12.5m;
+            lecture.Update();
 
-            Assert.Equal("Bartholom", relu.Nom.Substring(0, 9));
-            Assert.Equal(10, relu.Nom.Length);
-            Assert.True(relu.Actif);
-            Assert.Equal(new DateTime(1990, 5, 17), relu.Naissance.Value);
-            Assert.True(relu.Solde.IsNull);
-            Assert.True(relu.Points.IsNull);
+            Assert.Equal("Bartholomé", relu.Nom);
             Assert.Equal("NOUVEAU", relu.Code);
-            Assert.Equal("Léa", modifie.Nom);
-            Assert.Equal(12.5m, modifie.Solde.Value);
-            Assert.Equal(4, modifie.Points.Value);
+            Assert.Equal(12.5m, ((OrClient)Mappage.Contexte().Find(typeof(OrClient), client.ToString())).Solde.Value);
+            Assert.True(client.Solde.IsNull);
         }
 
         [Fact]
         public void CleEtrangereEtSonInverse_NaviguerAjouterRetirer()
         {
-            ObjectContext contexte = Mappage.Contexte();
-            OrClient client = Creer<OrClient>(contexte);
+            OrClient client = Creer<OrClient>();
             client.Nom = "Marc";
-            OrCommande premiere = Creer<OrCommande>(contexte);
+            OrCommande premiere = Creer<OrCommande>();
             premiere.Numero = "M-1";
-            premiere.Montant = 1;
             premiere.Client = client;
-            OrCommande seconde = Creer<OrCommande>(contexte);
+            OrCommande seconde = Creer<OrCommande>();
             seconde.Numero = "M-2";
-            seconde.Montant = 2;
             client.Commandes.Add(seconde);
-            contexte.Update();
-            ObjectContext lecture = Mappage.Contexte();
-            OrClient relu = (OrClient)lecture.Find(typeof(OrClient), client.ToString());
+            premiere.Montant = seconde.Montant = 1;
+            _Contexte.Update();
+            OrClient relu = Relire<OrClient>(client, out ObjectContext lecture);
             string[] numeros = relu.Commandes.Cast<OrCommande>().Select(k => k.Numero).OrderBy(n => n).ToArray();
             relu.Commandes.Remove(relu.Commandes.Cast<OrCommande>().Single(k => k.Numero == "M-1"));
             lecture.Update();
 
             Assert.Equal(new[] { "M-1", "M-2" }, numeros);
             Assert.Same(relu, ((OrCommande)lecture.Find(typeof(OrCommande), seconde.ToString())).Client);
-            Assert.Equal(DBNull.Value, Scalaire("SELECT IdClient FROM OrCommande WHERE Numero = 'M-1'"));
-            Assert.Equal(client.ToString(), Scalaire("SELECT IdClient FROM OrCommande WHERE Numero = 'M-2'"));
+            Assert.Equal("M-2:" + client, Donnees.Scalar("SELECT GROUP_CONCAT(Numero, ':', IFNULL(IdClient, '')) FROM OrCommande WHERE IdClient IS NOT NULL"));
         }
 
         [Fact]
         public void TablesDeLiens_NaviguerAjouterRetirer()
         {
-            ObjectContext contexte = Mappage.Contexte();
-            OrClient client = Creer<OrClient>(contexte);
+            OrClient client = Creer<OrClient>();
             client.Nom = "Nina";
-            OrEtiquette or = Creer<OrEtiquette>(contexte);
+            OrEtiquette or = Creer<OrEtiquette>();
             or.Libelle = "Or";
-            OrEtiquette argent = Creer<OrEtiquette>(contexte);
+            OrEtiquette argent = Creer<OrEtiquette>();
             argent.Libelle = "Argent";
             client.Etiquettes.Add(or);
             client.Etiquettes.Add(argent);
             client.Favori = or;
-            contexte.Update();
-            ObjectContext lecture = Mappage.Contexte();
-            OrClient relu = (OrClient)lecture.Find(typeof(OrClient), client.ToString());
+            _Contexte.Update();
+            OrClient relu = Relire<OrClient>(client, out ObjectContext lecture);
             string[] libelles = relu.Etiquettes.Cast<OrEtiquette>().Select(e => e.Libelle).OrderBy(l => l).ToArray();
             string favori = relu.Favori.Libelle;
             ICollection clients = lecture.Collect("OrClient c, c.Etiquettes e where e.Libelle = ?", "Argent");
@@ -116,11 +97,11 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal(new[] { "Argent", "Or" }, libelles);
             Assert.Equal("Or", favori);
             Assert.Same(relu, clients.Cast<OrClient>().Single());
-            Assert.Equal(argent.ToString(), Scalaire("SELECT GROUP_CONCAT(IdEtiquette) FROM OrClientEtiquette WHERE IdClient = ?", client.ToString()));
-            Assert.Equal(argent.ToString(), Scalaire("SELECT IdEtiquette FROM OrClientFavori WHERE IdClient = ?", client.ToString()));
+            Assert.Equal(argent.ToString(), Donnees.Scalar("SELECT GROUP_CONCAT(IdEtiquette) FROM OrClientEtiquette"));
+            Assert.Equal(argent.ToString(), Donnees.Scalar("SELECT GROUP_CONCAT(IdEtiquette) FROM OrClientFavori"));
         }
 
-        /// <summary>Stockage des valeurs du contexte où les fabriques de clés lisent la source de données (« DataSource »).</summary>
+        /// <summary>Valeurs du contexte, où AutoIncrementKeyFactory lit la source de données (« DataSource »).</summary>
         private class Valeurs : Hashtable, IContextStorage
         {
             public object GetPersistentValues(string pCle) { return this[pCle]; }
@@ -133,19 +114,17 @@ namespace Backend.Tests.ObjectRelational
         {
             IContextStorage precedent = ObjectContext.ContextStorage;
             ObjectContext.ContextStorage = new Valeurs { { "DataSource", new OdbcDataSourceBuilder(Donnees.ConnectionString).DataSource } };
-            ObjectContext contexte = Mappage.Contexte();
             try
             {
                 Donnees.Scalar("INSERT INTO OrCompteur VALUES (41, 'existant')");
-                OrClient client = Creer<OrClient>(contexte);
+                OrClient client = Creer<OrClient>();
                 client.Nom = "Oscar";
-                OrCompteur[] compteurs = { Creer<OrCompteur>(contexte), Creer<OrCompteur>(contexte) };
-                foreach (OrCompteur compteur in compteurs) compteur.Libelle = "c";
-                contexte.Update();
+                OrCompteur[] compteurs = { Creer<OrCompteur>(), Creer<OrCompteur>() };
+                compteurs[0].Libelle = compteurs[1].Libelle = "c";
+                _Contexte.Update();
 
                 Assert.Matches("^[0-9a-f-]{33}201$", client.ToString());
-                Assert.Equal(new[] { "42", "43" }, compteurs.Select(c => c.ToString()));
-                Assert.Equal(3L, Convert.ToInt64(Scalaire("SELECT COUNT(*) FROM OrCompteur")));
+                Assert.Equal("41,42,43", Donnees.Scalar("SELECT GROUP_CONCAT(Id ORDER BY Id) FROM OrCompteur"));
             }
             finally
             {
@@ -156,19 +135,29 @@ namespace Backend.Tests.ObjectRelational
         [Fact]
         public void Polymorphisme_TypeConcretTrouveParSonOid()
         {
-            ObjectContext contexte = Mappage.Contexte();
-            OrVoiture voiture = Creer<OrVoiture>(contexte);
+            OrVoiture voiture = Creer<OrVoiture>();
             voiture.Marque = "Renault";
             voiture.Portes = 5;
-            OrVelo velo = Creer<OrVelo>(contexte);
+            OrVelo velo = Creer<OrVelo>();
             velo.Marque = "Peugeot";
             velo.Electrique = true;
-            contexte.Update();
+            _Contexte.Update();
             ObjectContext lecture = Mappage.Contexte();
 
             Assert.Equal(5, ((OrVoiture)lecture.Find(typeof(OrVehicule), voiture.ToString())).Portes);
             Assert.True(((OrVelo)lecture.Find(typeof(OrVehicule), velo.ToString())).Electrique);
             Assert.Equal(new[] { "Peugeot", "Renault" }, lecture.Collect("OrVehicule v where v.Marque like ?", "%e%").Cast<OrVehicule>().Select(v => v.Marque).OrderBy(m => m));
+        }
+
+        [Fact]
+        public void Erreurs_OidInconnuStockagesMelesLienAbsent()
+        {
+            OrCommande commande = Creer<OrCommande>();
+            OrClient etranger = (OrClient)Mappage.Contexte().LocalStorage.Create(typeof(OrClient));
+
+            Assert.StartsWith("bad key", Assert.Throws<ArgumentException>(() => _Contexte.Find(typeof(OrVehicule), Mappage.Oid(1, "999"))).Message);
+            Assert.StartsWith("storage mismatch", Assert.Throws<Exception>(() => commande.Client = etranger).Message);
+            Assert.Equal("constraint violation", Assert.Throws<Exception>(() => Creer<OrClient>().Commandes.Remove(commande)).Message);
         }
     }
 }

@@ -10,8 +10,8 @@ using Xunit;
 namespace Backend.Tests.ObjectRelational
 {
     /// <summary>
-    /// ObjectContext de Mivirio sur MariaDB : RemoteSourceProvider tenant la source relationnelle, DataSetObjectStorage en
-    /// stockage local ; lecture (Find, Collect, Fill, GetCount, GetReader, Preload) et enregistrement (Update).
+    /// ObjectContext de Mivirio sur MariaDB (RemoteSourceProvider tenant la source, DataSetObjectStorage en stockage local) :
+    /// lecture, enregistrement en une transaction, annulation.
     /// </summary>
     public class ObjectContextTests
     {
@@ -21,40 +21,35 @@ namespace Backend.Tests.ObjectRelational
         {
             Mappage.Initialiser();
             _Contexte = Mappage.Contexte();
-            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde, Points) VALUES (?, 'Alice', 10.5, 3), (?, 'Bruno', NULL, 7)", Mappage.Oid(1, "201"), Mappage.Oid(2, "201"));
-            Donnees.Scalar("INSERT INTO OrCommande VALUES (?, 'A-1', 20, ?), (?, 'A-2', 30, ?), (?, 'B-1', 5, ?)",
-                Mappage.Oid(1, "202"), Mappage.Oid(1, "201"), Mappage.Oid(2, "202"), Mappage.Oid(1, "201"), Mappage.Oid(3, "202"), Mappage.Oid(2, "201"));
+            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde) VALUES (?, 'Alice', 10.5), (?, 'Bruno', NULL)", Mappage.Oid(1, "201"), Mappage.Oid(2, "201"));
+            Donnees.Scalar("INSERT INTO OrCommande VALUES (?, 'A-1', 20, ?), (?, 'A-2', 30, ?), (?, 'B-1', 5, ?)", Mappage.Oid(1, "202"),
+                Mappage.Oid(1, "201"), Mappage.Oid(2, "202"), Mappage.Oid(1, "201"), Mappage.Oid(3, "202"), Mappage.Oid(2, "201"));
         }
 
-        private static object Scalaire(string pSql, params object[] pValeurs)
+        private object Trouver<T>(int n, string pClasse)
         {
-            return Donnees.Scalar(pSql, pValeurs);
+            return _Contexte.Find(typeof(T), Mappage.Oid(n, pClasse));
         }
 
         [Fact]
         public void Lecture_ChargeLeStockageLocal()
         {
-            OrClient alice = (OrClient)_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201"));
+            OrClient alice = (OrClient)Trouver<OrClient>(1, "201");
             ICollection commandes = _Contexte.Collect("OrCommande k, k.Client c where c.Nom = ?", "Alice");
             DataTable table = new DataTable();
-            _Contexte.Fill(table, "OrClient c where c.Points > ?", 5);
-            long nombre = _Contexte.GetCount("OrCommande k where k.Montant > ?", 10);
-            string lu;
-            using (IDataReader lecteur = _Contexte.GetReader("OrClient c where c.Solde is null"))
-            {
-                lecteur.Read();
-                lu = lecteur["Nom"].ToString();
-            }
+            _Contexte.Fill(table, "OrClient c where c.Solde > ?", 5);
+            IDataReader lecteur = _Contexte.GetReader("OrClient c where c.Solde is null");
+            lecteur.Read();
             _Contexte.Preload("OrCommande k where k.Montant < ?", 10);
             _Contexte.Disconnected = true;
 
             Assert.Equal("Alice", alice.Nom);
             Assert.Equal(new[] { "A-1", "A-2" }, commandes.Cast<OrCommande>().Select(k => k.Numero).OrderBy(n => n));
             Assert.All(commandes.Cast<OrCommande>(), k => Assert.Same(alice, k.Client));
-            Assert.Equal("Bruno", table.Rows.Cast<DataRow>().Single()["Nom"]);
-            Assert.Equal(2L, nombre);
-            Assert.Equal("Bruno", lu);
-            Assert.Equal("B-1", ((OrCommande)_Contexte.Find(typeof(OrCommande), Mappage.Oid(3, "202"))).Numero);
+            Assert.Equal("Alice", table.Rows.Cast<DataRow>().Single()["Nom"]);
+            Assert.Equal(2L, _Contexte.GetCount("OrCommande k where k.Montant > ?", 10));
+            Assert.Equal("Bruno", lecteur["Nom"]);
+            Assert.Equal("B-1", ((OrCommande)Trouver<OrCommande>(3, "202")).Numero);
         }
 
         [Fact]
@@ -69,10 +64,7 @@ namespace Backend.Tests.ObjectRelational
             int essais = 0;
             UpdateEventHandler verrou = (s, e) =>
             {
-                if (++essais == 1)
-                {
-                    throw new TransactionRetryException("verrou mortel", null);
-                }
+                if (++essais == 1) throw new TransactionRetryException("verrou mortel", null);
             };
             EntityData donnees = ObjectDomain.Get(Mappage.Domaine).EntityInfos[typeof(OrCommande)];
             donnees.Update += verrou;
@@ -85,19 +77,18 @@ namespace Backend.Tests.ObjectRelational
                 donnees.Update -= verrou;
             }
             commande.Montant = 15;
-            _Contexte.LocalStorage.Delete(_Contexte.Find(typeof(OrCommande), Mappage.Oid(3, "202")));
+            _Contexte.LocalStorage.Delete(Trouver<OrCommande>(3, "202"));
             _Contexte.Update();
 
             Assert.Equal(2, essais);
-            Assert.Equal("Denise", Scalaire("SELECT c.Nom FROM OrCommande k JOIN OrClient c ON c.OID = k.IdClient WHERE k.Numero = 'D-1'"));
-            Assert.Equal(15.0, Convert.ToDouble(Scalaire("SELECT Montant FROM OrCommande WHERE Numero = 'D-1'")));
-            Assert.Equal(0L, Convert.ToInt64(Scalaire("SELECT COUNT(*) FROM OrCommande WHERE Numero = 'B-1'")));
+            Assert.Equal("Denise:15", Donnees.Scalar("SELECT CONCAT(c.Nom, ':', k.Montant) FROM OrCommande k JOIN OrClient c ON c.OID = k.IdClient WHERE k.Numero = 'D-1'"));
+            Assert.Equal("A-1,A-2,D-1", Donnees.Scalar("SELECT GROUP_CONCAT(Numero ORDER BY Numero) FROM OrCommande"));
         }
 
         [Fact]
         public void AnnulerEtVider_LeStockageLocal()
         {
-            OrClient alice = (OrClient)_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201"));
+            OrClient alice = (OrClient)Trouver<OrClient>(1, "201");
             alice.Nom = "Alicia";
             ((OrClient)_Contexte.LocalStorage.Create(typeof(OrClient))).Nom = "Eve";
             _Contexte.LocalStorage.Cancel();
@@ -107,8 +98,8 @@ namespace Backend.Tests.ObjectRelational
             _Contexte.Disconnected = true;
 
             Assert.Equal("Alice", nom);
-            Assert.Equal("Alice,Bruno", Scalaire("SELECT GROUP_CONCAT(Nom ORDER BY Nom) FROM OrClient"));
-            Assert.Null(_Contexte.Find(typeof(OrClient), Mappage.Oid(1, "201")));
+            Assert.Equal("Alice,Bruno", Donnees.Scalar("SELECT GROUP_CONCAT(Nom ORDER BY Nom) FROM OrClient"));
+            Assert.Null(Trouver<OrClient>(1, "201"));
         }
     }
 }

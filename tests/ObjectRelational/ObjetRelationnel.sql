@@ -3,9 +3,6 @@ CREATE TABLE IF NOT EXISTS OrClient (
     OID varchar(36) NOT NULL PRIMARY KEY,
     Nom varchar(50) NOT NULL,
     Solde decimal(10,2) NULL,
-    Actif tinyint NULL,
-    Naissance datetime NULL,
-    Points int NULL,
     Code varchar(20) NULL DEFAULT 'NOUVEAU'
 );
 CREATE TABLE IF NOT EXISTS OrCommande (

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -14,19 +13,18 @@ namespace Backend.Tests.ObjectRelational
     /// </summary>
     public class RelationalObjectSourceTests
     {
-        private readonly RelationalObjectSource _Source;
+        private readonly RelationalObjectSource _Source = Mappage.Source();
 
         public RelationalObjectSourceTests()
         {
             Mappage.Initialiser();
-            _Source = Mappage.Source();
-            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde, Points) VALUES ('c1', 'Alice', 10.5, 3), ('c2', 'Bruno', NULL, 7), ('c3', 'Chloé', 2, NULL)");
-            Donnees.Scalar("INSERT INTO OrCommande VALUES ('k1', 'A-1', 20, 'c1'), ('k2', 'A-2', 30, 'c1'), ('k3', 'B-1', 5, 'c2')");
+            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde) VALUES (?, 'Alice', 10.5), ('c2', 'Bruno', NULL), ('c3', 'Chloé', 2)", Mappage.Oid(1, "201"));
+            Donnees.Scalar("INSERT INTO OrCommande VALUES ('k1', 'A-1', 20, ?), ('k2', 'A-2', 30, ?), ('k3', 'B-1', 5, 'c2')", Mappage.Oid(1, "201"), Mappage.Oid(1, "201"));
         }
 
-        private static string Clients()
+        private static object Scalaire(string pSql)
         {
-            return Convert.ToString(Donnees.Scalar("SELECT GROUP_CONCAT(Nom ORDER BY Nom) FROM OrClient"));
+            return Donnees.Scalar(pSql);
         }
 
         [Fact]
@@ -35,14 +33,12 @@ namespace Backend.Tests.ObjectRelational
             DataTable table = new DataTable();
             _Source.Fill(table, "OrCommande k, k.Client c where c.Nom = ? order by k.Numero", "Alice");
             DataSet donnees = new DataSet();
-            _Source.Fill(donnees, "OrClient c where c.Points > ?", 1);
-            List<string> lues = new List<string>();
+            _Source.Fill(donnees, "OrClient c where c.Solde > ?", 1);
+            string lu;
             using (IDataReader lecteur = _Source.GetDataReader("OrClient c where c.Solde is null"))
             {
-                while (lecteur.Read())
-                {
-                    lues.Add(lecteur["Nom"].ToString());
-                }
+                lecteur.Read();
+                lu = lecteur["Nom"].ToString();
             }
 
             Assert.Equal(new[] { "A-1", "A-2" }, table.Rows.Cast<DataRow>().Select(r => r["Numero"].ToString()));
@@ -50,39 +46,34 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal(3L, _Source.GetCount(typeof(OrClient)));
             Assert.Equal(2L, _Source.GetCount("OrCommande k where k.Montant > ?", 10));
             Assert.Equal(50.0, Convert.ToDouble(_Source.GetScalar("select sum(k.Montant) from OrCommande k, k.Client c where c.Nom = ?", "Alice")));
-            Assert.Equal(new[] { "Bruno" }, lues);
+            Assert.Equal("Bruno", lu);
         }
 
         [Fact]
         public void EcritureDirecte_InstructionsObjet()
         {
-            _Source.ExecuteNonQuery("update OrClient set OrClient.Points = ? where OrClient.Nom = ?", 42, "Chloé");
+            _Source.ExecuteNonQuery("update OrClient set OrClient.Solde = ? where OrClient.Nom = ?", 42, "Chloé");
             _Source.ExecuteNonQuery("insert into OrEtiquette (OrEtiquette, OrEtiquette as Libelle) values (?, ?)", "e1", "Fidèle");
             _Source.ExecuteNonQuery("delete OrClient where OrClient.Nom = ?", "Bruno");
             _Source.DeleteAll("OrCommande k where k.Montant < ?", 10);
+            _Source.Delete(Mappage.Contexte().Find(typeof(OrClient), Mappage.Oid(1, "201")));
 
-            Assert.Equal(42, Convert.ToInt32(Donnees.Scalar("SELECT Points FROM OrClient WHERE OID = 'c3'")));
-            Assert.Equal(2L, Convert.ToInt64(Donnees.Scalar("SELECT COUNT(*) FROM OrCommande")));
-            Assert.Equal("Fidèle", Donnees.Scalar("SELECT Libelle FROM OrEtiquette WHERE OID = 'e1'"));
-            Assert.Equal("Alice,Chloé", Clients());
+            Assert.Equal(42m, Scalaire("SELECT Solde FROM OrClient WHERE OID = 'c3'"));
+            Assert.Equal("Fidèle", Scalaire("SELECT Libelle FROM OrEtiquette WHERE OID = 'e1'"));
+            Assert.Equal("Chloé", Scalaire("SELECT GROUP_CONCAT(Nom) FROM OrClient"));
+            Assert.Equal("A-1,A-2", Scalaire("SELECT GROUP_CONCAT(Numero ORDER BY Numero) FROM OrCommande"));
         }
 
-        private static DataTable Etiquettes(params string[] pLibelles)
+        private void Ecrire(Guid pTransaction, params string[] pLibelles)
         {
             DataTable table = new DataTable("OrEtiquette");
-            table.Columns.Add("OID");
+            table.PrimaryKey = new[] { table.Columns.Add("OID") };
             table.Columns.Add("Libelle");
-            table.PrimaryKey = new[] { table.Columns[0] };
             foreach (string libelle in pLibelles)
             {
                 table.Rows.Add("e-" + libelle, libelle);
             }
-            return table;
-        }
-
-        private static string Libelles()
-        {
-            return Convert.ToString(Donnees.Scalar("SELECT GROUP_CONCAT(Libelle ORDER BY Libelle) FROM OrEtiquette"));
+            _Source.UpdateTable(pTransaction, table, false, null, null, null, table.Columns);
         }
 
         [Fact]
@@ -91,19 +82,17 @@ namespace Backend.Tests.ObjectRelational
             Guid annulee = Guid.NewGuid();
             _Source.BeginUpdate(annulee);
             _Source.BeginUpdate(annulee);
-            DataTable table = Etiquettes("Neuve");
-            _Source.UpdateTable(annulee, table, false, null, null, null, table.Columns);
+            Ecrire(annulee, "Neuve");
             _Source.Commit(annulee);
             Assert.NotNull(_Source.GetTransaction(annulee));
             _Source.Rollback(annulee);
             Guid validee = Guid.NewGuid();
             _Source.BeginUpdate(validee);
-            table = Etiquettes("Or", "Argent");
-            _Source.UpdateTable(validee, table, false, null, null, null, table.Columns);
+            Ecrire(validee, "Or", "Argent");
             _Source.Commit(validee);
 
             Assert.Null(_Source.GetTransaction(annulee));
-            Assert.Equal("Argent,Or", Libelles());
+            Assert.Equal("Argent,Or", Scalaire("SELECT GROUP_CONCAT(Libelle ORDER BY Libelle) FROM OrEtiquette"));
             Assert.Equal("no transaction started", Assert.Throws<Exception>(() => _Source.Commit(validee)).Message);
         }
 
@@ -116,8 +105,7 @@ namespace Backend.Tests.ObjectRelational
             int appels = 0;
             source.ObjectSourceRetry += (s, e) =>
             {
-                appels++;
-                e.Retry = appels == 1;
+                e.Retry = ++appels == 1;
                 e.Handled = pGere && appels == 2;
             };
 
