@@ -57,7 +57,7 @@ namespace Backend.Tests.Acces
             Comptages(15, 4);
             // remplacés : Bienvenue (deux lignes), porte erronée (deux lignes, écrites sous Windows), plus d'entrée
             File.WriteAllText(Path.Combine(Dossier, "Service.Acces.exe.config"), "<configuration><appSettings>"
-                + "<add key='AccesChaineConnectionNorvatro' value=\"" + Donnees.ConnectionString + "InitStmt=SET sql_mode='MSSQL';\" />"
+                + "<add key='AccesChaineConnectionNorvatro' value=\"" + Donnees.ConnectionString + "Option=2;InitStmt=SET sql_mode='MSSQL';\" />"
                 + "<add key='AccesUseGCM' value='true' /><add key='AccesIntervalTimer' value='500' /><add key='RecordTrace' value='true' /><add key='Ax500TimeRed' value='100' />"
                 + "<add key='AccesTraductionsCodesMessage' value='1¤Bienvenue&#10;au concert' />"
                 + "<add key='AccesTraductionsCodesErreur' value='16¤Mauvaise porte&#13;&#10;voir l&apos;accueil|4¤Déjà entré' /></appSettings></configuration>");

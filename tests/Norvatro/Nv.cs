@@ -13,7 +13,7 @@ namespace Backend.Tests.Norvatro
     /// </summary>
     internal static class Nv
     {
-        public static readonly string ConnectionString = Donnees.ConnectionString + "InitStmt=SET sql_mode='MSSQL';";
+        public static readonly string ConnectionString = Donnees.ConnectionString + "Option=2;InitStmt=SET sql_mode='MSSQL';";
 
         public static NamedConnection Connexion()
         {

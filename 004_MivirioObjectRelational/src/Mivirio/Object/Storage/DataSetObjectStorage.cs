@@ -322,12 +322,9 @@ namespace Mivirio.Object.Disconnected
 			return GetDataReader(new ObjectQuery(rootDomain.GetPath(type)), (object[]) null);
 		}
 
-		/// <summary>Lecteur sur les lignes de la requête évaluée localement.</summary>
 		public IDataReader GetDataReader(ObjectQuery query, params object[] args)
 		{
-			DataTable table = DataUtils.CreateCaseInsesitiveDataTable();
-			Fill(table, query, args);
-			return table.CreateDataReader();
+			return store.ExecuteReader(RelationalQueryGenerator.GenerateQuery(MappingStrategyEnum.Local, query), RelationalQueryGenerator.GenerateArgs(args));
 		}
 
 		public IDataReader GetDataReader(string query, params object[] args)
