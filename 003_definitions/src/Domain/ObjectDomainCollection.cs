@@ -12,6 +12,8 @@ namespace Mivirio.Object.Domain
 
 		public ObjectDomain Get(string name)
 		{
+			if (ObjectDomain.Get(name) == null)
+				System.Configuration.ConfigurationManager.GetSection("objectDomains");
 			return ObjectDomain.Get(name);
 		}
 

@@ -57,6 +57,8 @@ namespace Mivirio.Object.Query
 		{
 			this._domain = domain;
 			Text = text;
+			if (text != "")
+				Parse();
 		}
 
 		public ObjectQuery(ObjectPath path)
@@ -341,7 +343,7 @@ namespace Mivirio.Object.Query
 					alInsertFields.Add(new ExpressionName(value, alias) );
 				}
 				else
-					alInsertFields.Add(new ExpressionName("", value) );
+					alInsertFields.Add(new ExpressionName(modificationEntity, value) );
 			}
 			while(scanner.Token==ScannerToken.Comma);
 
@@ -427,7 +429,7 @@ namespace Mivirio.Object.Query
 			{
 				expOQL =  scanner.GetString(scanner.Pos, scanner.Text.Length-scanner.Pos-1);
 			}
-			else
+			else if (scanner.Token != ScannerToken.End)
 				expOQL = modificationEntity + " " + scanner.GetString() + " " + scanner.GetString(scanner.Pos, Math.Max( scanner.Text.Length-scanner.Pos-1, 0));
 
 			path = _domain.ParsePath(expOQL);
@@ -457,7 +459,7 @@ namespace Mivirio.Object.Query
 			{
 				expOQL =  scanner.GetString(scanner.Pos, scanner.Text.Length-scanner.Pos-1);
 			}
-			else
+			else if (scanner.Token != ScannerToken.End)
 				expOQL = modificationEntity + " " + scanner.GetString() + " " + scanner.GetString(scanner.Pos, Math.Max( scanner.Text.Length-scanner.Pos-1, 0));
 
 			path = _domain.ParsePath(expOQL);

@@ -162,7 +162,7 @@ namespace Mivirio.Object.Relational
 
         public ExpressionNode GetRelationalExpression(string correlation, string value, string alias)
         {
-            return new ExpressionName(correlation, value);
+            return new ExpressionName(correlation, foreignKey);
         }
 
         #endregion

@@ -297,6 +297,7 @@ namespace Mivirio.Relational.SqlDriver
 				results = new ArrayList(); 
 				foreach(DeleteQuery q in d.InnerQueries)
 				{
+					paramCount = 0;
 					EvaluateDelete(q); 
 				}
 			}
@@ -349,6 +350,7 @@ namespace Mivirio.Relational.SqlDriver
 				results = new ArrayList(); 
 				foreach(UpdateQuery q in u.InnerQueries)
 				{
+					paramCount = 0;
 					EvaluateUpdate(q); 
 				}
 			}

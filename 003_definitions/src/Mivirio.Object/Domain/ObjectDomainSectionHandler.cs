@@ -15,7 +15,10 @@ namespace Mivirio.Object.Domain
 		{
 			foreach (XmlNode nodeDomain in section.SelectNodes("*"))
 			{
+				if (Domain.ObjectDomain.Get(nodeDomain.LocalName) != null)
+					continue;
 				Domain.ObjectDomain dbd = new Domain.ObjectDomain( null);
+				dbd.RootDomain = dbd;
 
 				dbd.Name = nodeDomain.LocalName;
 

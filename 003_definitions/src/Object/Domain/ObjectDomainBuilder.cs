@@ -208,7 +208,7 @@ namespace Mivirio.Object.Domain
 				}
 				XmlNode abstractNode = metadata.SelectSingleNode("typing:entity/@abstract", nsmgr);
 				if (abstractNode != null && abstractNode.Value.ToLower() == "true")
-					codeClass.Attributes |= MemberAttributes.Abstract;
+					codeClass.TypeAttributes |= TypeAttributes.Abstract;
 			}
 
 

@@ -62,6 +62,8 @@ namespace Mivirio.Object.Relational
 			bool first = true;
 			foreach(EntityData ed in allChilds)
 			{
+				if (ed.IsAbstract)
+					continue;
 				toReturn.AddRange(generateQueryUpdate(mappingKind, query, ed, first));
 				first = false;
 			}
@@ -112,7 +114,7 @@ namespace Mivirio.Object.Relational
 				}
 				else if (ed.ReferenceInfos.Contains(seLeft.Value))
 				{
-					ReferenceData rd = ed.ReferenceInfos[enExpandedLeft.Value];
+					ReferenceData rd = ed.ReferenceInfos[seLeft.Value];
 
 					if(rd.IsSingleReference)
 					{
@@ -175,13 +177,15 @@ namespace Mivirio.Object.Relational
 							if(se.SetExpressionMode == SetExpressionModes.MinusSet)
 								updateQueryType = UpdateQuery.UpdateQueryTypes.SUBSTRACT;
 
-							newSe.SetExpressionName.Qualifier = rd.InverseRole;
+							MultipleReferenceMapping linkMapping = refMapStrategy as MultipleReferenceMapping;
+							newSe.SetExpressionName.Qualifier = linkMapping != null ? linkMapping.SourceForeignKey : rd.InverseRole;
+							if (linkMapping != null)
+								newSe.SetExpressionName.Value = linkMapping.TargetForeignKey;
 
 							mProvider = (IEntityMappingStrategyProvider) rd.TargetData.GetService(typeof(IEntityMappingStrategyProvider));
 							entityMappingStrategy = mProvider.GetMappingStrategy(mappingKind);
 							ScanQuery properInstances = (ScanQuery) entityMappingStrategy.ProperInstancesQuery;
-							rquery = new UpdateQuery(seRightExpanded.Qualifier, new SetExpression[] { inheritanceSE, newSe }, updateQueryType, ropRef);
-							appendUpdate.Add(rquery);
+							appendUpdate.Add(new UpdateQuery(seRightExpanded.Qualifier, new SetExpression[] { inheritanceSE, newSe }, updateQueryType, ropRef));
 						}
 					}
 				}
@@ -254,6 +258,8 @@ namespace Mivirio.Object.Relational
 			bool first = true;
 			foreach(EntityData ed in allChilds)
 			{
+				if (ed.IsAbstract)
+					continue;
 				toReturn.Add(generateQueryDelete(mappingKind, query, ed, first));
 				first = false;
 			}
@@ -271,7 +277,7 @@ namespace Mivirio.Object.Relational
 			mProvider = (IEntityMappingStrategyProvider) ed.GetService(
 				typeof(IEntityMappingStrategyProvider));
 			entityMappingStrategy = mProvider.GetMappingStrategy(mappingKind);
-			ExpressionName oidColumn = entityMappingStrategy.KeyMappingStrategy.GetOidExpression(properInstances.SourceName);
+			ExpressionName oidColumn = entityMappingStrategy.KeyMappingStrategy.GetOidExpression(query.ModificationEntity);
 
 			return new DeleteQuery(properInstances.SourceName,
 				rop,

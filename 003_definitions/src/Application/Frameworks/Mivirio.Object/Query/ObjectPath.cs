@@ -389,7 +389,7 @@ namespace Mivirio.Object.Query {
 
 			if (scanner.Token == ScannerToken.Dot) {
 				scanner.Scan();
-				return ParseRefPath(scanner, current, id1, false, addToExcludedList);
+				return ParseRefPath(scanner, current, id1, isOuterJoin, addToExcludedList);
 			} else if (scanner.Token == ScannerToken.LeftBracket) {
 				scanner.Scan();
 				return ParseListPath(scanner, current, id1, addToExcludedList);
