@@ -35,4 +35,14 @@ namespace NvEntites
     public abstract class NvTable : Norvatro.NorvatroTables
     {
     }
+
+    /// <summary>
+    /// Numéro (table NvNumero), clé donnée par AutoIncrementKeyFactory.
+    /// </summary>
+    public abstract class NvNumero
+    {
+        public virtual string Libelle { get { return m_Libelle; } set { m_Libelle = value; } }
+
+        protected abstract string m_Libelle { get; set; }
+    }
 }

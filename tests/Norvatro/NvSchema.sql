@@ -29,3 +29,8 @@ CREATE TABLE NvNote (
     Texte varchar(50) NOT NULL
 );
 INSERT INTO NvNote VALUES ('00000000-0000-0000-0001-000000000904', 'Note du fichier');
+CREATE TABLE NvNumero (
+    Id int NOT NULL PRIMARY KEY,
+    Libelle varchar(50) NOT NULL
+);
+INSERT INTO NvNumero VALUES (41, 'existant');

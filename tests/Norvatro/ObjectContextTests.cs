@@ -166,5 +166,17 @@ namespace Backend.Tests.Norvatro
             Assert.Equal(new[] { "nv-testeur", "l'éditeur", "Paris" }, new[] { modifie.CreePar, modifie.ModifiePar, modifie.Ville });
             Assert.True(modifie.ModifieLe >= modifie.CreeLe);
         }
+
+        [Fact]
+        public void CleAutoIncrementee_LueSurLaSourceDeDonneesDuContexte()
+        {
+            NvNumero numero = (NvNumero)ObjectContext.Current.LocalStorage.Create(typeof(NvNumero));
+            numero.Libelle = "nouveau";
+            ObjectContext.Current.Update();
+
+            Assert.Equal("42", numero.ToString());
+            Assert.Equal("nouveau", Donnees.Scalar("SELECT Libelle FROM NvNumero WHERE Id = 42"));
+            Donnees.Scalar("DELETE FROM NvNumero WHERE Id = 42");
+        }
     }
 }

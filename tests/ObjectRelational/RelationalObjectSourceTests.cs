@@ -53,7 +53,7 @@ namespace Backend.Tests.ObjectRelational
         public void EcritureDirecte_InstructionsObjet()
         {
             _Source.ExecuteNonQuery("update OrClient set OrClient.Solde = ? where OrClient.Nom = ?", 42, "Chloé");
-            _Source.ExecuteNonQuery("insert into OrEtiquette (OrEtiquette, OrEtiquette as Libelle) values (?, ?)", "e1", "Fidèle");
+            _Source.ExecuteNonQuery("insert into OrEtiquette (OID, Libelle) values (?, ?)", "e1", "Fidèle");
             _Source.ExecuteNonQuery("delete OrClient where OrClient.Nom = ?", "Bruno");
             _Source.DeleteAll("OrCommande k where k.Montant < ?", 10);
             _Source.Delete(Mappage.Contexte().Find(typeof(OrClient), Mappage.Oid(1, "201")));

@@ -123,6 +123,7 @@ namespace Norvatro
             {
                 storage.DataSourceBuilderType = namedConnection.DataSourceBuilderType;
                 storage.ConnectionString = namedConnection.ConnectionString;
+                storage.SetPersistentValues("DataSource", namedConnection.DataSourceBuilder.DataSource);
 
                 CUtilTypeOID.Initialiser(namedConnection.DataSourceBuilder);
             }
