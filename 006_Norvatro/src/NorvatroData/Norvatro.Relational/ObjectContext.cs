@@ -123,9 +123,10 @@ namespace Norvatro
             {
                 storage.DataSourceBuilderType = namedConnection.DataSourceBuilderType;
                 storage.ConnectionString = namedConnection.ConnectionString;
-                storage.SetPersistentValues("DataSource", namedConnection.DataSourceBuilder.DataSource);
+                IDataSourceBuilder builder = namedConnection.DataSourceBuilder;
+                storage.SetPersistentValues("DataSource", builder.DataSource);
 
-                CUtilTypeOID.Initialiser(namedConnection.DataSourceBuilder);
+                CUtilTypeOID.Initialiser(builder);
             }
             else if (storage != null)
             {
