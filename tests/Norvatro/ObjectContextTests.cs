@@ -144,7 +144,7 @@ namespace Backend.Tests.Norvatro
             ObjectContext.Current.AsyncUpdate(() => fini.Set());
 
             Assert.True(fini.WaitOne(TimeSpan.FromSeconds(20)));
-            Assert.Equal("Durand", Donnees.Scalar("SELECT Nom FROM NvClient"));
+            Assert.Equal("Durand:nv-testeur:nv-testeur", Donnees.Scalar("SELECT CONCAT_WS(':', Nom, CreePar, ModifiePar) FROM NvClient"));
         }
 
         [Fact]

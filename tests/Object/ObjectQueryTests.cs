@@ -144,6 +144,26 @@ namespace Backend.Tests.Object
             Assert.Equal("x", Objets.Correlations(Objets.Entite("ObjetLivre").GetPath("x")));
         }
 
+        [Fact]
+        public void Where_DomaineDeclareSansRacine_EstSaPropreRacine()
+        {
+            ObjectDomain domaine = new ObjectDomain(null);
+            domaine.Name = "ObjetSansRacine";
+            domaine.AssemblyName = "Backend.Tests";
+            domaine.MapFileName = "Backend.Tests#ObjetLivres.xml";
+            try
+            {
+                ObjectQuery requete = domaine.ParseQuery("ObjetLivre l where l.Pages > ?");
+
+                Assert.IsType<FilterPath>(requete.Path);
+                Assert.Equal("l", Objets.Correlations(requete.Path));
+            }
+            finally
+            {
+                domaine.Name = null;
+            }
+        }
+
         [Theory]
         [InlineData("ObjetInconnu i", "entity info not found for type ObjetInconnu")]
         [InlineData("ObjetLivre l where Pages > 3", "Illegal use of unqualified name Pages: all names should be qualified")]

@@ -117,12 +117,12 @@ namespace Backend.Tests.Object
         [Fact]
         public void Update_ProprieteEtCleEtrangere()
         {
-            Assert.Equal("update `ObjetLivre` set `NbPages` = {0}, `IdAuteur` = {1} where `ObjetLivre`.OID in ( select `subreq`.OID from ( select *  from ObjetLivre `ObjetLivre` where `ObjetLivre`.Titre = {2} ) `subreq` )",
-                Objets.MySql("update ObjetLivre set ObjetLivre.Pages = ?, ObjetLivre.Auteur = ? where ObjetLivre.Titre = ?"));
+            Assert.Equal("update `ObjetLivre` set `NbPages` = NbPages + {0}, `IdAuteur` = {1} where `ObjetLivre`.OID in ( select `subreq`.OID from ( select *  from ObjetLivre `ObjetLivre` where `ObjetLivre`.Titre = {2} ) `subreq` )",
+                Objets.MySql("update ObjetLivre set ObjetLivre.Pages = ObjetLivre.Pages + ?, ObjetLivre.Auteur = ? where ObjetLivre.Titre = ?"));
 
-            Executer("update ObjetLivre set ObjetLivre.Pages = ?, ObjetLivre.Auteur = ? where ObjetLivre.Titre = ?", 700, Hugo, "Germinal");
+            Executer("update ObjetLivre set ObjetLivre.Pages = ObjetLivre.Pages + ?, ObjetLivre.Auteur = ? where ObjetLivre.Titre = ?", 11, Hugo, "Germinal");
 
-            Assert.Equal("700:" + Hugo, Valeurs("SELECT CONCAT(NbPages, ':', IdAuteur) FROM ObjetLivre WHERE OID = '" + Germinal + "'"));
+            Assert.Equal("611:" + Hugo, Valeurs("SELECT CONCAT(NbPages, ':', IdAuteur) FROM ObjetLivre WHERE OID = '" + Germinal + "'"));
         }
 
         [Fact]

@@ -48,6 +48,10 @@ namespace Backend.Tests.ObjectRelational
             Assert.All(commandes.Cast<OrCommande>(), k => Assert.Same(alice, k.Client));
             Assert.Equal("Alice", table.Rows.Cast<DataRow>().Single()["Nom"]);
             Assert.Equal(2L, _Contexte.GetCount("OrCommande k where k.Montant > ?", 10));
+            DataTable jointure = new DataTable();
+            _Contexte.Fill(jointure, "OrCommande k, k.Client c where c.Nom = ?", "Alice");
+            Assert.Equal(2, jointure.Rows.Count);
+            Assert.Equal(2L, _Contexte.GetCount("OrCommande k, k.Client c where c.Nom = ?", "Alice"));
             Assert.Equal("Bruno", lecteur["Nom"]);
             Assert.Equal("B-1", ((OrCommande)Trouver<OrCommande>(3, "202")).Numero);
         }

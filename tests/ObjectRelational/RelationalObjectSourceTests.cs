@@ -45,6 +45,7 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal(2, donnees.Tables[0].Rows.Count);
             Assert.Equal(3L, _Source.GetCount(typeof(OrClient)));
             Assert.Equal(2L, _Source.GetCount("OrCommande k where k.Montant > ?", 10));
+            Assert.Equal(2L, _Source.GetCount("OrCommande k, k.Client c where c.Nom = ?", "Alice"));
             Assert.Equal(50.0, Convert.ToDouble(_Source.GetScalar("select sum(k.Montant) from OrCommande k, k.Client c where c.Nom = ?", "Alice")));
             Assert.Equal("Bruno", lu);
         }

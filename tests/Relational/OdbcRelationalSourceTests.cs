@@ -230,7 +230,7 @@ namespace Backend.Tests.Relational
 
             Assert.Equal(new[]
             {
-                "Count", "OdbcCommand", "select count(*) from (SELECT CleNorverex,IdManifestation,LibelleSeance from Representation `r` where `r`.IdManifestation = ?) C (@p1 = '201')",
+                "Count", "OdbcCommand", "select count(*) from (SELECT 1 from Representation `r` where `r`.IdManifestation = ?) C (@p1 = '201')",
                 "Delete", "OdbcCommand", "delete `m` from Manifestation `m` where `m`.IdManifestation = ? (@p1 = '299')"
             }, evenements);
         }

@@ -274,7 +274,7 @@ namespace Mivirio.Relational.SqlDriver
             paramCount = 0; 
 			results = new ArrayList() ; 
             string[] result;
-            Evaluate(SqlMode.Select, query, null, null, long.MaxValue, "", null, null, out result);
+            Evaluate(SqlMode.Select, query, query.Distinct ? null : new ArrayList(), null, long.MaxValue, "", null, null, out result); // rows only: a join's columns may share a name
             return "select count(*) from (" + result[0] + ") C";
 		}
 

@@ -845,7 +845,8 @@ namespace Mivirio.Relational
 
 							if (String.IsNullOrEmpty(columnName))
 							{
-								thisDataColumn.ColumnName = en.Value;
+								if (!columns.Contains(en.Value)) // a later column whose short name is taken keeps its qualified name
+									thisDataColumn.ColumnName = en.Value;
 							}
 							else
 							{

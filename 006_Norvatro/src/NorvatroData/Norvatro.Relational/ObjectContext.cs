@@ -1026,7 +1026,13 @@ namespace Norvatro
         /// </summary>
         public void AsyncUpdate(System.Threading.ThreadStart callBack) {
             HoldDispose(); //Comme rien n'est à attendre (puisque c'est Async), on Dispose this ici s'il en reste un à faire
-            internalMethodCall IMC = new internalMethodCall(this.updateInternal);
+            System.Security.Principal.IPrincipal principal = Thread.CurrentPrincipal; //Mono ne le transmet pas au thread de BeginInvoke
+            internalMethodCall IMC = new internalMethodCall(delegate(System.Threading.ThreadStart cb) {
+                System.Security.Principal.IPrincipal precedent = Thread.CurrentPrincipal;
+                Thread.CurrentPrincipal = principal;
+                try { return this.updateInternal(cb); }
+                finally { Thread.CurrentPrincipal = precedent; }
+            });
             IMC.BeginInvoke(callBack, new AsyncCallback(endUpdate),IMC);
         }
 

@@ -96,6 +96,7 @@ namespace Mivirio.Object.Relational
 				ExpressionName enExpandedLeft = (ExpressionName)ExpressionExpander.Evaluate(enMappedLeft, query.Path, mappingKind, out IList dummy);
 				ExpressionNode eTranslatedRight = ExpressionMapper.Evaluate(se.ValueExpression, query.Path);
 				ExpressionNode eExpandedRight = ExpressionExpander.Evaluate(eTranslatedRight, query.Path, mappingKind, out dummy);
+				eExpandedRight = ExpressionReplace.ReplaceNameQualifer(eExpandedRight, enExpandedLeft.Qualifier, ""); // the alias exists only in the subquery
 				SetExpression newSe = new SetExpression(enExpandedLeft, eExpandedRight, se.SetExpressionMode);
 
 				if(ed.PropertyInfos.Contains(seLeft.Value))

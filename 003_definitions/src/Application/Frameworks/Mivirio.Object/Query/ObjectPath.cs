@@ -190,7 +190,7 @@ namespace Mivirio.Object.Query {
 			if (scanner.Token == ScannerToken.Where) {
 				object oldTag = scanner.Tag;
 				try {
-					scanner.Tag = domain.RootDomain.Name;
+					scanner.Tag = (domain.RootDomain ?? domain).Name;
 					scanner.Scan();
 					ExpressionNode whereNode = parser.ParseSearchCondition(scanner);
 					if (additionalPath != null)
@@ -297,7 +297,7 @@ namespace Mivirio.Object.Query {
             object oldTag = scanner.Tag;
             try
             {
-                scanner.Tag = domain.RootDomain.Name;
+                scanner.Tag = (domain.RootDomain ?? domain).Name;
                 n = parser.ParseSearchCondition(scanner);
             }
             finally
@@ -412,7 +412,7 @@ namespace Mivirio.Object.Query {
 					if (scanner.Token == ScannerToken.On) {
 						object oldTag = scanner.Tag;
 						try {
-							scanner.Tag = domain.RootDomain.Name;
+							scanner.Tag = (domain.RootDomain ?? domain).Name;
 							scanner.Scan();
 							parser.Tag = cp;       
 							n = parser.ParseSearchCondition(scanner);
