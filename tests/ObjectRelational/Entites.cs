@@ -9,6 +9,7 @@ namespace Backend.Tests.ObjectRelational
         public abstract string Nom { get; set; }
         public abstract SqlDecimal Solde { get; set; }
         public abstract string Code { get; }
+        public abstract string Numero { get; set; }
         public abstract IList Commandes { get; }
         public abstract IList Etiquettes { get; }
         public abstract OrEtiquette Favori { get; set; }

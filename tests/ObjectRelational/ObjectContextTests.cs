@@ -21,7 +21,7 @@ namespace Backend.Tests.ObjectRelational
         {
             Mappage.Initialiser();
             _Contexte = Mappage.Contexte();
-            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde) VALUES (?, 'Alice', 10.5), (?, 'Bruno', NULL)", Mappage.Oid(1, "201"), Mappage.Oid(2, "201"));
+            Donnees.Scalar("INSERT INTO OrClient (OID, Nom, Solde, Numero) VALUES (?, 'Alice', 10.5, 'C-1'), (?, 'Bruno', NULL, 'C-2')", Mappage.Oid(1, "201"), Mappage.Oid(2, "201"));
             Donnees.Scalar("INSERT INTO OrCommande VALUES (?, 'A-1', 20, ?), (?, 'A-2', 30, ?), (?, 'B-1', 5, ?)", Mappage.Oid(1, "202"),
                 Mappage.Oid(1, "201"), Mappage.Oid(2, "202"), Mappage.Oid(1, "201"), Mappage.Oid(3, "202"), Mappage.Oid(2, "201"));
         }
@@ -49,9 +49,10 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal("Alice", table.Rows.Cast<DataRow>().Single()["Nom"]);
             Assert.Equal(2L, _Contexte.GetCount("OrCommande k where k.Montant > ?", 10));
             DataTable jointure = new DataTable();
-            _Contexte.Fill(jointure, "OrCommande k, k.Client c where c.Nom = ?", "Alice");
-            Assert.Equal(2, jointure.Rows.Count);
-            Assert.Equal(2L, _Contexte.GetCount("OrCommande k, k.Client c where c.Nom = ?", "Alice"));
+            _Contexte.Fill(jointure, "OrClient c, c.Commandes k where c.Nom = ?", "Alice");
+            Assert.Equal(new[] { "C-1", "C-1" }, jointure.Rows.Cast<DataRow>().Select(r => (string)r["Numero"]));
+            Assert.Equal(new[] { "A-1", "A-2" }, jointure.Rows.Cast<DataRow>().Select(r => (string)r["k.Numero"]).OrderBy(n => n));
+            Assert.Equal(1L, _Contexte.GetCount("OrCommande k, k.Client c where c.Nom = ? and k.Numero > ?", "Alice", "A-1"));
             Assert.Equal("Bruno", lecteur["Nom"]);
             Assert.Equal("B-1", ((OrCommande)Trouver<OrCommande>(3, "202")).Numero);
         }

@@ -3,7 +3,8 @@ CREATE TABLE IF NOT EXISTS OrClient (
     OID varchar(36) NOT NULL PRIMARY KEY,
     Nom varchar(50) NOT NULL,
     Solde decimal(10,2) NULL,
-    Code varchar(20) NULL DEFAULT 'NOUVEAU'
+    Code varchar(20) NULL DEFAULT 'NOUVEAU',
+    Numero varchar(20) NULL
 );
 CREATE TABLE IF NOT EXISTS OrCommande (
     OID varchar(36) NOT NULL PRIMARY KEY,

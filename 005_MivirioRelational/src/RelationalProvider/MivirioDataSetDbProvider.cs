@@ -848,7 +848,7 @@ namespace Mivirio.Relational
 								if (!columns.Contains(en.Value)) // a later column whose short name is taken keeps its qualified name
 									thisDataColumn.ColumnName = en.Value;
 							}
-							else
+							else if (!columns.Contains(columnName))
 							{
 								thisDataColumn.ColumnName = columnName;
 							}

@@ -17,7 +17,7 @@ namespace Mivirio.Object.Query
 		private JoinHint m_joinHint;
 
 		private IDictionary correlations = 
-			System.Collections.Specialized.CollectionsUtil.CreateCaseInsensitiveHashtable();
+			new System.Collections.Specialized.OrderedDictionary(StringComparer.CurrentCultureIgnoreCase);
 
 		public CrossPath(ObjectPath source1,
 						 ObjectPath source2, 

@@ -16,7 +16,7 @@ namespace Mivirio.Object.Query
 		private JoinHint m_joinHint;
 
 		private IDictionary correlations = 
-			System.Collections.Specialized.CollectionsUtil.CreateCaseInsensitiveHashtable();
+			new System.Collections.Specialized.OrderedDictionary(StringComparer.CurrentCultureIgnoreCase);
 
 		public CrossPathQuery(ObjectPath source1,
 							  ObjectQuery source2Query, 

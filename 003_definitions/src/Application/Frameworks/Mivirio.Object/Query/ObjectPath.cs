@@ -630,7 +630,7 @@ namespace Mivirio.Object.Query {
 		private ReferenceData referenceData;
 		private string referenceFilter = null;
 		private bool partial = false;
-		private IDictionary correlations = CollectionsUtil.CreateCaseInsensitiveHashtable();
+		private IDictionary correlations = new OrderedDictionary(StringComparer.CurrentCultureIgnoreCase); // correlations in the order of the OQL (the select * columns follow it)
 
 		public JoinPath(ObjectPath innerQuery, string correlation, bool isOuterJoin, string role, string alias, string referenceFilter, JoinHint joinHint) {
 			this.innerQuery = innerQuery;
