@@ -845,10 +845,9 @@ namespace Mivirio.Relational
 
 							if (String.IsNullOrEmpty(columnName))
 							{
-								if (!columns.Contains(en.Value)) // a later column whose short name is taken keeps its qualified name
-									thisDataColumn.ColumnName = en.Value;
+								columnName = en.Value;
 							}
-							else if (!columns.Contains(columnName))
+							if (!columns.Contains(columnName)) // a later column whose name is taken keeps its qualified name
 							{
 								thisDataColumn.ColumnName = columnName;
 							}
