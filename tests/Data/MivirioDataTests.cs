@@ -106,5 +106,27 @@ namespace Backend.Tests.Data
                 Assert.True(progression.Visible);
             }
         }
+
+        [Fact]
+        public void OleDbParser_AnnulerLaSaisieDeLaConnexion_NeRendRien()
+        {
+            // Ferme la fenêtre modale « Data Link » dès qu'elle attend : la saisie est annulée.
+            EventHandler annuler = (s, e) =>
+            {
+                foreach (Form fenetre in Application.OpenForms)
+                {
+                    if (fenetre.Modal) { fenetre.Close(); break; }
+                }
+            };
+            Application.Idle += annuler;
+            try
+            {
+                Assert.Null(new OleDbParser().GetXmlFromOleDB(null, null, "", false));
+            }
+            finally
+            {
+                Application.Idle -= annuler;
+            }
+        }
     }
 }

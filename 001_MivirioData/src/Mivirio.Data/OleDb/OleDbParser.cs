@@ -23,7 +23,8 @@ namespace Mivirio.Data.OleDb
 			Interop.oledb32.DataLinksClass dataLinks =new Interop.oledb32.DataLinksClass();
 
 			ADODB._Connection oConnection =  (ADODB._Connection) dataLinks.PromptNew(); 
-			return new OleDbConnection(oConnection.ConnectionString);
+			// saisie annulée : pas de connexion
+			return oConnection == null ? null : new OleDbConnection(oConnection.ConnectionString);
 		}
 
 		public XmlDocument GetXmlFromOleDB(string p_stConnexionString, string p_stSchema, string p_stNamespace, bool p_bAutomaticMode)
@@ -36,6 +37,7 @@ namespace Mivirio.Data.OleDb
 				connection = GetConnection();
 			else
 				connection = new OleDbConnection(p_stConnexionString);
+			if (connection == null) return null;
 
 			// initialisation de la variable schéma
 			string stSchema=p_stSchema;
@@ -48,7 +50,7 @@ namespace Mivirio.Data.OleDb
 			{
 				FrmOleDBConnexion frmOleDbConnexion = new FrmOleDBConnexion();
 				frmOleDbConnexion.tbxConnectionString.Text = connection.ConnectionString ;
-				frmOleDbConnexion.ShowDialog();
+				if (frmOleDbConnexion.ShowDialog() != DialogResult.OK) return null;
 				stSchema = frmOleDbConnexion.Txt_Schema.Text.Trim();
 				stTables = frmOleDbConnexion.Txt_Table.Text.Trim();
 				if (frmOleDbConnexion.Txt_NameSpace.Text.Trim() !="")

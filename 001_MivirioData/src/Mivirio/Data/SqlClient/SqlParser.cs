@@ -104,8 +104,9 @@ namespace Mivirio.Data.SqlClient
 
 			System.Xml.Xsl.XslCompiledTransform transform = new System.Xml.Xsl.XslCompiledTransform();
 			System.Reflection.Assembly assembly = this.GetType().Assembly;
-			System.IO.Stream stream = assembly.GetManifestResourceStream(assembly.GetName().Name + ".SqlClient.SqlTransform.xslt");
-			transform.Load(new XmlTextReader(stream));
+			using (System.IO.Stream stream = assembly.GetManifestResourceStream(assembly.GetName().Name + ".SqlClient.SqlTransform.xslt"))
+			using (XmlTextReader reader = new XmlTextReader(stream))
+				transform.Load(reader);
 			System.Text.StringBuilder text = new System.Text.StringBuilder();
 			XmlWriter writer = new XmlTextWriter(new System.IO.StringWriter(text));
 
