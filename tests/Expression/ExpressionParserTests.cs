@@ -122,6 +122,13 @@ namespace Backend.Tests.Expression
         }
 
         [Fact]
+        public void ParseCondition_ExpressionEntreParenthesesPuisComparaison()
+        {
+            Assert.Equal("[([a + b]) = c]", Forme.De(Condition("(a + b) = c")));
+            Assert.Equal("[[([a + b]) * 2] > 100]", Forme.De(Condition("(a + b) * 2 > 100")));
+        }
+
+        [Fact]
         public void ParseCondition_Primaires_ParametresDatesChainesNomsEchappesEtEchappements()
         {
             Func<string, (ScannerToken, string)> valeur = t =>

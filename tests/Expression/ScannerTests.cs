@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Mivirio.Expression;
 using Xunit;
 
@@ -97,6 +98,22 @@ namespace Backend.Tests.Expression
             scanner.Scan();
             Assert.Equal(ScannerToken.Unexpected, scanner.Token);
             Assert.Equal((ScannerToken.Name, "Libellé"), Jetons("[Libellé]")[0]);
+        }
+
+        [Fact]
+        public void Scan_MotsClesAvecUnI_ReconnusEnCultureTurque()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                Assert.Equal(new[] { ScannerToken.Name, ScannerToken.In, ScannerToken.Is, ScannerToken.Like, ScannerToken.Distinct },
+                    Sortes("x in is like distinct"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -240,7 +240,7 @@ namespace Mivirio.Expression
 					{
 						ScanName();
 						string name = new string(text, start, pos - start);
-						switch (name.ToUpper())
+						switch (name.ToUpperInvariant())
 						{
 							case "AND":
 							{

@@ -119,6 +119,12 @@ namespace Mivirio.Expression
                     scanner.Scan();
                     node = new ExpressionBinary(t, node, ParseTerm(scanner));
                 }
+                if (IsCompOp(scanner.Token))
+                {
+                    ScannerToken t = scanner.Token;
+                    scanner.Scan();
+                    node = new ExpressionBinary(t, node, ParseRowValueConstructor(scanner));
+                }
 
                 return node;
             }
@@ -320,7 +326,7 @@ namespace Mivirio.Expression
                 {
                     throw new Exception("syntax error");
                 }
-                node = new ExpressionParser().ParseConditonalNode((ExpressionName)node, scanner);
+                node = ParseConditonalNode((ExpressionName)node, scanner);
             }
             return node;
         }
