@@ -43,6 +43,23 @@ namespace Backend.Tests.Norvatro
             ObjectContext.RollBackTransaction();
         }
 
+        /// <summary>
+        /// Le preload vers un contexte donné déconnecté (autre que le courant) charge l'entité depuis la base, puis rend le contexte déconnecté.
+        /// </summary>
+        [Fact]
+        public void ConvertToGivenContext_ContexteDeconnecte_PreloadLitLaBase()
+        {
+            NvClient client = Nv.Client("Durand", "Lyon");
+            ObjectContext.Current.Update();
+            ObjectContext cible = ObjectContext.CreateSubcontext("Cible", CloneMode.Empty);
+            ObjectContext autre = ObjectContext.CreateSubcontext("Autre", CloneMode.Empty);
+            cible.MivirioContext.Disconnected = autre.MivirioContext.Disconnected = true;
+
+            Assert.Equal("Durand", Helpers.ConvertToGivenContext(client, cible, true)?.Nom);
+            Assert.Equal("Durand", (Helpers.ConvertToGivenContext((object)client, autre, true) as NvClient)?.Nom);
+            Assert.True(cible.Disconnected && autre.Disconnected);
+        }
+
         [Fact]
         public void CleEtOid_AllerRetourEtEntitesCreees()
         {

@@ -96,6 +96,25 @@ namespace Backend.Tests.Norvatro
             Assert.Throws<InvalidOperationException>(() => ObjectContext.DiscardSubcontext());
         }
 
+        /// <summary>
+        /// Un client créé dans un sous-contexte dont la table a une colonne de plus que celle du parent est enregistré par le parent.
+        /// </summary>
+        [Fact]
+        public void Transactions_ValiderUnNouveauClientDUneTableAutrementFaite_LEnregistre()
+        {
+            ObjectContext racine = ObjectContext.Current;
+            Nv.Client("Durand", "Lyon");
+            racine.Update();
+
+            ObjectContext.BeginTransaction("Colonne en plus", CloneMode.Full);
+            ObjectContext.Current.GetDataSet().Tables["NvClient"].Columns.Add("Remarque", typeof(string));
+            Nv.Client("Martin", "Nantes");
+            ObjectContext.CommitTransaction(true);
+            racine.Update();
+
+            Assert.Equal("Durand:Martin", Donnees.Scalar("SELECT GROUP_CONCAT(Nom ORDER BY Nom SEPARATOR ':') FROM NvClient"));
+        }
+
         [Theory]
         [InlineData(CloneMode.Empty, 0, null)]
         [InlineData(CloneMode.NoData, 1, null)]
@@ -145,6 +164,26 @@ namespace Backend.Tests.Norvatro
 
             Assert.True(fini.WaitOne(TimeSpan.FromSeconds(20)));
             Assert.Equal("Durand:nv-testeur:nv-testeur", Donnees.Scalar("SELECT CONCAT_WS(':', Nom, CreePar, ModifiePar) FROM NvClient"));
+        }
+
+        /// <summary>
+        /// Un enregistrement asynchrone qui échoue (Nom manquant) laisse vivre le processus et rend sa prise : le contexte que l'appelant relâche est disposé.
+        /// </summary>
+        [Fact]
+        public void AsyncUpdate_EnEchec_RendLaPriseDuContexte()
+        {
+            ObjectContext sous = ObjectContext.CreateSubcontext("Asynchrone", CloneMode.Empty);
+            sous.LocalStorage.Create(typeof(NvClient));
+
+            sous.AsyncUpdate();
+            sous.ReleaseDispose();
+
+            for (int i = 0; i < 200 && sous.ContextId != Guid.Empty; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(Guid.Empty, sous.ContextId);
+            Assert.Equal(0L, Convert.ToInt64(Donnees.Scalar("SELECT COUNT(*) FROM NvClient")));
         }
 
         [Fact]

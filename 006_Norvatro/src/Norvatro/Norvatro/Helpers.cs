@@ -109,9 +109,9 @@ namespace Norvatro
 
             if (preload == true)
             {
-				bool disconnected = ObjectContext.Current.Disconnected;
+				bool disconnected = context.Disconnected;
 
-				ObjectContext.Current.Disconnected = false;
+				context.Disconnected = false;
 
 				try
 				{
@@ -119,7 +119,7 @@ namespace Norvatro
 				}
 				finally
 				{
-					ObjectContext.Current.Disconnected = disconnected;
+					context.Disconnected = disconnected;
 				}
             }
             else
@@ -149,9 +149,9 @@ namespace Norvatro
 
             if (preload == true)
             {
-				bool disconnected = ObjectContext.Current.Disconnected;
+				bool disconnected = context.Disconnected;
 
-				ObjectContext.Current.Disconnected = false;
+				context.Disconnected = false;
 
 				try
 				{
@@ -159,7 +159,7 @@ namespace Norvatro
 				}
 				finally
 				{
-					ObjectContext.Current.Disconnected = disconnected;
+					context.Disconnected = disconnected;
 				}
             }
             else

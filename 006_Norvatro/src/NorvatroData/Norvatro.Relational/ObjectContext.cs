@@ -15,6 +15,7 @@ using Mivirio.Relational;
 using Mivirio.Data;
 using Norvatro.Relational.SqlClient;
 using Norvatro.Relational;
+using log4net;
 
 namespace Norvatro
 {
@@ -62,6 +63,8 @@ namespace Norvatro
         /// Compteur des holders de la possibilité de ne pas disposer du context. Au dipose, on release. A zéro, on dispose
         /// </summary>
         private int cntDispose = 1;
+
+        protected static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
         /// Constructeur
@@ -219,7 +222,7 @@ namespace Norvatro
         }
 
         /// <summary>
-        /// Indicates whether the underlying context is disconnected. Setting this property has no effect.
+        /// Indicates whether the underlying context is disconnected.
         /// </summary>
         public bool Disconnected
         {
@@ -228,7 +231,9 @@ namespace Norvatro
                 return this.MivirioContext.Disconnected;
             }
             set
-            {}
+            {
+                this.MivirioContext.Disconnected = value;
+            }
         }
         
         /// <summary>
@@ -457,7 +462,10 @@ namespace Norvatro
                                 if (dr == null)
                                 {
                                     dr = dtDest.Rows.Add(columns.ToArray());
-                                    dr.AcceptChanges();
+                                    if (rc.RowState != DataRowState.Added)
+                                    {
+                                        dr.AcceptChanges();
+                                    }
                                     
                                 }
                                 else
@@ -1059,12 +1067,22 @@ namespace Norvatro
             //Retrieve the asynchronous delegate from the AsyncState
             //property on the IAsyncResult passed to the callback
             //method
-            System.Threading.ThreadStart executeAsyncCallback = IMC.EndInvoke(res);
-            if (executeAsyncCallback != null)
+            try
             {
-                executeAsyncCallback(); //Execution du callBack
+                System.Threading.ThreadStart executeAsyncCallback = IMC.EndInvoke(res);
+                if (executeAsyncCallback != null)
+                {
+                    executeAsyncCallback(); //Execution du callBack
+                }
             }
-            ReleaseDispose();
+            catch (Exception ex)
+            {
+                log.Error("AsyncUpdate du context '" + m_ContextName + "'", ex); //Sur le thread du pool, l'exception arrêterait le processus
+            }
+            finally
+            {
+                ReleaseDispose();
+            }
         }
         #endregion
 
@@ -1075,7 +1093,7 @@ namespace Norvatro
         /// </summary>
         public void HoldDispose()
         {
-            cntDispose++;
+            Interlocked.Increment(ref cntDispose);
         }
 
         /// <summary>
@@ -1084,8 +1102,7 @@ namespace Norvatro
         /// </summary>
         public void ReleaseDispose()
         {
-            cntDispose--;
-            if (cntDispose == 0)
+            if (Interlocked.Decrement(ref cntDispose) == 0)
             {
                 if (this.MivirioContext != null)
                     this.MivirioContext.Dispose();

@@ -118,6 +118,7 @@ namespace Norvatro.Web
 
                 if(application != null)
                 {
+                    application.Lock();
                     contextStack = this.Application[contextStackApplicationKey] as Stack;
 
                     if (contextStack == null)
@@ -125,6 +126,7 @@ namespace Norvatro.Web
                         contextStack = new Stack(2);
                         this.Application[contextStackApplicationKey] = contextStack;
                     }
+                    application.UnLock();
 
                     return contextStack;
                 }
