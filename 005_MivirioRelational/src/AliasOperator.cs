@@ -66,6 +66,15 @@ namespace Mivirio.Relational
 		{ 
 			get
 			{
+				// an operator read from XML gets its columns from its source
+				if (columns == null)
+				{
+					columns = new ExpressionName[this.Source.DataColumns.Count];
+					int i = 0;
+					foreach (object o in Source.DataColumns)
+						columns[i++] = new ExpressionName(alias, o is DataColumn ? ((DataColumn)o).ColumnName : ((DataColumnInfo)o).ColumnName);
+				}
+
 				return columns;
 			}
 		}
@@ -75,6 +84,12 @@ namespace Mivirio.Relational
 		{ 
 			get
 			{
+				if (correlations == null)
+				{
+					correlations = new StringCollection();
+					correlations.Add(this.Alias);
+				}
+
 				return correlations;
 			}
 		}
@@ -104,7 +119,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				this.source = (RelationalQuery)value;
+				this.Source = (RelationalQuery)value;
 			}
 		}
 

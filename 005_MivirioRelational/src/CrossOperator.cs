@@ -149,7 +149,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				source1 = (RelationalOperator)value[0];
+				Source1 = (RelationalOperator)value[0];
 			}
 		}
 
@@ -217,7 +217,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				source2 = (RelationalOperator)value[0];
+				Source2 = (RelationalOperator)value[0];
 			}
 		}
 

@@ -120,7 +120,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				source1 = (RelationalOperator)value[0];
+				Source1 = (RelationalOperator)value[0];
 			}
 		}
 

@@ -12,6 +12,7 @@ namespace Mivirio.Relational
 	public class DataColumnInfo 
 	{
 		public string ColumnName;
+		[XmlIgnore]
 		public System.Type Type;
 		public string Expression;
 		public bool AllowDBNull;
@@ -19,6 +20,15 @@ namespace Mivirio.Relational
 		public object DefaultValue;
 		public int MaxLength;
 		public bool Unique;
+
+		/// <summary>
+		/// The type by its assembly-qualified name, since the XML serializer cannot write a System.Type.
+		/// </summary>
+		public string TypeName
+		{
+			get { return Type == null ? null : Type.AssemblyQualifiedName; }
+			set { Type = value == null ? null : System.Type.GetType(value); }
+		}
 	    
 		public DataColumnInfo()
 		{
@@ -31,7 +41,7 @@ namespace Mivirio.Relational
 			this.Expression = dc.Expression;
 			this.AllowDBNull = dc.AllowDBNull;
 			this.Caption = dc.Caption;
-			this.DefaultValue = dc.DefaultValue;
+			this.DefaultValue = dc.DefaultValue == System.DBNull.Value ? null : dc.DefaultValue;
 			this.MaxLength = dc.MaxLength;
 			this.Unique = dc.Unique;
 		}

@@ -73,7 +73,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				this.source = (RelationalOperator)value;
+				this.Source = (RelationalOperator)value;
 			}
 		}
 

@@ -151,7 +151,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				source1 = (RelationalOperator)value[0];
+				Source1 = (RelationalOperator)value[0];
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace Mivirio.Relational
 			}
 			set
 			{
-				source2 = (RelationalQuery)value[0];
+				Source2 = (RelationalQuery)value[0];
 			}
 		}
 

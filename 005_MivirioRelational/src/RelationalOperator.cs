@@ -95,6 +95,7 @@ namespace Mivirio.Relational
 			}
 		}
 
+		[XmlIgnore]
 		public object Parent
 		{
 			get 

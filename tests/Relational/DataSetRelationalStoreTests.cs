@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Serialization;
 using Mivirio.Expression;
 using Mivirio.Relational;
 using Xunit;
@@ -276,6 +279,27 @@ namespace Backend.Tests.Relational
         }
 
         [Fact]
+        public void ExecuteReaderEtExecuteCount_OnQueryLeveUneSeuleFois()
+        {
+            DataSetRelationalStore magasin = Magasin();
+            RelationalQuery clients = Clients().AsQuery();
+            List<RelationalQuery> vues = new List<RelationalQuery>();
+            magasin.OnQuery += (sender, e) =>
+            {
+                vues.Add(e.Query);
+                e.Query = Clients().Filter("c.Ville = 'Lyon'").AsQuery();
+            };
+
+            using (IDataReader lecteur = magasin.ExecuteReader(clients, SansArgument))
+            {
+                Assert.True(lecteur.Read() && lecteur.Read() && !lecteur.Read());
+            }
+            Assert.Equal(2L, magasin.ExecuteCount(clients, SansArgument));
+            Assert.Equal(2L, magasin.ExecuteCount(clients, new Hashtable()));
+            Assert.Equal(new[] { clients, clients, clients }, vues);
+        }
+
+        [Fact]
         public void Fill_Projection_NomCourtAliasEtAmbiguite()
         {
             DataSetRelationalStore magasin = Magasin();
@@ -398,6 +422,29 @@ namespace Backend.Tests.Relational
             Assert.Equal(0, vide.Rows.Count);
             Assert.Equal(typeof(int), magasin.GetTable("Client", null).Columns["Id"].DataType);
             Assert.Equal(new[] { "Id" }, magasin.GetTable("Client", null).PrimaryKey.Select(c => c.ColumnName));
+        }
+
+        [Fact]
+        public void Fill_FiltreAvecArgumentNul_ComparaisonANulSansLigne()
+        {
+            DataTable lignes = Remplir(Magasin(), Clients().Filter("c.Ville = ? or c.Id = ?").AsQuery(), new object[] { null, 2 });
+
+            Assert.Equal(new[] { "Martin" }, Colonne(lignes, "Nom"));
+        }
+
+        [Fact]
+        public void Xml_RenommageRelu_TypesColonnesEtParentRetablis()
+        {
+            XmlSerializer serialiseur = new XmlSerializer(typeof(AliasOperator));
+            StringWriter texte = new StringWriter();
+            serialiseur.Serialize(texte, Clients());
+
+            AliasOperator relu = (AliasOperator)serialiseur.Deserialize(new StringReader(texte.ToString()));
+
+            Assert.Same(relu, relu.Source.Parent);
+            Assert.Equal(new[] { typeof(int), typeof(string), typeof(string) }, ((ScanQuery)relu.Source).DataColumnInfos.Select(c => c.Type));
+            Assert.Equal(new[] { "c" }, relu.Correlations.Cast<string>());
+            Assert.Equal(new[] { "Dupont", "Durand" }, Colonne(Remplir(Magasin(), relu.Filter("c.Ville = 'Lyon'").AsQuery()), "Nom"));
         }
 
         [Fact]

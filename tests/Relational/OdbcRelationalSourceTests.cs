@@ -211,6 +211,14 @@ namespace Backend.Tests.Relational
         }
 
         [Fact]
+        public void Arguments_TableauDEntiers_UnMarqueurParValeur()
+        {
+            RelationalQuery liste = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation in (?)").AsQuery();
+
+            Assert.Equal(new[] { "201:Concert", "203:Cirque" }, Lignes(liste, new[] { 201, 203 }).OrderBy(l => l));
+        }
+
+        [Fact]
         public void Evenements_OnQueryCommandCreatedEtQueryTrace()
         {
             List<string> evenements = new List<string>();

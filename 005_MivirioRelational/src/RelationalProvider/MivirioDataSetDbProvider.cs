@@ -151,7 +151,7 @@ namespace Mivirio.Relational
 				}
 
                 DataTable dtTempo = DataUtils.CreateCaseInsesitiveDataTable();
-                this.Fill(query, args, dtTempo);
+                DataSetEvaluator.ExecuteDataSet(this, query, args, dtTempo);
                 return dtTempo.CreateDataReader();
 			}
 
@@ -179,7 +179,7 @@ namespace Mivirio.Relational
 				}
 
                 DataTable dtTempo = DataUtils.CreateCaseInsesitiveDataTable();
-                this.Fill(query, args, dtTempo);
+                DataSetEvaluator.ExecuteDataSet(this, query, args, dtTempo);
                 return dtTempo.Rows.Count;
 			}
 
@@ -194,7 +194,7 @@ namespace Mivirio.Relational
 				}
 
                 DataTable dtTempo = DataUtils.CreateCaseInsesitiveDataTable();
-                this.Fill(query, args, dtTempo);
+                DataSetEvaluator.ExecuteDataSet(this, query, args, dtTempo);
                 return dtTempo.Rows.Count;
 			}
 
@@ -1061,7 +1061,7 @@ namespace Mivirio.Relational
 
                 private string getStringArgs(object o)
                 {
-                    object[] arr = o as object[];
+                    Array arr = o as Array;
                     string s = string.Empty;
 
                     if (arr != null)
@@ -1084,6 +1084,9 @@ namespace Mivirio.Relational
                 private string getStringFromPrimary(object o)
 				{
 					string s;
+
+					if (o == null)
+						return "null";
 
                     CultureInfo locale = (CultureInfo) this.locale.Clone();
                     locale.NumberFormat.NumberGroupSeparator = "";

@@ -254,7 +254,7 @@ namespace Mivirio.Relational.RelationalSource
 
 		/// <summary>
 		/// Un paramètre par marqueur {n} du driver, dans l'ordre du texte (ODBC et OLE DB lient les ? par position),
-		/// de valeur l'argument n ; un argument tableau (liste IN, clé composée) prend un marqueur par valeur.
+		/// de valeur l'argument n ; un argument tableau (liste IN, clé composée), hors byte[], prend un marqueur par valeur.
 		/// </summary>
 		private IDbCommand CreateCommand(string commandText, ICollection args)
 		{
@@ -268,7 +268,7 @@ namespace Mivirio.Relational.RelationalSource
 					if (!m.Groups[1].Success)
 						return m.Value;
 					object arg = values[int.Parse(m.Groups[1].Value)];
-					object[] items = arg as object[] ?? new object[] { arg };
+					object[] items = arg is Array && !(arg is byte[]) ? new ArrayList((Array) arg).ToArray() : new object[] { arg };
 					string[] markers = new string[items.Length];
 					for (int j = 0; j < items.Length; j++)
 					{
@@ -366,7 +366,15 @@ namespace Mivirio.Relational.RelationalSource
 		{
 			Trace(command);
 			Open(command.Connection);
-			return command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				return command.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				command.Connection.Close();
+				throw;
+			}
 		}
 
 		private void ExecuteTable(DataTable dt, IDbCommand command)

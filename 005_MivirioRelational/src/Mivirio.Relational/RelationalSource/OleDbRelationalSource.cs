@@ -46,19 +46,21 @@ namespace Mivirio.Relational.RelationalSource
 						case DbType.String:
 						case DbType.AnsiStringFixedLength:
 						case DbType.StringFixedLength:
-							paramList += " varchar";
+							paramList += " varchar(8000)";
 							break;
 						case DbType.Boolean:
 						case DbType.Decimal:
-						case DbType.Double:
 						case DbType.Int16:
 						case DbType.Int32:
 						case DbType.Int64:
-						case DbType.Single:
 						case DbType.UInt16:
 						case DbType.UInt32:
 						case DbType.UInt64:
-							paramList += " numeric";
+							paramList += " numeric(38,10)";
+							break;
+						case DbType.Double:
+						case DbType.Single:
+							paramList += " float";
 							break;
 						case DbType.Date:
 						case DbType.DateTime:

@@ -39,6 +39,7 @@ namespace Mivirio.Relational
             set { topCount = value; }
         }
 
+        [XmlIgnore]
         public object Parent
         {
             get { return parent; }
@@ -189,7 +190,7 @@ namespace Mivirio.Relational
         public object SourceInfo
         {
             get { return source; }
-            set { source = (RelationalOperator)value; }
+            set { Source = (RelationalOperator)value; }
         }
 
         public override void EvaluateFrom(IRelationalQueryEvaluator e)
@@ -264,7 +265,7 @@ namespace Mivirio.Relational
             {
                 sources.Clear();
                 for (int i = 0; i < value.Length; i++)
-                    sources.Add(value[i]);
+                    Add((RelationalQuery)value[i]);
             }
         }
 
@@ -330,7 +331,7 @@ namespace Mivirio.Relational
         public object SourceInfo
         {
             get { return source; }
-            set { source = (RelationalOperator)value; }
+            set { Source = (RelationalOperator)value; }
         }
     }
 
