@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using Norvatro.Norverex.Apps4.Core.Acces;
 using Norvatro.Norverex.Apps4.Core.Common;
 using Xunit;
 
@@ -45,7 +46,55 @@ namespace Backend.Tests.Apps4
         {
             Assert.Equal(new byte[] { 0x12, 0x34, 0x5C }, DumpHelper.Compress("12-345"));
             Assert.Equal(new byte[] { 0x12, 0x34, 0xC0 }, DumpHelper.Compress("1234"));
+            // code barre du dump : pas d'octet de fin sur un nombre pair de chiffres
+            Assert.Equal(new byte[] { 0x12, 0x34 }, DumpHelper.Compress("1234", false));
             Assert.Throws<NullReferenceException>(() => DumpHelper.Compress(""));
+        }
+
+        [Fact]
+        public void IsNumerique_SigneFacultatif()
+        {
+            Assert.True(DumpHelper.IsNumerique("00000000051001"));
+            Assert.True(DumpHelper.IsNumerique("-12"));
+            Assert.False(DumpHelper.IsNumerique("12A"));
+        }
+
+        [Fact]
+        public void HasValueEtGetString_NombresEtDatesDUneLigne()
+        {
+            DateTime date = new DateTime(2026, 12, 10, 13, 4, 5);
+
+            Assert.True(DumpHelper.HasValue(42));
+            Assert.Equal("42", DumpHelper.GetString(42));
+            Assert.Equal(Convert.ToString(date), DumpHelper.GetString(date));
+            Assert.False(DumpHelper.HasValue(DBNull.Value));
+            Assert.Equal("", DumpHelper.GetString(DBNull.Value));
+        }
+
+        [Fact]
+        public void ListeBenched_InsertRemoveAtEtRemove()
+        {
+            LabelBenchedList liste = new LabelBenchedList(false, true);
+            ILabel martin = new LabelBase("Martin");
+            ILabel[] dupont = { new LabelBase("Dupont"), new LabelBase("Dupont"), new LabelBase("Dupont") };
+            foreach (ILabel label in dupont)
+            {
+                liste.Add(label);
+            }
+
+            liste.Insert(0, martin);
+            Assert.Equal(4, liste.Count);
+            Assert.Same(martin, liste[0]);
+
+            liste.RemoveAt(0);
+            Assert.Equal(3, liste.Count);
+            Assert.Same(dupont[0], liste[0]);
+
+            // deux Dupont de 6 caractères ne valent pas un index : le retiré ne compte plus, Martin ne revient pas
+            Assert.True(liste.Remove(dupont[2]));
+            liste.ProcessBench();
+            Assert.False(liste.Get("Dupont").Benched);
+            Assert.Equal(1, liste.Count);
         }
 
         [Fact]

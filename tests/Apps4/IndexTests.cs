@@ -99,7 +99,7 @@ namespace Backend.Tests.Apps4
         public void P51_DumpV1_ToutLeJeuPuisLesSeulesModifications()
         {
             string ip = Donnees.PointControle(51);
-            byte[] codeBarre = Encoding.ASCII.GetBytes(Donnees.CodeBarre(51));
+            byte[] codeBarre = DumpHelper.Compress(Donnees.CodeBarre(51), false);
 
             HttpResponseMessage reponse = Get("pa=51&se=P51&fakeIp=" + ip);
             byte[] dump = reponse.Content.ReadAsByteArrayAsync().Result;
@@ -113,15 +113,19 @@ namespace Backend.Tests.Apps4
             // ba=1 : après le premier dump, seuls les billets modifiés depuis viennent, en blocs incrémentaux
             Assert.Equal(Type_Bloc.EFFACEMENT, Blocs(Get("pa=51&se=P51F&ba=1&fakeIp=" + ip).Content.ReadAsByteArrayAsync().Result)[1].Key);
             Donnees.Billet("00000000051999", 5100, 51001, 0);
+            Donnees.Scalar("INSERT INTO Billet (CodeBarre, CleNorverex, IdTarif, IsOffLine, IdCaisse, Agent, CreeLe, ModifieLe)"
+                + " VALUES (?, 5100, 51000, 1, 42, 'Caisse', NOW(), NOW())", DumpHelper.ComputeBarCodeMibevel(1, 5100, 42));
             Donnees.Scalar("INSERT INTO Acces (ClePointControl, CodeBarre, CleNorverex, DateAcces, ModifieLe) VALUES (51, ?, 5100, NOW(), NOW())", Donnees.CodeBarre(51));
             System.Threading.Thread.Sleep(1100);
             blocs = Blocs(Get("pa=51&se=P51F&ba=1&fakeIp=" + ip).Content.ReadAsByteArrayAsync().Result);
             Assert.DoesNotContain(blocs, b => b.Key == Type_Bloc.EFFACEMENT);
-            Assert.True(Contient(blocs.Single(b => b.Key == Type_Bloc.INC_BILLETS).Value, Encoding.ASCII.GetBytes("00000000051999")));
+            Assert.True(Contient(blocs.Single(b => b.Key == Type_Bloc.INC_BILLETS).Value, DumpHelper.Compress("00000000051999", false)));
             Assert.False(Contient(blocs.Single(b => b.Key == Type_Bloc.INC_BILLETS).Value, codeBarre));
             Assert.Contains(Donnees.CodeBarre(51), Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.INC_MODIFICATIONS).Value));
             // l'agent d'un accès est le point de contrôle qui l'a enregistré
             Assert.Contains("PORTE 51", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.INC_AGENT).Value));
+            // le billet vendu hors ligne depuis : son fichier vient avec son index
+            Assert.Contains(blocs, b => b.Key == Type_Bloc.INC_BILLETS_MODE_DEGRADE);
         }
 
         [Fact]
@@ -136,7 +140,7 @@ namespace Backend.Tests.Apps4
             Assert.Equal(2, BitConverter.ToInt16(blocs[0].Value, 0));
             byte[] billets = blocs.Single(b => b.Key == Type_Bloc.BILLETS).Value;
             Assert.Equal(1, billets[1]);
-            Assert.True(Contient(billets, Encoding.ASCII.GetBytes(Donnees.CodeBarre(53))));
+            Assert.True(Contient(billets, DumpHelper.Compress(Donnees.CodeBarre(53), false)));
             Assert.Equal("DUPONT\0", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.LABEL_NOMS).Value));
             Assert.Equal("JEAN\0", Encoding.ASCII.GetString(blocs.Single(b => b.Key == Type_Bloc.LABEL_PRENON).Value));
             // le billet vendu hors ligne à la caisse 42 : la caisse et son fichier de billets

@@ -22,6 +22,7 @@ namespace Norvatro.Norverex.Apps4.Core.Acces
     public class PageIndex : System.Web.UI.Page
     {
         private Dictionary<String, String> _QueryParameters;
+        private String _IdSansSe = Guid.NewGuid().ToString();
 
         /// <summary>
         /// Pour activer le forceUpdate lorsque l'application redémarre
@@ -102,14 +103,14 @@ namespace Norvatro.Norverex.Apps4.Core.Acces
         }
 
         /// <summary>
-        /// Retourne l'adresse IP de l'appelant
+        /// Retourne l'adresse IP de l'appelant (celle du paramètre fakeIp si le réglage fakeIp du site est renseigné)
         /// </summary>
         protected String Ip
         {
             get
             {
                 String sResult = this.Context.Request.UserHostAddress;
-                if (_QueryParameters != null && _QueryParameters.ContainsKey(NorverexConstant.Norverex_QueryParams_fakeIp))
+                if (!String.IsNullOrEmpty(ConfigurationManager.AppSettings[AppSettingConstantes.FAKEIP]) && _QueryParameters != null && _QueryParameters.ContainsKey(NorverexConstant.Norverex_QueryParams_fakeIp))
                 {
                     sResult = _QueryParameters[(NorverexConstant.Norverex_QueryParams_fakeIp)];
                 }
@@ -124,7 +125,7 @@ namespace Norvatro.Norverex.Apps4.Core.Acces
         {
             get
             {
-                String sResult = Guid.NewGuid().ToString();
+                String sResult = _IdSansSe;
                 if (_QueryParameters != null && _QueryParameters.ContainsKey(NorverexConstant.Norverex_QueryParams_se))
                 {
                     sResult = _QueryParameters[(NorverexConstant.Norverex_QueryParams_se)];

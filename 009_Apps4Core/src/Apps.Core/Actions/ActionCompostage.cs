@@ -35,8 +35,9 @@ namespace Norvatro.Norverex.Apps4.Core.Actions
                 StringData = "1";
                 MD5 = _MD5;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.ExceptionLogger.Error(ex);
                 Cypher.ListeDecompostage = string.Empty;
                 Cypher.ListeCompostage = string.Empty;
                 Cypher.ListeNotification = string.Empty;

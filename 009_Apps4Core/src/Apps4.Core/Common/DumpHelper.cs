@@ -15,7 +15,7 @@ namespace Norvatro.Norverex.Apps4.Core.Common
     {
         private static ILog _Logger = log4net.LogManager.GetLogger("LoggerDumpFile");
         private static Regex _isNumber = new Regex(@"^\d+$");
-        private static Regex _isNumberAllowNegative = new Regex(@"^[-+]\d+$");
+        private static Regex _isNumberAllowNegative = new Regex(@"^[-+]?\d+$");
 
         private static Regex _numberOnly = new Regex(@"\D");
 
@@ -232,7 +232,7 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             byte[] compact;
 
             bool even = countDigits == (nbrInitialPairs << 1);
-            compact = new byte[nbrInitialPairs + 1];
+            compact = new byte[even && !addEndByteOnEven ? nbrInitialPairs : nbrInitialPairs + 1];
 
             char[] chars = pCode.ToCharArray();
 
@@ -244,7 +244,7 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             {
                 compact[nbrInitialPairs] = 0xC0;
             }
-            else
+            else if (!even)
             {
                 compact[nbrInitialPairs] = ByteLE(chars[nbrInitialPairs * 2], 0x0C);
             }
@@ -531,12 +531,12 @@ namespace Norvatro.Norverex.Apps4.Core.Common
 
         public static bool HasValue(object pObject)
         {
-            return (pObject != DBNull.Value) && !string.IsNullOrEmpty(pObject as string);
+            return (pObject != DBNull.Value) && !string.IsNullOrEmpty(Convert.ToString(pObject));
         }
 
         public static string GetString(object pObject)
         {
-            if ((pObject == null) || (pObject == DBNull.Value) || string.IsNullOrEmpty(pObject as string))
+            if ((pObject == null) || (pObject == DBNull.Value) || string.IsNullOrEmpty(Convert.ToString(pObject)))
             {
                 return string.Empty;
             }

@@ -70,12 +70,14 @@ namespace Norvatro.Norverex.Apps4.Core.Commons
 
         public void Insert(int index, T item)
         {
+            _innerList.Insert(index, item);
             Incremente(item);
         }
 
         public void RemoveAt(int index)
         {
             T item = _innerList[index];
+            _innerList.RemoveAt(index);
             Decremente(item);
         }
 
@@ -112,6 +114,10 @@ namespace Norvatro.Norverex.Apps4.Core.Commons
             }
 
             _innerValues[item] = _innerValues[item] - 1;
+            if (_innerValues[item] == 0)
+            {
+                _innerValues.Remove(item);
+            }
         }
 
         #region ICollection<T> Members
@@ -144,7 +150,12 @@ namespace Norvatro.Norverex.Apps4.Core.Commons
 
         public bool Remove(T item)
         {
-            return _innerList.Remove(item);
+            if (!_innerList.Remove(item))
+            {
+                return false;
+            }
+            Decremente(item);
+            return true;
         }
 
         #endregion

@@ -122,7 +122,7 @@ namespace Norvatro.Norverex.Apps4.Core.Actions
 						requestDate = Cypher.MaxDate.AddDays(-1 * tempsAvantDateDuJour);
 				}
 
-				using (DataTable billets = (!erase || !Cypher.Full) && Cypher.ListeSeancesOids.Count > 0 ? DataProviderFactory.GetDataProvider(Cypher.Id).GetBillets(Cypher.ClePointControl,
+				using (DataTable billets = (!erase || !Cypher.Full) && Cypher.ListeSeancesOids != null && Cypher.ListeSeancesOids.Count > 0 ? DataProviderFactory.GetDataProvider(Cypher.Id).GetBillets(Cypher.ClePointControl,
 					Cypher.MinDate,
 					Cypher.MaxDate,
 					Cypher.BilletDuJour,

@@ -21,6 +21,8 @@ namespace Norvatro.Norverex.Apps4.Core.Common
         public static string RELOADONRESTART = "RELOADONRESTART";
 
         public static string TEMPSAVANTDATEDUJOUR = "OPEN_TEMPSAVANTDATEDUJOUR";
+
+        public static string FAKEIP = "fakeIp";
     }
 
 }

@@ -1641,6 +1641,7 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
                     _tmpBytes.Add(DumpHelper.GetByte1((short)fileId));
                     _tmpBytes.AddRange(_tmpBytesTicketsFile);
 
+                    AddBloc(_tmpBytes, Type_Bloc.INC_BILLETS_MODE_DEGRADE);
                     AddBloc(_tmpBytesOffset, Type_Bloc.INC_ID_REPRESENTATION_CAISSE);
                 }
             }
