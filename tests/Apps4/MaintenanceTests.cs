@@ -89,10 +89,11 @@ namespace Backend.Tests.Apps4
         public void TestActions_ChaqueBoutonMeneAIndexAvecSesChamps()
         {
             Assert.EndsWith("/Index.aspx?pa=11&se=127.0.0.1&fakeIp=127.0.0.1", Donnees.Poster("TestActions.aspx", "btnActionDate", "P11").Headers.Location.ToString());
-            Assert.EndsWith("/Index.aspx?pa=51&se=PDA1&fakeIp=127.0.0.1&dt=1&id=42",
-                Donnees.Poster("TestActions.aspx", "txtSe", "PDA1", "txtId", "42", "btnActionDelta", "P51").Headers.Location.ToString());
-            Assert.EndsWith("&dt=1&da=20261210120000&ba=1&id=42&cl=2026121012000012345678901234:42&fakeIp=127.0.0.1",
-                Donnees.Poster("TestActions.aspx", "txtDa_63", "20261210120000", "txtBa_63", "1", "txtId_63", "42", "txtCodebarre_63", "12345678901234", "btnActionCompostage", "P63").Headers.Location.ToString());
+            // l'adresse tapée dans la page (pré-remplie du réglage fakeIp) part telle quelle
+            Assert.EndsWith("/Index.aspx?pa=51&se=PDA1&fakeIp=10.0.34.1&dt=1&id=42",
+                Donnees.Poster("TestActions.aspx", "txtSe", "PDA1", "txtFakeIp", "10.0.34.1", "txtId", "42", "btnActionDelta", "P51").Headers.Location.ToString());
+            Assert.EndsWith("&dt=1&da=20261210120000&ba=1&id=42&cl=2026121012000012345678901234:42&fakeIp=10.0.34.2",
+                Donnees.Poster("TestActions.aspx", "txtDa_63", "20261210120000", "txtBa_63", "1", "txtId_63", "42", "txtCodebarre_63", "12345678901234", "txtFakeIp_63", "10.0.34.2", "btnActionCompostage", "P63").Headers.Location.ToString());
         }
 
         [Fact]

@@ -16,8 +16,11 @@ namespace Norvatro.Norverex.Apps4.Maintenance
         {
             adresseLocal = Context.Request.UserHostAddress;
             fakeIp = ConfigurationManager.AppSettings["fakeIp"];
-            txtFakeIp.Text = fakeIp;
-            txtFakeIp_63.Text = fakeIp;
+            if (!IsPostBack)
+            {
+                txtFakeIp.Text = fakeIp;
+                txtFakeIp_63.Text = fakeIp;
+            }
         }
 
         protected void btnActionDate_Click(object sender, EventArgs e)
