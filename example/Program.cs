@@ -36,7 +36,7 @@ public static class Program
         }
 
         Thread.CurrentPrincipal = new Norvatro.Security.Principal.Principal(new GenericIdentity("exemple"));
-        Norvatro.ObjectContext.Initialize(new Norvatro.Relational.NamedConnection(args[0] + "Option=2;InitStmt=SET sql_mode='MSSQL';",
+        Norvatro.ObjectContext.Initialize(new Norvatro.Relational.NamedConnection(args[0].TrimEnd(';') + ";Option=2;InitStmt=SET sql_mode='MSSQL';",
             "Exemple", typeof(Norvatro.Relational.Odbc.OdbcDataSourceBuilder)), false);
         Norvatro.ObjectDomain.AddObjectDomain(typeof(Salle).Assembly, "Exemple.Spectacles.xml");
         Norvatro.ObjectContext contexte = Norvatro.ObjectContext.Current;
