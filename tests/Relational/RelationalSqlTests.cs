@@ -1,6 +1,11 @@
+using System;
+using System.Collections;
 using System.Data;
+using System.Linq;
+using Backend.Tests.Apps4;
 using Mivirio.Expression;
 using Mivirio.Relational;
+using Mivirio.Relational.RelationalSource;
 using Mivirio.Relational.SqlDriver;
 using Xunit;
 
@@ -189,6 +194,96 @@ namespace Backend.Tests.Relational
                 _Tsql.NonQueryCommand(Arbres.MiseAJourDesLiens(UpdateQuery.UpdateQueryTypes.SUBSTRACT, "m.IdManifestation = ?"))[0]);
             Assert.Equal("update [Manifestation] set [Libelle] = {0} where [Manifestation].IdManifestation in ( select [subreq].IdManifestation"
                 + " from ( select *  from Manifestation [m] where [m].IdManifestation = {1} ) [subreq] )", _Tsql.NonQueryCommand(Arbres.Renommage("m.IdManifestation = ?"))[0]);
+        }
+
+        [Fact]
+        public void FonctionsTsql_EnMySqlSurMariaDb_RendentLesValeursDeSqlServer()
+        {
+            Donnees.Scalar("DELETE FROM Representation WHERE CleNorverex = 3010");
+            Donnees.Scalar("DELETE FROM Manifestation WHERE IdManifestation = 301");
+            Donnees.Scalar("INSERT INTO Manifestation VALUES (301, 'Concert')");
+            Donnees.Scalar("INSERT INTO Representation VALUES (3010, 301, 'S1', '2026-12-05 20:00:00', '2026-12-20 23:00:00', 1)");
+            RelationalQuery requete = Arbres.Representations().Rename("r").Filter("r.CleNorverex = ?").Project(
+                new SelectExpression("Jour", Arbres.Expression("convert('date', r.Debut)")),
+                new SelectExpression("Texte", Arbres.Expression("convert('char', r.Debut, 101)")),
+                new SelectExpression("Seance", Arbres.Expression("convert('varchar', r.LibelleSeance)")),
+                new SelectExpression("Semaines", Arbres.Expression("datediff('week', r.Debut, r.Fin)")),
+                new SelectExpression("Apres", Arbres.Expression("dateadd('dayofyear', 2, r.Debut)")));
+            DataTable table = new DataTable();
+
+            new OdbcRelationalSource(Donnees.ConnectionString, _MySql).Fill(requete, new object[] { 3010 }, table);
+
+            DataRow ligne = Assert.Single(table.Rows.Cast<DataRow>());
+            Assert.Equal(new DateTime(2026, 12, 5), ligne["Jour"]);
+            Assert.Equal("12/05/2026", ligne["Texte"]);
+            Assert.Equal("S1", ligne["Seance"]);
+            Assert.Equal(3L, Convert.ToInt64(ligne["Semaines"]));
+            Assert.Equal(new DateTime(2026, 12, 7, 20, 0, 0), ligne["Apres"]);
+        }
+
+        [Fact]
+        public void Marqueurs_ApresUneSousRequeteOuUneTableDerivee_NeReprennentPasSesNumeros()
+        {
+            ExpressionNode dans = new ExpressionBinary(ScannerToken.And, new ExpressionInSubquery(new ExpressionName("m", "IdManifestation"),
+                Arbres.Representations().Rename("r").Filter("r.CleNorverex = ?").Project(new SelectExpression("IdManifestation", new ExpressionName("r", "IdManifestation")))),
+                Arbres.Condition("m.Libelle = ?"));
+            Assert.Equal("select IdManifestation,Libelle from Manifestation [m] where [m].IdManifestation IN (select [r].IdManifestation [IdManifestation] from Representation [r]"
+                + " where [r].CleNorverex = {0} ) and [m].Libelle = {1}", _Tsql.SelectCommand(Arbres.Manifestations().Rename("m").Filter(dans).AsQuery())[0]);
+
+            ExpressionNode existe = new ExpressionBinary(ScannerToken.And, new ExpressionExistsSubquery(Arbres.Representations().Rename("r")
+                .Filter("r.IdManifestation = m.IdManifestation and r.CleNorverex = ?").AsQuery()), Arbres.Condition("m.Libelle = ?"));
+            Assert.EndsWith(" where [r].IdManifestation = [m].IdManifestation and [r].CleNorverex = {0} ) and [m].Libelle = {1}",
+                _Tsql.SelectCommand(Arbres.Manifestations().Rename("m").Filter(existe).AsQuery())[0]);
+
+            RelationalQuery derivee = Arbres.Representations().Rename("r").Filter("r.CleNorverex > ?").Project(new SelectExpression("IdManifestation", new ExpressionName("r", "IdManifestation")));
+            RelationalQuery jointure = derivee.Rename("d").Join(false, "IdManifestation", Arbres.Manifestations().Rename("m").Filter("m.Libelle = ?").AsQuery(), "IdManifestation", "d", "m", JoinHint.None).AsQuery();
+            Assert.EndsWith(" from (select [r].IdManifestation [IdManifestation] from Representation [r] where [r].CleNorverex > {0}) [d] inner join  Manifestation [m]"
+                + " on [m].IdManifestation = [d].IdManifestation and [m].Libelle = {1}", _Tsql.SelectCommand(jointure)[0]);
+        }
+
+        [Fact]
+        public void CroisementAvecRequete_ImbriqueSousUnCroisement_GardeSaConditionHorsDuFrom()
+        {
+            RelationalQuery requete = Arbres.Manifestations().Rename("m").Filter("m.Libelle = ?")
+                .CrossQuery(Arbres.Representations().Rename("r").AsQuery(), "x", Arbres.Condition("x.IdManifestation = m.IdManifestation"), false, JoinHint.None)
+                .Cross(Arbres.Liens().Rename("p"), "p", Arbres.Condition("p.IdManifestation = m.IdManifestation"), false, JoinHint.None).AsQuery();
+
+            Assert.EndsWith(" from Manifestation `m` inner join  (SELECT CleNorverex,IdManifestation,LibelleSeance from Representation `r` ) as x on `x`.IdManifestation = `m`.IdManifestation"
+                + " inner join PointControleManifestation `p` on `p`.IdManifestation = `m`.IdManifestation where `m`.Libelle = {0}", _MySql.SelectCommand(requete)[0]);
+        }
+
+        [Fact]
+        public void ColonneFiltreeParCorrelation_SurUneUnionDeProjectionsFiltrees_SansException()
+        {
+            RelationalQuery a = Arbres.Manifestations().Rename("a").Filter("a.IdManifestation < 10").Project(new SelectExpression("IdManifestation", new ExpressionName("a", "IdManifestation")));
+            RelationalQuery b = Arbres.Representations().Rename("b").Filter("b.CleNorverex < 10").Project(new SelectExpression("IdManifestation", new ExpressionName("b", "IdManifestation")));
+            ExpressionCorrelationFilteredNode nom = new ExpressionCorrelationFilteredNode(new ExpressionName("u", "Nom"),
+                new Hashtable { { "Manifestation", new ExpressionName("a", "Libelle") } }, new ExpressionPrimary(ScannerToken.Null, "NULL"));
+
+            string sql = _Tsql.SelectCommand(new UnionQuery(a, b, Arbres.Manifestations().DataColumns).Rename("u")
+                .Project(new SelectExpression(new ExpressionName("u", "IdManifestation"), ""), new SelectExpression("", nom)))[0];
+
+            Assert.StartsWith("select [u].IdManifestation,[u].u_Nom [Nom] from (", sql);
+            Assert.EndsWith(" union all select [b].IdManifestation [IdManifestation],NULL [u_Nom] from Representation [b] where [b].CleNorverex < 10) [u]", sql);
+        }
+
+        [Fact]
+        public void Concat_EnTsql_SansTronquerA50Caracteres()
+        {
+            Assert.Equal("select ( CAST( [m].Libelle as varchar(max) ) + CAST( [m].IdManifestation as varchar(max) ) ) [Nom] from Manifestation [m]",
+                _Tsql.SelectCommand(Arbres.Manifestations().Rename("m").Project(new SelectExpression("Nom", Arbres.Expression("concat(m.Libelle, m.IdManifestation)"))))[0]);
+        }
+
+        [Fact]
+        public void Top_EnPlSql_RendNLignesParRownumSansTop()
+        {
+            RelationalQuery lecture = Arbres.Manifestations().Rename("m").Filter("m.IdManifestation > ?").AsQuery();
+            lecture.TopCount = 3;
+            Assert.Equal("SELECT * FROM (select IdManifestation,Libelle from Manifestation m where m.IdManifestation > {0}) WHERE ROWNUM <= 3", _PlSql.SelectCommand(lecture)[0]);
+
+            RelationalQuery jointure = Arbres.Manifestations().Rename("m").Join(false, "IdManifestation", Arbres.Representations(), "IdManifestation", "m", "r", JoinHint.None).AsQuery();
+            jointure.TopCount = 3;
+            Assert.EndsWith(" WHERE r.IdManifestation = m.IdManifestation) WHERE ROWNUM <= 3", _PlSql.SelectCommand(jointure)[0]);
         }
     }
 }

@@ -1888,14 +1888,7 @@ namespace Mivirio.Relational.SqlDriver
                 result.Append(" on ");
                 result.Append(context.GenerateExpression(j.JoinCondition));
 
-                string f1 = Condition;
-                if (f1 != "")
-                {
-                    result.Append(" where ");
-                    result.Append(f1);
-                }
-
-                condition = "";
+                // the left source's filter stays in Condition: the caller puts it in its where (or on) clause
                 this.result = result.ToString();
             }
             void IRelationalQueryEvaluator.EvaluateUnion(UnionQuery u)
@@ -1916,6 +1909,7 @@ namespace Mivirio.Relational.SqlDriver
                     driver.Evaluate(SqlMode.Select, q, null, null, long.MaxValue, filter, groupBy, null, out queryResults);
                     totalResults.Append(queryResults[0]);
                 }
+                context.paramCount = driver.paramCount;
 
                 if (alias != string.Empty)
                 {
@@ -1939,6 +1933,7 @@ namespace Mivirio.Relational.SqlDriver
                 CommonSqlDriver driver = context.Clone();
                 string[] results;
                 driver.Evaluate(SqlMode.Select, s.Source.AsQuery(), null, s.SortOrder, long.MaxValue, "", null, null, out results);
+                context.paramCount = driver.paramCount;
                 this.result = "(" + driver.Result + ") " + Escape(alias); 
             }
 
@@ -1947,6 +1942,7 @@ namespace Mivirio.Relational.SqlDriver
                 CommonSqlDriver driver = context.Clone();
                 string[] results;
                 driver.Evaluate(SqlMode.Select, g.Source.AsQuery(), null, null, long.MaxValue, "", g.GroupByColumns, g.Having, out results);
+                context.paramCount = driver.paramCount;
                 this.result = "(" + driver.Result + ") " + Escape(alias); 
             }
 
@@ -1960,6 +1956,7 @@ namespace Mivirio.Relational.SqlDriver
                 CommonSqlDriver driver = context.Clone();
                 string[] results;
                 driver.Evaluate(SqlMode.Select, p.Source.AsQuery(), p.Columns, null, long.MaxValue, "", null, null, out results);
+                context.paramCount = driver.paramCount;
                 this.result = "(" + driver.Result + ") " + Escape(alias);
             }
 
@@ -2156,7 +2153,7 @@ namespace Mivirio.Relational.SqlDriver
                     if (match)
                     {
                         AliasOperator al = p.Source as AliasOperator;
-                        if (!alreadyForwardedQueries.Contains(p))
+                        if (al != null && !alreadyForwardedQueries.Contains(p))
                         {
                             if (al.Source is UnionQuery)
                             {
@@ -2378,6 +2375,7 @@ namespace Mivirio.Relational.SqlDriver
                 string[] results;
 
                 driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)(object)j.SubQuery, null, null, -1, "", null, null, out results);
+                this.driver.paramCount = driver.paramCount;
                 Result.Append(results[0]);
                 Result.Append(" )");
             }
@@ -2389,6 +2387,7 @@ namespace Mivirio.Relational.SqlDriver
                 string[] results;
 
                 driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)(object)j.SubQuery, null, null, -1, "", null, null, out results);
+                this.driver.paramCount = driver.paramCount;
                 Result.Append(results[0]);
                 Result.Append(" )");
             }

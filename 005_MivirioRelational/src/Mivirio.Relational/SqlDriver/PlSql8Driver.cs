@@ -87,11 +87,14 @@ namespace Mivirio.Relational.SqlDriver
         /// <param name="s">The s.</param>
         protected override void EvaluateScan(ScanQuery s)
 		{
+			long rows = top;
+			top = Int64.MaxValue; // no TOP in PL/SQL: ROWNUM limits the rows below
 			base.EvaluateScan (s);
+			top = rows;
 			if (top != Int64.MaxValue)
 			{
 				Result.Insert(0, "SELECT * FROM (");
-				Result.Append(") WHERE ROWNUM < ");
+				Result.Append(") WHERE ROWNUM <= ");
 				Result.Append(top);
 			}
 		}
@@ -186,7 +189,7 @@ namespace Mivirio.Relational.SqlDriver
             if (top != Int64.MaxValue)
             {
                 Result.Insert(0, "SELECT * FROM (");
-                Result.Append(") WHERE ROWNUM < ");
+                Result.Append(") WHERE ROWNUM <= ");
                 Result.Append(top);
             }
         }

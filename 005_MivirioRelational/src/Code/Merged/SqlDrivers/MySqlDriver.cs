@@ -185,7 +185,7 @@ namespace Mivirio.Relational.SqlDriver
 								Result.AppendFormat(@"date_format( {0}, '%w %m %y %H:%i:%s')", param2Sb.ToString());
 								break;
 							case "101":
-								Result.AppendFormat(@"date_format( {0}, '%m/%w/%y')", param2Sb.ToString());
+								Result.AppendFormat(@"date_format( {0}, '%m/%d/%Y')", param2Sb.ToString());
 
 								break;
 							default:
@@ -195,11 +195,13 @@ namespace Mivirio.Relational.SqlDriver
 					}
 					else // if param num == 2
 					{
-						this.Result.Append(" '' + ");
+						this.Result.Append(" concat('', ");
 						f.Parameters[1].Accept(this);
+						this.Result.Append(")");
 					}
 					return;
 				}
+				VisitFunctionCast(new ExpressionFunction("cast", f.Parameters[1], type));
 			}
 
 			public virtual void VisitFunctionDatepart(ExpressionFunction f)
@@ -321,12 +323,14 @@ namespace Mivirio.Relational.SqlDriver
 					case "day":
 					case "dd":
 					case "d":
-					case "week":
-					case "wk":
-					case "ww":
 					case "weekday":
 					case "dw":
 						Result.Append(" TO_DAYS(date_format(" + secondDate + ", '%Y%m%d')) - TO_DAYS(date_format(" + firstDate + ", '%Y%m%d')) ");
+						break;
+					case "week":
+					case "wk":
+					case "ww":
+						Result.Append(" (TO_DAYS(" + secondDate + ") - DAYOFWEEK(" + secondDate + ") - TO_DAYS(" + firstDate + ") + DAYOFWEEK(" + firstDate + ")) DIV 7 ");
 						break;
 					case "hour":
 					case "hh":
@@ -379,7 +383,7 @@ namespace Mivirio.Relational.SqlDriver
 					case "dayofyear":
 					case "dy":
 					case "y":
-						_retPart = "dayofyear";
+						_retPart = "day";
 						break;
 					case "day":
 					case "dd":
@@ -393,7 +397,7 @@ namespace Mivirio.Relational.SqlDriver
 						break;
 					case "weekday":
 					case "dw":
-						_retPart = "weekday";
+						_retPart = "day";
 						break;
 					case "hour":
 					case "hh":
@@ -627,11 +631,17 @@ namespace Mivirio.Relational.SqlDriver
 
 			string filter = driver.Condition;
 
-
 			if(this.filter != "")
 			{
+				if (filter != "")
+					filter += " and ";
+				filter += this.filter;
+			}
+
+			if (filter != "")
+			{
 				Result.Append(" where ");
-				Result.Append(this.filter);
+				Result.Append(filter);
 			}
 
 			if (groupBy != null)

@@ -138,7 +138,7 @@ namespace Mivirio.Relational.SqlDriver
 					if (any) this.Result.Append("+");
 					this.Result.Append(" CAST( ");					
 					en.Accept(this);
-					this.Result.Append(" as varchar(50) ) ");
+					this.Result.Append(" as varchar(max) ) ");
 					any = true;
 				}
 				this.Result.Append(")");
