@@ -208,6 +208,7 @@ namespace Backend.Tests.Relational
                 new SelectExpression("Texte", Arbres.Expression("convert('char', r.Debut, 101)")),
                 new SelectExpression("Seance", Arbres.Expression("convert('varchar', r.LibelleSeance)")),
                 new SelectExpression("Semaines", Arbres.Expression("datediff('week', r.Debut, r.Fin)")),
+                new SelectExpression("Heures", Arbres.Expression("datediff('hour', r.Debut, r.Fin)")),
                 new SelectExpression("Apres", Arbres.Expression("dateadd('dayofyear', 2, r.Debut)")));
             DataTable table = new DataTable();
 
@@ -218,6 +219,7 @@ namespace Backend.Tests.Relational
             Assert.Equal("12/05/2026", ligne["Texte"]);
             Assert.Equal("S1", ligne["Seance"]);
             Assert.Equal(3L, Convert.ToInt64(ligne["Semaines"]));
+            Assert.Equal(363L, Convert.ToInt64(ligne["Heures"]));
             Assert.Equal(new DateTime(2026, 12, 7, 20, 0, 0), ligne["Apres"]);
         }
 

@@ -330,25 +330,26 @@ namespace Mivirio.Relational.SqlDriver
 					case "week":
 					case "wk":
 					case "ww":
-						Result.Append(" (TO_DAYS(" + secondDate + ") - DAYOFWEEK(" + secondDate + ") - TO_DAYS(" + firstDate + ") + DAYOFWEEK(" + firstDate + ")) DIV 7 ");
+						// the Sundays passed, as SQL Server counts weeks: TO_DAYS of a Sunday is 1 modulo 7
+						Result.Append(" ((TO_DAYS(" + secondDate + ") - 1) DIV 7 - (TO_DAYS(" + firstDate + ") - 1) DIV 7) ");
 						break;
 					case "hour":
 					case "hh":
-						Result.Append(" hour(TIMEDIFF(date_format(" + secondDate + ", '%D %y %a %d %m %b %j'), date_format(" + firstDate + ", '%D %y %a %d %m %b %j')))  ");
+						Result.Append(" TIMESTAMPDIFF(HOUR, date_format(" + firstDate + ", '%Y-%m-%d %H:00:00'), date_format(" + secondDate + ", '%Y-%m-%d %H:00:00'))  ");
 						break;
 					case "minute":
 					case "mi":
 					case "n":
-						Result.Append(" minute(TIMEDIFF(date_format(" + secondDate + ", '%D %y %a %d %m %b %j'), date_format(" + firstDate + ", '%D %y %a %d %m %b %j')))  ");
+						Result.Append(" TIMESTAMPDIFF(MINUTE, date_format(" + firstDate + ", '%Y-%m-%d %H:%i:00'), date_format(" + secondDate + ", '%Y-%m-%d %H:%i:00'))  ");
 						break;
 					case "second":
 					case "ss":
 					case "s":
-						Result.Append(" second(TIMEDIFF(date_format(" + secondDate + ", '%D %y %a %d %m %b %j'), date_format(" + firstDate + ", '%D %y %a %d %m %b %j')))  ");
+						Result.Append(" TIMESTAMPDIFF(SECOND, date_format(" + firstDate + ", '%Y-%m-%d %H:%i:%s'), date_format(" + secondDate + ", '%Y-%m-%d %H:%i:%s'))  ");
 						break;
 					case "ms":
 					case "millisecond":
-						Result.Append(" microsecond(TIMEDIFF(date_format(" + secondDate + ", '%D %y %a %d %m %b %j'), date_format(" + firstDate + ", '%D %y %a %d %m %b %j')))  ");
+						Result.Append(" TIMESTAMPDIFF(MICROSECOND, " + firstDate + ", " + secondDate + ") DIV 1000  ");
 						break;
 					default:
 						throw new NotImplementedException();
