@@ -24,7 +24,7 @@ namespace Backend.Tests.Acces
         private readonly ConcurrentDictionary<string, BlockingCollection<Dictionary<string, string>>> _Trames = new ConcurrentDictionary<string, BlockingCollection<Dictionary<string, string>>>();
         private readonly StringBuilder _Sortie = new StringBuilder();
         public readonly Process Service;
-        private readonly TcpClient _Lien;
+        private TcpClient _Lien;
         private int _Lot;
 
         public ServiceAcces()
@@ -111,6 +111,16 @@ namespace Backend.Tests.Acces
             {
                 // lien fermé par Arreter
             }
+        }
+
+        /// <summary>Le serveur GCM ferme le lien ; rend quand le service s'est reconnecté (son minuteur passe toutes les 10 s).</summary>
+        public void Couper()
+        {
+            _Lien.Close();
+            var lien = _Gcm.AcceptTcpClientAsync();
+            Assert.True(lien.Wait(30000), "pas de reconnexion GCM");
+            _Lien = lien.Result;
+            new Thread(Lire) { IsBackground = true }.Start();
         }
 
         /// <summary>Trame suivante du tourniquet 127.0.5.n.</summary>

@@ -135,6 +135,14 @@ namespace Backend.Tests.Acces
         }
 
         [Fact]
+        public void LienGCMFermeParLeServeur_ServiceReconnecteEtLitLesTramesSuivantes()
+        {
+            _Service.Couper();
+
+            Assert.Equal("1", _Service.Billet(15, "L", "50000000000015")["nTSOperation"]);
+        }
+
+        [Fact]
         public void Trames_EnregistreesDansLeDossierDuService()
         {
             _Service.Evenement(16, "L", 77);

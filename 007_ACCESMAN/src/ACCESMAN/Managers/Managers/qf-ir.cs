@@ -202,9 +202,9 @@ namespace Norvatro.Acces.Managers
                                 if (sorties < totalIndeterminee)
                                     totalIndeterminee = sorties;
 
-                                pointControleInfos.UpdateCounters(entrees - totalSortie, sorties - totalIndeterminee);
                                 pointControleInfos.TransactionStart();
                                 pointControleInfos.Data = string.Format("{0}:{1}:{2}:{3}:{4}", utid, numero, totalEntree, entrees, sorties);
+                                pointControleInfos.UpdateCounters(entrees - totalSortie, sorties - totalIndeterminee);
                                 pointControleInfos.TransactionCommit();
 
                                 break;

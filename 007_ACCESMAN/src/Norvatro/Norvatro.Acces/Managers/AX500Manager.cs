@@ -256,6 +256,9 @@ namespace Norvatro.Acces.Managers
                 {
                     hostIP = IPAddress.Loopback;
                 }
+                // socket neuf : celui d'une connexion fermée ou manquée ne se reconnecte pas
+                client.Close();
+                client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 client.Connect(hostIP, 19004);
                 this.connected = true;
                 LoggerAccesManagerAX500.Current.Log("CONNECTION OK ! IP DU SERVEUR : " + hostIP, "Information");
@@ -266,11 +269,11 @@ namespace Norvatro.Acces.Managers
                     // On indique aux events de redémarrer
                     this.manuelEvents[0].Reset();
                     if (!this.ReaderThread.IsAlive)
-                        this.ReaderThread.Start();
+                        (this.ReaderThread = new Thread(this.ReadTrame)).Start();
 
                     this.manuelEvents[1].Reset();
                     if (!this.workerThread.IsAlive)
-                        this.workerThread.Start();
+                        (this.workerThread = new Thread(this.ProcessTrame)).Start();
                 }
             }
             catch (Exception ex)
@@ -335,9 +338,14 @@ namespace Norvatro.Acces.Managers
                             if (client.Connected)
                             {
 
-                                //lecture d'un caractère ; 0 : connexion fermée par le serveur GCM
+                                //lecture d'un caractère ; 0 : connexion fermée par le serveur GCM, arrêt pour que ensureConnect reconnecte
                                 if (buffer.Read(buff, 0, buff.Length) == 0)
+                                {
+                                    isRunning = false;
+                                    this.connected = false;
+                                    dequeueAuthorized.Set();
                                     break;
+                                }
                                 byte b = buff[0];
 
                                 switch (b)

@@ -164,7 +164,7 @@ namespace Norvatro.Acces.Managers.Configuration
             {
                 if (configFile == null)
                 {
-                    string configFilePath = Path.Combine(CommonConfigFileFolder, "configUser.xml");
+                    string configFilePath = Path.Combine(ConfigFileFolder, "configUser.xml");
 
                     configFile = new ConfigFile(configFilePath, Binder, SurrogateSelector);
 
