@@ -102,6 +102,8 @@ namespace Norvatro.Acces.Managers
         public void Dispose()
         {
             FileTrame.OnEnqueue -= new EnqueueHandler(FileTrame_OnEnqueue);
+            // plus de reconnexion une fois libéré
+            timerConnect.Dispose();
             disconnect();
             this.dequeueAuthorized.Close();
         }
