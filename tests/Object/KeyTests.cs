@@ -46,6 +46,25 @@ namespace Backend.Tests.Object
         }
 
         [Fact]
+        public void CUtilTypeOID_UTILISATEURVide()
+        {
+            Donnees.Scalar("CREATE TABLE UtilisateurCopie AS SELECT * FROM UTILISATEUR");
+            Donnees.Scalar("DELETE FROM UTILISATEUR");
+            try
+            {
+                CUtilTypeOID.ResetTypeOID();
+                Assert.True(CUtilTypeOID.Initialiser(new OdbcDataSourceBuilder(Donnees.ConnectionString)));
+                Assert.Equal(ETypeOID.New, CUtilTypeOID.TypeOID);
+            }
+            finally
+            {
+                Donnees.Scalar("INSERT INTO UTILISATEUR SELECT * FROM UtilisateurCopie");
+                Donnees.Scalar("DROP TABLE UtilisateurCopie");
+                Objets.InitialiserOid();
+            }
+        }
+
+        [Fact]
         public void GuidKeyFactory_OidTermineParLaClasseEtCleNumerique()
         {
             GuidKeyFactory cle = Cle<GuidKeyFactory>("ObjetAuteur");

@@ -10,6 +10,8 @@ namespace Backend.Tests.ObjectRelational
         public abstract SqlDecimal Solde { get; set; }
         public abstract string Code { get; }
         public abstract string Numero { get; set; }
+        public abstract byte[] Photo { get; set; }
+        public abstract SqlGuid Jeton { get; set; }
         public abstract IList Commandes { get; }
         public abstract IList Etiquettes { get; }
         public abstract OrEtiquette Favori { get; set; }
@@ -25,6 +27,9 @@ namespace Backend.Tests.ObjectRelational
     public abstract class OrEtiquette
     {
         public abstract string Libelle { get; set; }
+        /// <summary>Rôles inverses en lecture seule (OrInverseEnLecture) : des requêtes les suivent, ils n'ont pas d'écrivain.</summary>
+        public abstract IList Clients { get; }
+        public abstract IList Fans { get; }
     }
 
     public abstract class OrVehicule
@@ -43,6 +48,12 @@ namespace Backend.Tests.ObjectRelational
     }
 
     public abstract class OrCompteur
+    {
+        public abstract string Libelle { get; set; }
+    }
+
+    /// <summary>Clé composée (Annee, Numero).</summary>
+    public abstract class OrEdition
     {
         public abstract string Libelle { get; set; }
     }

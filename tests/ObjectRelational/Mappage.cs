@@ -1,3 +1,4 @@
+using System.Xml;
 using Backend.Tests.Apps4;
 using Mivirio.Data.Odbc;
 using Mivirio.Object.Disconnected;
@@ -16,7 +17,7 @@ namespace Backend.Tests.ObjectRelational
         /// <summary>Vide les tables Or* et déclare le domaine (de nouveau s'il a été effacé du registre).</summary>
         public static void Initialiser()
         {
-            foreach (string table in new[] { "OrClient", "OrCommande", "OrEtiquette", "OrClientEtiquette", "OrClientFavori", "OrVoiture", "OrVelo", "OrCompteur" })
+            foreach (string table in new[] { "OrClient", "OrCommande", "OrEtiquette", "OrClientEtiquette", "OrClientFavori", "OrVoiture", "OrVelo", "OrCompteur", "OrEdition" })
             {
                 Donnees.Scalar("DELETE FROM " + table);
             }
@@ -53,5 +54,11 @@ namespace Backend.Tests.ObjectRelational
             fournisseur.RemoteSources.Add(Source());
             return new ObjectContext(fournisseur) { LocalStorage = new DataSetObjectStorage { RootDomain = Domaine } };
         }
+    }
+
+    /// <summary>Rôle inverse en lecture seule : son lecteur vient de la référence d'en face (InitInverseReferenceReader).</summary>
+    public class OrInverseEnLecture : InverseReferenceMapping
+    {
+        public OrInverseEnLecture(ReferenceData pReference, XmlNode pMappage) : base(pReference, pMappage) { }
     }
 }

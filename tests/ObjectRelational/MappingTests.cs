@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
+using System.Data.SqlTypes;
 using System.Linq;
 using Backend.Tests.Apps4;
 using Mivirio.Data.Odbc;
 using Mivirio.Object.Disconnected;
+using Mivirio.Object.Relational;
 using Xunit;
 
 namespace Backend.Tests.ObjectRelational
@@ -48,6 +50,27 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal("NOUVEAU", relu.Code);
             Assert.Equal(12.5m, ((OrClient)Mappage.Contexte().Find(typeof(OrClient), client.ToString())).Solde.Value);
             Assert.True(client.Solde.IsNull);
+        }
+
+        [Fact]
+        public void Proprietes_EffacerEtGuid()
+        {
+            Guid jeton = Guid.NewGuid();
+            OrClient client = Creer<OrClient>();
+            client.Nom = "Léa";
+            client.Numero = "L-1";
+            client.Photo = new byte[] { 1, 2 };
+            _Contexte.Update();
+            OrClient relu = Relire<OrClient>(client, out ObjectContext lecture);
+            relu.Numero = null;
+            relu.Photo = null;
+            lecture.Update();
+            // Le jeton reste dans le stockage local : l'ODBC de Mono envoie un Guid comme une chaîne vide.
+            relu.Jeton = new SqlGuid(jeton);
+
+            Assert.Equal("", relu.Numero);
+            Assert.Equal(jeton, relu.Jeton.Value);
+            Assert.Equal(1L, Convert.ToInt64(Donnees.Scalar("SELECT COUNT(*) FROM OrClient WHERE Numero IS NULL AND Photo IS NULL")));
         }
 
         [Fact]
@@ -101,6 +124,35 @@ namespace Backend.Tests.ObjectRelational
             Assert.Equal(argent.ToString(), Donnees.Scalar("SELECT GROUP_CONCAT(IdEtiquette) FROM OrClientFavori"));
         }
 
+        [Fact]
+        public void TablesDeLiens_InversesEnLecture()
+        {
+            OrClient client = Creer<OrClient>();
+            client.Nom = "Paul";
+            OrEtiquette or = Creer<OrEtiquette>();
+            or.Libelle = "Or";
+            client.Etiquettes.Add(or);
+            client.Favori = or;
+            _Contexte.Update();
+            ObjectContext lecture = Mappage.Contexte();
+
+            Assert.Equal(new[] { "Or" }, lecture.Collect("OrEtiquette e, e.Clients c where c.Nom = ?", "Paul").Cast<OrEtiquette>().Select(e => e.Libelle));
+            Assert.Equal(new[] { "Or" }, lecture.Collect("OrEtiquette e, e.Fans c where c.Nom = ?", "Paul").Cast<OrEtiquette>().Select(e => e.Libelle));
+        }
+
+        [Fact]
+        public void TableDeLienSimple_StockageSansContexte()
+        {
+            DataSetObjectStorage stockage = new DataSetObjectStorage { RootDomain = Mappage.Domaine };
+            OrClient client = (OrClient)stockage.Create(typeof(OrClient));
+            OrEtiquette or = (OrEtiquette)stockage.Create(typeof(OrEtiquette));
+            OrEtiquette avant = client.Favori;
+            client.Favori = or;
+
+            Assert.Null(avant);
+            Assert.Same(or, client.Favori);
+        }
+
         /// <summary>Valeurs du contexte, où AutoIncrementKeyFactory lit la source de données (« DataSource »).</summary>
         private class Valeurs : Hashtable, IContextStorage
         {
@@ -130,6 +182,16 @@ namespace Backend.Tests.ObjectRelational
             {
                 ObjectContext.ContextStorage = precedent;
             }
+        }
+
+        [Fact]
+        public void CleComposee_ValeurRepeteeDansUneColonne()
+        {
+            Donnees.Scalar("INSERT INTO OrEdition VALUES (2024, 1, 'Printemps'), (2024, 2, 'Automne')");
+
+            _Contexte.Preload("OrEdition e where e.Libelle like ?", "%");
+
+            Assert.Equal("Automne", ((OrEdition)_Contexte.LocalStorage.Find(typeof(OrEdition), "2024:2")).Libelle);
         }
 
         [Fact]

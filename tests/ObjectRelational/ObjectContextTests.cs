@@ -58,6 +58,15 @@ namespace Backend.Tests.ObjectRelational
         }
 
         [Fact]
+        public void Collecte_JointureCompteChaqueEntiteUneFois()
+        {
+            ICollection clients = _Contexte.Collect("OrClient c, c.Commandes k where k.Montant > ?", 0);
+
+            Assert.Equal(new[] { "Alice", "Bruno" }, clients.Cast<OrClient>().Select(c => c.Nom).OrderBy(n => n));
+            Assert.Equal(2, clients.Count);
+        }
+
+        [Fact]
         public void Enregistrement_UneTransactionReessayee()
         {
             OrClient client = (OrClient)_Contexte.LocalStorage.Create(typeof(OrClient));

@@ -4,7 +4,9 @@ CREATE TABLE IF NOT EXISTS OrClient (
     Nom varchar(50) NOT NULL,
     Solde decimal(10,2) NULL,
     Code varchar(20) NULL DEFAULT 'NOUVEAU',
-    Numero varchar(20) NULL
+    Numero varchar(20) NULL,
+    Photo blob NULL,
+    Jeton varchar(36) NULL
 );
 CREATE TABLE IF NOT EXISTS OrCommande (
     OID varchar(36) NOT NULL PRIMARY KEY,
@@ -38,4 +40,10 @@ CREATE TABLE IF NOT EXISTS OrVelo (
 CREATE TABLE IF NOT EXISTS OrCompteur (
     Id int NOT NULL PRIMARY KEY,
     Libelle varchar(50) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS OrEdition (
+    Annee int NOT NULL,
+    Numero int NOT NULL,
+    Libelle varchar(50) NOT NULL,
+    PRIMARY KEY (Annee, Numero)
 );

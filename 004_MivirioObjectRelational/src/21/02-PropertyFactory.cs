@@ -38,6 +38,11 @@ namespace Mivirio.Object.Relational
 
         public void SetString(IEntity sourceEntity, string value)
         {
+            if (value == null)
+            {
+                SetObject(sourceEntity, DBNull.Value);
+                return;
+            }
             string val = value;
             if (MaxLength > 0 && val.Length > MaxLength)
             {
@@ -238,6 +243,11 @@ namespace Mivirio.Object.Relational
 
         public void SetByteArray(IEntity sourceEntity, byte[] value)
         {
+            if (value == null)
+            {
+                SetObject(sourceEntity, DBNull.Value);
+                return;
+            }
             if (value.Equals(GetObject(sourceEntity)))
             {
                 return;
@@ -265,7 +275,7 @@ namespace Mivirio.Object.Relational
                 SetObject(sourceEntity, DBNull.Value);
                 return;
             }
-            SetObject(sourceEntity, value);
+            SetObject(sourceEntity, value.Value);
         }
 
         #endregion

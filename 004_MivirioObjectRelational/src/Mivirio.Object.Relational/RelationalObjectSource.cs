@@ -494,6 +494,7 @@ namespace Mivirio.Object.Relational
 						retry = OnObjectSourceRetry(retry, ex, out handled);
 						if(retry == false)
 						{
+							htCounts.Remove(idTransaction);
 							if(handled)
 							{
 								throw new CancelException(ex.Message, ex);

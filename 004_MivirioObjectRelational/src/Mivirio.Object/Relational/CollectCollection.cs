@@ -30,12 +30,15 @@ namespace Mivirio.Object.Relational {
 		}
 		int ICollection.Count {
 			get {
-				return view.Count;
+				int count = 0;
+				foreach (object o in (IEnumerable)this)
+					count++;
+				return count;
 			}
 		}
 		object ICollection.SyncRoot {
 			get {
-				return new ArrayList();
+				return this;
 			}
 		}
 	}
@@ -57,6 +60,7 @@ namespace Mivirio.Object.Relational {
 		}
 		void IEnumerator.Reset() {
 			dataViewEnumerator.Reset();
+			alreadyEnumerated.Clear();
 		}
 		bool IEnumerator.MoveNext() {
 			while (true) {

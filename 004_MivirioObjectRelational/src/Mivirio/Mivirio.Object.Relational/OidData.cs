@@ -199,7 +199,7 @@ namespace Mivirio.Object.Relational
 				}
 
 				otherColumn.AllowDBNull = false;
-				otherColumn.Unique = true;
+				otherColumn.Unique = this.dataColumns.Length == 1;
 			}
 		}
 	}

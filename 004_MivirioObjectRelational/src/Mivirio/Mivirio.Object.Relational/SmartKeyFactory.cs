@@ -565,13 +565,14 @@ namespace Mivirio.Object.Relational
 				}
 				catch
 				{
+					throw;
 				}
 				finally
 				{
 					connection.Close();
 				}
 				string oid = res.ToString();
-				if (oid.Substring(oid.Length - 12, 9) == "000000000")
+				if (oid.Length >= 12 && oid.Substring(oid.Length - 12, 9) == "000000000")
 					_eTypeOid = ETypeOID.Old;
 				else
 					_eTypeOid = ETypeOID.New;

@@ -278,7 +278,7 @@ namespace Mivirio.Object.Relational {
 		/// It loads the referenced entities for the given source. It is invoked by the LoadRow.
 		/// </summary>
 		/// <param name="sourceEntity">The source entity.</param>
-		/// <returns>False if the reference was already complete, true if it has been loaded.</returns>
+		/// <returns>False if the reference was already complete or the storage has no context, true if it has been loaded.</returns>
 		public bool LoadRelation(IEntity sourceEntity) {
 
 			PreloadFlags loadFlags = PreloadFlags.Single;
@@ -311,6 +311,8 @@ namespace Mivirio.Object.Relational {
 
 			DataSetObjectStorage storage = (DataSetObjectStorage) sourceEntity.State.Storage;
 			ObjectContext context = storage.Context;
+			if (context == null)
+				return false;
 			RelationalObjectSource rdbSource = (RelationalObjectSource) context.RemoteSourceProvider.FindForDomain(ReferenceData.SourceData.Domain);
 			if (rdbSource == null)
 				throw new Exception("Remote source not found for entity " + ReferenceData.SourceData.EntityType.FullName);
@@ -360,7 +362,7 @@ namespace Mivirio.Object.Relational {
 			// built using the forward order of the keys). If the inverse strategy is not present it is created. At the end, all references
 			// should have their strategies set.
 
-			new LookupTableMapping(inverseReferenceData, SourceForeignKey, TargetForeignKey, TableName);
+			new LookupTableMapping(inverseReferenceData, TargetForeignKey, SourceForeignKey, TableName);
 		}
 
 		/// <summary>

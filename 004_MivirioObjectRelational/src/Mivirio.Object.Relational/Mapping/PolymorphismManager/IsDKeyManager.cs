@@ -49,7 +49,7 @@ namespace Mivirio.Object.Relational
                 int index = (iMin + iMax) / 2;
                 string key = (string) oidDatas.GetKey(index);
 
-                string oidDisc=oid.Substring(oid.Length-key.Length,key.Length);
+                string oidDisc=oid.Length<key.Length ? oid : oid.Substring(oid.Length-key.Length,key.Length);
                 if (String.Compare(key,oidDisc)==0)
                     return ((IOidData) valueList[index]).EntityData;
                 else if(String.Compare(key,oidDisc)>0)

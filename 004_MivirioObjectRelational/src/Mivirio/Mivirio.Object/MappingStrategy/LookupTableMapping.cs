@@ -386,7 +386,7 @@ namespace Mivirio.Object.Relational
 		/// </summary>
 		/// <param name="inverseReferenceData">the reference data of the inverse reference</param>
 		public override void InitInverseReferenceReader( ReferenceData inverseReferenceData) {
-			new LookupTableMapping( inverseReferenceData, SourceForeignKey, TargetForeignKey, TableName);
+			new LookupTableMapping( inverseReferenceData, TargetForeignKey, SourceForeignKey, TableName);
 		}
 
 		#region IReferenceMappingStrategyProvider Members
