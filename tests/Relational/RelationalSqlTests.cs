@@ -199,10 +199,10 @@ namespace Backend.Tests.Relational
         [Fact]
         public void FonctionsTsql_EnMySqlSurMariaDb_RendentLesValeursDeSqlServer()
         {
-            Donnees.Scalar("DELETE FROM Representation WHERE CleNorverex = 3010");
-            Donnees.Scalar("DELETE FROM Manifestation WHERE IdManifestation = 301");
-            Donnees.Scalar("INSERT INTO Manifestation VALUES (301, 'Concert')");
-            Donnees.Scalar("INSERT INTO Representation VALUES (3010, 301, 'S1', '2026-12-05 20:00:00', '2026-12-20 23:00:00', 1)");
+            Donnees.Scalar("DELETE FROM Representation WHERE CleNorverex = 3900");
+            Donnees.Scalar("DELETE FROM Manifestation WHERE IdManifestation = 390");
+            Donnees.Scalar("INSERT INTO Manifestation VALUES (390, 'Concert')");
+            Donnees.Scalar("INSERT INTO Representation VALUES (3900, 390, 'S1', '2026-12-05 20:00:00', '2026-12-20 23:00:00', 1)");
             RelationalQuery requete = Arbres.Representations().Rename("r").Filter("r.CleNorverex = ?").Project(
                 new SelectExpression("Jour", Arbres.Expression("convert('date', r.Debut)")),
                 new SelectExpression("Texte", Arbres.Expression("convert('char', r.Debut, 101)")),
@@ -212,7 +212,7 @@ namespace Backend.Tests.Relational
                 new SelectExpression("Apres", Arbres.Expression("dateadd('dayofyear', 2, r.Debut)")));
             DataTable table = new DataTable();
 
-            new OdbcRelationalSource(Donnees.ConnectionString, _MySql).Fill(requete, new object[] { 3010 }, table);
+            new OdbcRelationalSource(Donnees.ConnectionString, _MySql).Fill(requete, new object[] { 3900 }, table);
 
             DataRow ligne = Assert.Single(table.Rows.Cast<DataRow>());
             Assert.Equal(new DateTime(2026, 12, 5), ligne["Jour"]);
