@@ -128,5 +128,25 @@ namespace Backend.Tests.Object
 
             Assert.Equal("Error reading map file " + fichier + ": type mismatch for property Pages", erreur.Message);
         }
+
+        [Fact]
+        public void Build_SousTypeSansElementDeMapping_Ignore()
+        {
+            string fichier = Path.Combine(Path.GetTempPath(), "ObjetSousTypeSansMapping.xml");
+            using (StreamReader carte = new StreamReader(typeof(ObjetLivre).Assembly.GetManifestResourceStream("ObjetLivres.xml")))
+            {
+                File.WriteAllText(fichier, carte.ReadToEnd().Replace("</ObjetLivres>",
+                    "<ObjetRoman><typing:entity type=\"Backend.Tests.Object.ObjetRoman, Backend.Tests\" parent=\"Backend.Tests.Object.ObjetLivre, Backend.Tests\" /></ObjetRoman></ObjetLivres>"));
+            }
+            ObjectDomain domaine = new ObjectDomain(null);
+            domaine.AssemblyName = "Backend.Tests";
+            domaine.MapFileName = fichier;
+            Objets.InitialiserOid();
+
+            domaine.Build();
+
+            Assert.Same(typeof(ObjetLivre), domaine.EntityInfos["ObjetLivre"].EntityType);
+            Assert.Null(domaine.EntityInfos["ObjetRoman"]);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using Mivirio.Expression;
 using Mivirio.Object.Domain;
 using Mivirio.Object.Query;
@@ -162,6 +163,46 @@ namespace Backend.Tests.Object
             {
                 domaine.Name = null;
             }
+        }
+
+        [Fact]
+        public void Cross_SourceAPlusieursCorrelations_GardeLeursNoms()
+        {
+            ObjectDomain racine = Objets.Livres.RootDomain;
+            ObjectPath auteurs = racine.GetPath("ObjetAuteur", "a").Join("a.Livres l");
+
+            ObjectPath chemin = racine.GetPath("ObjetTheme", "t").Cross(auteurs, "a", null, false, JoinHint.None).Where("l.Pages > ?");
+
+            Assert.Equal("a,l,t", Objets.Correlations(chemin));
+            Assert.Same(Objets.Entite("ObjetAuteur"), ((Correlation)chemin.Correlations["a"]).EntityData);
+            Assert.Same(Objets.Entite("ObjetLivre"), ((Correlation)chemin.Correlations["l"]).EntityData);
+        }
+
+        /// <summary>Relève les jointures que l'évaluation d'un chemin produit.</summary>
+        private class Jointures : IObjectPathEvaluator
+        {
+            public readonly ArrayList Roles = new ArrayList();
+            public bool InOuterJoin { get; set; }
+            public void EvaluateScan(ScanPath a) { }
+            public void EvaluateJoin(JoinPath j) { Roles.Add(j.Alias + ":" + j.ReferenceData.SourceData.EntityType.Name + "." + j.Role); j.InnerQuery.EvaluateFrom(this); }
+            public void EvaluateCross(CrossPath j) { }
+            public void EvaluateCrossQuery(CrossPathQuery j) { }
+            public void EvaluateFilter(FilterPath f) { f.InnerQuery.EvaluateFrom(this); }
+            public void EvaluateIntersect(IntersectPath i) { }
+            public void EvaluateScanQuery(ScanPathQuery s) { }
+        }
+
+        [Fact]
+        public void EvaluateFrom_RelationInverseDansUnDomaineSansRacine_EntiteDuDomaine()
+        {
+            ObjectDomain domaine = new ObjectDomain(null);
+            domaine.AssemblyName = "Backend.Tests";
+            domaine.MapFileName = "Backend.Tests#ObjetLivres.xml";
+            Jointures jointures = new Jointures();
+
+            domaine.ParsePath("ObjetAuteur Auteur where Auteur.ObjetLivre = ?").EvaluateFrom(jointures);
+
+            Assert.Equal(new[] { "ObjetLivre:ObjetLivre.Auteur" }, jointures.Roles.ToArray());
         }
 
         [Theory]

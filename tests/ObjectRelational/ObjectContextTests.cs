@@ -91,6 +91,31 @@ namespace Backend.Tests.ObjectRelational
         }
 
         [Fact]
+        public void Enregistrement_EssaisEpuises_Echoue()
+        {
+            ((OrClient)_Contexte.LocalStorage.Create(typeof(OrClient))).Nom = "Denise";
+            int essais = 0;
+            UpdateEventHandler verrou = (s, e) =>
+            {
+                essais++;
+                throw new TransactionRetryException("verrou mortel", null);
+            };
+            EntityData donnees = ObjectDomain.Get(Mappage.Domaine).EntityInfos[typeof(OrClient)];
+            donnees.Update += verrou;
+            try
+            {
+                Assert.Throws<TransactionRetryException>(() => _Contexte.Update());
+            }
+            finally
+            {
+                donnees.Update -= verrou;
+            }
+
+            Assert.Equal(5, essais);
+            Assert.Equal("Alice,Bruno", Donnees.Scalar("SELECT GROUP_CONCAT(Nom ORDER BY Nom) FROM OrClient"));
+        }
+
+        [Fact]
         public void AnnulerEtVider_LeStockageLocal()
         {
             OrClient alice = (OrClient)Trouver<OrClient>(1, "201");

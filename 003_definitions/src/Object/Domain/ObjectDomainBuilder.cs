@@ -106,7 +106,8 @@ namespace Mivirio.Object.Domain
 					continue;
 				}
 
-				ml.Add(parentNode.SelectSingleNode("mapping:entity/..", nsmgr));
+				if (parentNode.SelectSingleNode("mapping:entity", nsmgr) != null)
+					ml.Add(parentNode);
 				metadatas.Remove(nextParent);
 				nextParent = null;
 			}
@@ -931,8 +932,8 @@ namespace Mivirio.Object.Domain
 				try {
 					XmlNode multiplicity = propertyMetadata.ParentNode.SelectSingleNode("typing:reference/@multiplicity", nsmgr);
 					XmlNode adjacentMultiplicity = propertyMetadata.ParentNode.SelectSingleNode("typing:reference/@adjacentMultiplicity", nsmgr);
-					string sourceMultiplicity = multiplicity.Value;
-					string targetMultiplicity = adjacentMultiplicity.Value;
+					string sourceMultiplicity = multiplicity == null ? null : multiplicity.Value;
+					string targetMultiplicity = adjacentMultiplicity == null ? null : adjacentMultiplicity.Value;
 					XmlNode parent = propertyMetadata.ParentNode.SelectSingleNode("typing:reference/@parent", nsmgr);
 					bool isAggregation = multiplicity == null || multiplicity.Value == "1";
 					ReferenceData referenceData = new ReferenceData(propertyMetadata.ParentNode.LocalName, parent == null ? null : parent.Value, sourceData, targetData, isAggregation, sourceMultiplicity, targetMultiplicity);

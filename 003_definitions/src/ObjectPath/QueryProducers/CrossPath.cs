@@ -47,7 +47,7 @@ namespace Mivirio.Object.Query
 
 			foreach (object key in source2.Correlations.Keys)
 			{
-				correlations[alias] = this.source2.Correlations[key];
+				correlations[source2 is ScanPath ? alias : key] = this.source2.Correlations[key];
 			}
 
 			if (conditionNode != null)

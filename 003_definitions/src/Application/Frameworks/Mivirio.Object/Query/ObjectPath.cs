@@ -522,6 +522,7 @@ namespace Mivirio.Object.Query {
                 if (scanner.Token != ScannerToken.Identifier)
                     throw new Exception("name missing");
                 referenceFilter = scanner.GetString();
+                scanner.Scan();
             }
 
 			if (current == null)
@@ -580,7 +581,7 @@ namespace Mivirio.Object.Query {
 
 					if (reference == null)
 					{
-						EntityData ed = Domain.RootDomain.EntityInfos[id];
+						EntityData ed = (Domain.RootDomain ?? Domain).EntityInfos[id];
 						if (ed == null)
 							throw new Exception("unknown reference " + id);
 

@@ -429,6 +429,8 @@ namespace Mivirio.Object.Disconnected
 					{
 						count++;
 						retry = true;
+						if (count >= deadlockRetry)
+							throw;
 					}
 					else
 						throw;
