@@ -162,7 +162,7 @@ namespace Mivirio.Object.Relational {
 				}
 
 				if (item == null) {
-					EntityData entityData = context.Domain.RootDomain.EntityInfos[n.Value];
+					EntityData entityData = (context.Domain.RootDomain ?? context.Domain).EntityInfos[n.Value];
 					if (entityData != null)
 						item = entityData.ReferenceInfos[n.Qualifier];
 				}

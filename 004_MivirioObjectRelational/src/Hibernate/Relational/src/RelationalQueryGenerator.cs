@@ -781,7 +781,7 @@ namespace Mivirio.Object.Relational
 
 							if (rd == null)
 							{
-								EntityData ed = context.Domain.RootDomain.EntityInfos[value];
+								EntityData ed = (context.Domain.RootDomain ?? context.Domain).EntityInfos[value];
 								if(ed != null)
 								{
 									 rd = ed.ReferenceInfos[n.Qualifier];
