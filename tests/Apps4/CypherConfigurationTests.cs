@@ -55,7 +55,8 @@ namespace Backend.Tests.Apps4
             Assert.Equal(PAGES_NORVEREX_ENUM.P51, cypher.CurrentPage);
             Assert.Equal("ABC", cypher.CodeBarre);
             Assert.Equal("20261210120000", cypher.Date);
-            Assert.Throws<FormatException>(() => cypher.UpdateConfiguration(Parametres("pa=51&ba=")));
+            cypher.UpdateConfiguration(Parametres("pa=51&ba="));
+            Assert.False(cypher.Full);
         }
 
         [Fact]

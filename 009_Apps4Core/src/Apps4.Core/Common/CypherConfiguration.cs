@@ -250,7 +250,8 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             }
 
             //full mode
-            if (QueryParameters.ContainsKey(NorverexConstant.Norverex_QueryParams_ba))
+            if (QueryParameters.ContainsKey(NorverexConstant.Norverex_QueryParams_ba) &&
+                !string.IsNullOrEmpty(QueryParameters[NorverexConstant.Norverex_QueryParams_ba]))
             {
                 Full = System.Convert.ToBoolean(System.Convert.ToInt32(QueryParameters[NorverexConstant.Norverex_QueryParams_ba]));
             }
