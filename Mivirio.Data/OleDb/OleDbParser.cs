@@ -89,13 +89,13 @@ namespace Mivirio.Data.OleDb
 				frmProgress.progressBar1.Value = 0;
 				frmProgress.Lab_Progress.Text = "0 / 5";
 
-				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[]{null, stSchema=="" ? null : stSchema ,1 == 1 && stTables =="" ? null : stTables, null}));
+				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[]{null, stSchema=="" ? null : stSchema ,stTables =="" ? null : stTables, null}));
 				frmProgress.progressBar1.Value +=1;
 				System.Windows.Forms.Application.DoEvents();
 
 				frmProgress.Lab_Progress.Text = "1  /  5 (tables)"; 
 				
-				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[]{null, stSchema=="" ? null : stSchema ,1 ==1 &&  stTables =="" ? null : stTables, null}));
+				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[]{null, stSchema=="" ? null : stSchema ,stTables =="" ? null : stTables, null}));
 				dsSchema.Tables["Columns"].Columns.Add("ColumnType" ,typeof(string));
 				foreach (DataRow row in dsSchema.Tables["Columns"].Rows)
                 {
@@ -108,17 +108,17 @@ namespace Mivirio.Data.OleDb
 				System.Windows.Forms.Application.DoEvents();
 
 
-				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Indexes, new object[]{null, stSchema==""  ? null : stSchema ,null,null,1==1 && stTables=="" ? null : stTables}));
+				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Indexes, new object[]{null, stSchema==""  ? null : stSchema ,null,null,stTables=="" ? null : stTables}));
 				frmProgress.progressBar1.Value +=1;
 				frmProgress.Lab_Progress.Text = "3 / 5 (indexes)";
 				System.Windows.Forms.Application.DoEvents();
 
-				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Foreign_Keys, new object[]{null, null,null,null,stSchema=="" ? null : stSchema ,1 == 1 && stTables=="" ? null : stTables}));
+				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Foreign_Keys, new object[]{null, null,null,null,stSchema=="" ? null : stSchema ,stTables=="" ? null : stTables}));
 				frmProgress.progressBar1.Value +=1;
 				frmProgress.Lab_Progress.Text = "4 / 5 (Foreign Keys)";
 				System.Windows.Forms.Application.DoEvents();
 
-				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Primary_Keys, new object[]{null, stSchema=="" ? null : stSchema ,1==1 && stTables=="" ? null : stTables}));
+				dsSchema.Tables.Add(connection.GetOleDbSchemaTable(OleDbSchemaGuid.Primary_Keys, new object[]{null, stSchema=="" ? null : stSchema ,stTables=="" ? null : stTables}));
 				frmProgress.progressBar1.Value +=1;
 				frmProgress.Lab_Progress.Text = "5 / 5 (Primary Keys)";
 				System.Windows.Forms.Application.DoEvents();
@@ -129,7 +129,7 @@ namespace Mivirio.Data.OleDb
 				XslCompiledTransform transform =new XslCompiledTransform();
 
 				Assembly a =this.GetType().Assembly;
-				Stream st=a.GetManifestResourceStream(a.GetName().Name + @".OleDb.OleDBTransfom.xslt");
+				Stream st=a.GetManifestResourceStream(a.GetName().Name + @".OleDb.OleDBTransform.xslt");
 				transform.Load(new XmlTextReader(st));
 
 				StringBuilder sb =new StringBuilder();
