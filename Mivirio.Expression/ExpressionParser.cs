@@ -136,7 +136,6 @@ namespace Mivirio.Expression
 
         private ExpressionNode ParsePredicate(Scanner scanner)
         {
-            object so;
             if (scanner.Token == ScannerToken.Exists)
             {
                 scanner.Scan();
@@ -149,13 +148,13 @@ namespace Mivirio.Expression
                 {
                     throw new Exception("select expected");
                 }
-                so = OnParseSubQuery(scanner, true);
+                object subquery = OnParseSubQuery(scanner, true);
                 if (scanner.Token != ScannerToken.RightParen)
                 {
                     throw new Exception("')' expected");
                 }
                 scanner.Scan();
-                return new ExpressionExistsSubquery(so);
+                return new ExpressionExistsSubquery(subquery);
             }
 
             ExpressionNode node = ParseRowValueConstructor(scanner);
@@ -222,8 +221,7 @@ namespace Mivirio.Expression
                     scanner.Scan();
                     if (scanner.Token == ScannerToken.Select)
                     {
-                        object subquery;
-                        subquery = OnParseSubQuery(scanner, false);
+                        object subquery = OnParseSubQuery(scanner, false);
                         if (scanner.Token != ScannerToken.RightParen)
                         {
                             throw new Exception("')' expected");
@@ -462,9 +460,7 @@ namespace Mivirio.Expression
                         {
                             scanner.Scan();
                         }
-                        ExpressionNode node = null;
-                        node = ParseBooleanTerm(scanner);
-                        nodes.Add(node);
+                        nodes.Add(ParseBooleanTerm(scanner));
 
                     } while (scanner.Token == ScannerToken.Comma);
                 }
@@ -504,10 +500,10 @@ namespace Mivirio.Expression
                     return en;
                 case ScannerToken.Distinct:
                 case ScannerToken.Name:
-                    string qulifierOrName = scanner.GetString();
+                    string qualifierOrName = scanner.GetString();
                     scanner.Scan();
-                    if (qulifierOrName.StartsWith("@"))
-                        return new ExpressionPrimary(ScannerToken.Params, qulifierOrName);
+                    if (qualifierOrName.StartsWith("@"))
+                        return new ExpressionPrimary(ScannerToken.Params, qualifierOrName);
                     // we have a qualified reference
                     if (scanner.Token == ScannerToken.Period)
                     {
@@ -515,7 +511,7 @@ namespace Mivirio.Expression
                         if (scanner.Token == ScannerToken.Asterisk)
                         {
                             scanner.Scan();
-                            return new ExpressionName(qulifierOrName, "*");
+                            return new ExpressionName(qualifierOrName, "*");
                         }
                         else
                         {
@@ -529,16 +525,16 @@ namespace Mivirio.Expression
                         // qualified function
                         if (scanner.Token == ScannerToken.LeftParen)
                         {
-                            return ParseFunction(qulifierOrName + "." + name, scanner);
+                            return ParseFunction(qualifierOrName + "." + name, scanner);
                         }
-                        return new ExpressionName(qulifierOrName, name);
+                        return new ExpressionName(qualifierOrName, name);
                     }
                     else
                         if (scanner.Token == ScannerToken.LeftParen)
                         {
-                            return ParseFunction(qulifierOrName, scanner);
+                            return ParseFunction(qualifierOrName, scanner);
                         }
-                    return new ExpressionName("", qulifierOrName);
+                    return new ExpressionName("", qualifierOrName);
                 case ScannerToken.LeftBrace:
                     scanner.Scan();
                     int pos = scanner.Start;

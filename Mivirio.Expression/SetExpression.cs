@@ -47,7 +47,6 @@ namespace Mivirio.Expression
 
         public static SetExpression ParseSetExpression(Scanner scanner , ExpressionParser parser )
         {
-		    ExpressionParser pr = parser ;
             if (scanner.Token != ScannerToken.Name)
             {
                 throw new Exception("Name expected");
@@ -55,7 +54,7 @@ namespace Mivirio.Expression
             string qualifierOrName = scanner.GetString();
             scanner.Scan();
             ExpressionName expNm = null;
-            string str1 ;
+            string name ;
             if (scanner.Token == ScannerToken.Period)
             {
                 scanner.Scan(); //skip .
@@ -63,10 +62,10 @@ namespace Mivirio.Expression
                 {
                     throw new Exception("name expected");
                 }
-                str1 = scanner.GetString();
+                name = scanner.GetString();
                 scanner.Scan();
 
-                expNm = new ExpressionName(qualifierOrName, str1);
+                expNm = new ExpressionName(qualifierOrName, name);
             }
 			else
 			{
@@ -94,9 +93,9 @@ namespace Mivirio.Expression
                 throw new Exception("'=' Expected");
             }
             scanner.Scan();
-            ExpressionNode righSideNode = pr.ParseRowValueConstructor(scanner);
+            ExpressionNode rightSideNode = parser.ParseRowValueConstructor(scanner);
 
-            return new SetExpression(expNm, righSideNode, sMode);
+            return new SetExpression(expNm, rightSideNode, sMode);
         }
 
        

@@ -38,9 +38,9 @@ namespace Mivirio.Expression
         {
         }
 
-        public ExpressionCorrelationFilteredNode(ExpressionName Qualifier, IDictionary nodes, ExpressionNode defaultNode)
+        public ExpressionCorrelationFilteredNode(ExpressionName qualifier, IDictionary nodes, ExpressionNode defaultNode)
         {
-            this.Qualifier = Qualifier;
+            Qualifier = qualifier;
             Nodes = nodes;
             DefaultNode = defaultNode;
         }

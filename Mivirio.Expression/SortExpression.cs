@@ -16,8 +16,8 @@ namespace Mivirio.Expression
 
         public static SortExpression ParseSortExpression(Scanner scanner)
         {
-            ExpressionParser EP = new ExpressionParser();
-            ExpressionNode expr = EP.ParseNumericPrimary(scanner);
+            ExpressionParser parser = new ExpressionParser();
+            ExpressionNode expr = parser.ParseNumericPrimary(scanner);
             if (expr == null)
             {
                 throw new Exception("name expected");
