@@ -39,8 +39,6 @@ namespace Mivirio.Object.Query
 				throw new Exception("Unknown correlation " + n.Qualifier);
 			}
 
-			string attribute = n.Value;
-
 			if (correlationInfo.EntityData.PropertyInfos.Contains(n.Value)) 
 				return;
 

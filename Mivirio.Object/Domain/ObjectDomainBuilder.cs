@@ -784,8 +784,6 @@ namespace Mivirio.Object.Domain
 				else
 					entityType = getEntityType(metadata, nsmgr, implementationAssembly);
 
-				XmlNode abstractNode = metadata.SelectSingleNode("typing:entity/@abstract", nsmgr);
-
 				EntityData entityData = new EntityData(domain, entityType, metadata, nsmgr, implementationAssembly, generate);
 
 				domain.RegisterEntityData(entityData.EntityType, entityData);
@@ -804,30 +802,30 @@ namespace Mivirio.Object.Domain
 
 			string mapper = classNode.Value;
 
-			Type entityType = Type.GetType(mapper, true);
+			Type mapperType = Type.GetType(mapper, true);
 
 			try {
-				Type entityKeyType;
+				Type entityType;
 				if (!generate)
-					entityKeyType = getEntityType(metadata, nsmgr);
+					entityType = getEntityType(metadata, nsmgr);
 				else
-					entityKeyType = getEntityType(metadata, nsmgr, implementationAssembly);
+					entityType = getEntityType(metadata, nsmgr, implementationAssembly);
 
 				XmlNode abstractNode = metadata.SelectSingleNode("typing:entity/@abstract", nsmgr);
 
-				EntityData entityData = domain.EntityInfos[entityKeyType];
+				EntityData entityData = domain.EntityInfos[entityType];
 
 				Type implementationClass = null;
 				if (generate) {
-					implementationClass = entityKeyType;
+					implementationClass = entityType;
 					if (abstractNode != null && abstractNode.Value == "true")
 						implementationClass = null;
 				} else {
 					if (abstractNode == null || abstractNode.Value != "true")
-						implementationClass = getImplementationType(entityKeyType, metadata, nsmgr, implementationAssembly);
+						implementationClass = getImplementationType(entityType, metadata, nsmgr, implementationAssembly);
 				}
 
-				ConstructorInfo ci = entityType.GetConstructor(new Type[] { typeof(EntityData), typeof(Type), typeof(XmlNode), typeof(XmlNamespaceManager) });
+				ConstructorInfo ci = mapperType.GetConstructor(new Type[] { typeof(EntityData), typeof(Type), typeof(XmlNode), typeof(XmlNamespaceManager) });
 				ci.Invoke(new object[] { entityData, implementationClass, metadata, nsmgr});
 			} catch (TargetInvocationException e) {
 				throw e.InnerException;
@@ -859,7 +857,7 @@ namespace Mivirio.Object.Domain
 					}
 				}
 				try {
-					PropertyData propertyData = new PropertyData(entityInfo, pi, propertyMetadata);
+					new PropertyData(entityInfo, pi, propertyMetadata);
 				} catch (TargetInvocationException e) {
 					throw e.InnerException;
 				}
@@ -879,8 +877,7 @@ namespace Mivirio.Object.Domain
 			XmlNodeList properties = metadata.SelectNodes("*/mapping:property", nsmgr);
 			foreach (XmlNode propertyMetadata in properties) {
 				try {
-					EntityData ei = domain.EntityInfos[entityType];
-					PropertyData propertyData = ei.PropertyInfos[propertyMetadata.ParentNode.LocalName];
+					PropertyData propertyData = entityInfo.PropertyInfos[propertyMetadata.ParentNode.LocalName];
 					XmlNode classAttribute = propertyMetadata.SelectSingleNode("@class");
 					string className = (classAttribute != null ? classAttribute.Value : "Mivirio.Object.Relational.PropertyFactory, Mivirio.Object.Relational");
 					Type propertyFactoryType = Type.GetType(className, true);
@@ -1018,11 +1015,11 @@ namespace Mivirio.Object.Domain
 			if (classNode == null)
 				throw new Exception("attribute mapping:key/@class not found for " + entityType.Name);
 			Type keyType = Type.GetType(classNode.Value, true);
-			ConstructorInfo contructor = keyType.GetConstructor(new Type[] { typeof(EntityData), typeof(XmlNode) });
-			if (contructor == null)
+			ConstructorInfo constructor = keyType.GetConstructor(new Type[] { typeof(EntityData), typeof(XmlNode) });
+			if (constructor == null)
 				throw new Exception("constructor not found for type " + keyType.Name);
 			try {
-				entityInfo.OidData = (IOidData)contructor.Invoke(new object[] { entityInfo, keyNode });
+				entityInfo.OidData = (IOidData)constructor.Invoke(new object[] { entityInfo, keyNode });
 			} catch (TargetInvocationException e) {
 				throw e.InnerException;
 			} catch (Exception) {

@@ -39,15 +39,15 @@ namespace Mivirio.Object.Domain
 		{
 			get
 			{
-				EntityData eyd = (EntityData)factoriesByName[name];
-				if(eyd!=null)
-					return eyd;
+				EntityData entityData = (EntityData)factoriesByName[name];
+				if(entityData!=null)
+					return entityData;
 
 				foreach(ObjectDomain reference in domain.References)
 				{
-					eyd = reference.EntityInfos[name];
-					if(eyd!=null)
-						return eyd;
+					entityData = reference.EntityInfos[name];
+					if(entityData!=null)
+						return entityData;
 				}
 				return null;
 			}
@@ -62,22 +62,22 @@ namespace Mivirio.Object.Domain
 		{
 			listAlreadyChecked.Add(domain);
 
-			EntityData eyd;
-			foreach(EntityData ey in factoriesByType.Values)
+			EntityData actualData;
+			foreach(EntityData entityData in factoriesByType.Values)
 			{
-				eyd = ey.GetActualEntityData(id, false);
-				if(eyd!=null)
-					return eyd;
+				actualData = entityData.GetActualEntityData(id, false);
+				if(actualData!=null)
+					return actualData;
 			}
 
 			foreach(ObjectDomain reference in domain.References)
 			{
 				if(!listAlreadyChecked.Contains(reference))
 				{
-					EntityData ey = reference.EntityInfos.FindByOID(id, listAlreadyChecked);
+					EntityData entityData = reference.EntityInfos.FindByOID(id, listAlreadyChecked);
 
-					if(ey!=null)
-						return ey;
+					if(entityData!=null)
+						return entityData;
 				}
 			}
 			return null;

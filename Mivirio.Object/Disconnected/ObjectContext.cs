@@ -512,7 +512,7 @@ namespace Mivirio.Object.Disconnected
 		#region Preload
 		public void Preload(Type type)
 		{
-			Preload(rootDomain.GetPath(type), (object)null, null);
+			Preload(rootDomain.GetPath(type), null, null);
 		}
 
 		public void Preload(string text, params object[] args)
@@ -523,12 +523,12 @@ namespace Mivirio.Object.Disconnected
 
 		public void Preload(Mivirio.Object.Query.ObjectPath path, IDictionary args)
 		{
-			Preload(path, (object)args, null);
+			Preload(path, args, null);
 		}
 
 		public void Preload(Mivirio.Object.Query.ObjectPath path, object[] args)
 		{
-			Preload(path, (object)args, null);
+			Preload(path, args, null);
 		}
 
 		private void Preload(ObjectPath path, object args, string[] globallyLoadableReferences)
@@ -625,9 +625,9 @@ namespace Mivirio.Object.Disconnected
 		public static event RemoteSourceRetryEventHandler RemoteSourceRetry
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add {h = (RemoteSourceRetryEventHandler)Delegate.Combine(h, value);}
+			add {remoteSourceRetry = (RemoteSourceRetryEventHandler)Delegate.Combine(remoteSourceRetry, value);}
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove {h = (RemoteSourceRetryEventHandler)Delegate.Remove(h, value);}
+			remove {remoteSourceRetry = (RemoteSourceRetryEventHandler)Delegate.Remove(remoteSourceRetry, value);}
 		}
 
 		private static bool OnRemoteSourceRetry(object sender, bool retry, Exception ex, out bool handled)
@@ -636,9 +636,9 @@ namespace Mivirio.Object.Disconnected
 
 			RemoteSourceRetryEventArgs e =
 				new RemoteSourceRetryEventArgs(retry, ex);
-			if(h != null)
+			if(remoteSourceRetry != null)
 			{
-				Delegate[] items = h.GetInvocationList();
+				Delegate[] items = remoteSourceRetry.GetInvocationList();
 				foreach(Delegate item in items)
 				{
 					item.DynamicInvoke(new object[] {sender, e});
@@ -662,7 +662,7 @@ namespace Mivirio.Object.Disconnected
 		protected static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		protected static ILog logTiming = LogManager.GetLogger("Timing." + MethodBase.GetCurrentMethod().DeclaringType.FullName);
 		private static IContextStorage contextStorage = null;
-		private static RemoteSourceRetryEventHandler h;
+		private static RemoteSourceRetryEventHandler remoteSourceRetry;
 
 		private IObjectStorage localStorage;
 		private bool disconnected;
@@ -708,7 +708,7 @@ namespace Mivirio.Object.Disconnected
 					Correlation c = (Correlation)j.Correlations[j.Alias];
 					globallyLoaded.Add(j.Alias, c);
 					if (c.Source != null && !c.IsOuterJoin)
-						RemoveCorrelation(globallyLoaded, c.Source as Correlation);
+						RemoveCorrelation(globallyLoaded, c.Source);
 				}
 				finally
 				{

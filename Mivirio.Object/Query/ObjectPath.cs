@@ -158,15 +158,15 @@ namespace Mivirio.Object.Query {
 		}
 
 		public static ObjectPath Parse(ObjectDomain domain, string s) {
-			Scanner m = new Scanner(s);
+			Scanner scanner = new Scanner(s);
 			try { 
-				m.Scan();
-				ObjectPath q = Parse(domain, m);
-				if(m.Token != ScannerToken.Eof)
+				scanner.Scan();
+				ObjectPath q = Parse(domain, scanner);
+				if(scanner.Token != ScannerToken.Eof)
 					throw new Exception("syntax error");
 				return q;
 			} catch(Exception e) {
-				throw new Exception(e.Message + " (pos = " + m.Pos + ")", e);
+				throw new Exception(e.Message + " (pos = " + scanner.Pos + ")", e);
 			}
 		}
 		
@@ -569,7 +569,6 @@ namespace Mivirio.Object.Query {
 			ObjectPath p = this;
 			foreach (DictionaryEntry entry in Correlations) {
 				Correlation c = (Correlation) entry.Value;
-				string cname = (string) entry.Key;
 
 				foreach (string id in c.NeededInverseRelations) {
 					ReferenceData reference = null;
@@ -653,8 +652,7 @@ namespace Mivirio.Object.Query {
 
 			
 			if (ReferenceFilter != null) {
-				EntityData childData = null;
-				childData = ReferenceData.TargetData.FindChild(ReferenceFilter.ToLower());
+				EntityData childData = ReferenceData.TargetData.FindChild(ReferenceFilter.ToLower());
 				if (childData == null) {
 					throw new Exception("child \"" + ReferenceFilter + "\" not found for role " + role);
 				}

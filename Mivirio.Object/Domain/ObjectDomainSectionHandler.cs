@@ -17,28 +17,28 @@ namespace Mivirio.Object.Domain
 			{
 				if (Domain.ObjectDomain.Get(nodeDomain.LocalName) != null)
 					continue;
-				Domain.ObjectDomain dbd = new Domain.ObjectDomain( null);
-				dbd.RootDomain = dbd;
+				Domain.ObjectDomain domain = new Domain.ObjectDomain( null);
+				domain.RootDomain = domain;
 
-				dbd.Name = nodeDomain.LocalName;
+				domain.Name = nodeDomain.LocalName;
 
 				XmlNode nodeAssemblyName = nodeDomain.SelectSingleNode("AssemblyName");
 				
 				if (nodeAssemblyName == null)
 					throw new Exception("AssemblyName not found");
 
-				dbd.AssemblyName = nodeAssemblyName.InnerText;
+				domain.AssemblyName = nodeAssemblyName.InnerText;
 
 				XmlNode nodeMapFileName = nodeDomain.SelectSingleNode("MapFileName");
 				
 				if (nodeMapFileName == null)
 					throw new Exception("MapFileName not found");
 
-				dbd.MapFileName = nodeMapFileName.InnerText;
+				domain.MapFileName = nodeMapFileName.InnerText;
 				
 				foreach (XmlNode nodeReference in nodeDomain.SelectNodes("References/*"))
 				{
-					dbd.References.Add(nodeReference.LocalName);
+					domain.References.Add(nodeReference.LocalName);
 				}
 			}
 

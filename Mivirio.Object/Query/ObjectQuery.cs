@@ -499,7 +499,7 @@ namespace Mivirio.Object.Query
 						if(scanner.Token!=ScannerToken.Integer)
 							throw new Exception("syntax error");
 					
-						TopCount = (Int64)Int64.Parse(scanner.GetString());
+						TopCount = Int64.Parse(scanner.GetString());
 						scanner.Scan();
 					}
 

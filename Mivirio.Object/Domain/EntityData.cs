@@ -212,8 +212,7 @@ namespace Mivirio.Object.Domain
 
 		public object GetService(Type type)
 		{
-			object service = services[type];
-			return service;
+			return services[type];
 		}
 		
 		public void RegisterService(Type type, object service)
