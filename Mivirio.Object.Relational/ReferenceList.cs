@@ -18,7 +18,7 @@ namespace Mivirio.Object.Relational
         int IList.Add(System.Object value)
         {
             IObjectStorage storage = sourceEntity.State.Storage;
-            Type valueType = ((IObjectSource) storage).GetType(value);
+            Type valueType = storage.GetType(value);
             Type referenceType = referenceData.TargetData.EntityType;
             if (!referenceType.IsAssignableFrom(valueType))
             {

@@ -157,8 +157,8 @@ namespace Mivirio.Object.Relational {
 
                 if (context.Correlations.Contains(n.Value))
                 {
-					Correlation correlation0 = (Correlation)context.Correlations[n.Value];
-					item = correlation0.EntityData.ReferenceInfos[n.Qualifier];
+					Correlation valueCorrelation = (Correlation)context.Correlations[n.Value];
+					item = valueCorrelation.EntityData.ReferenceInfos[n.Qualifier];
 				}
 
 				if (item == null) {
@@ -172,8 +172,8 @@ namespace Mivirio.Object.Relational {
 					return;
 				}
 
-				IReferenceMappingStrategy rs1 = (IReferenceMappingStrategy) item.GetService(typeof(IReferenceMappingStrategy));
-				result = rs1.GetRelationalExpression(n.Qualifier, n.Value, n.Value); 
+				IReferenceMappingStrategy referenceStrategy = (IReferenceMappingStrategy) item.GetService(typeof(IReferenceMappingStrategy));
+				result = referenceStrategy.GetRelationalExpression(n.Qualifier, n.Value, n.Value); 
 
 			} else
 				base.VisitName(n);

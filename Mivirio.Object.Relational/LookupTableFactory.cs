@@ -189,7 +189,7 @@ namespace Mivirio.Object.Relational
 					if ( relSource == null) {
 						throw new Exception("Remote source not found for entity " + ReferenceData.SourceData.EntityType.FullName);
 					}
-					IDbTransaction transaction = ((IRelationalObjectSource)relSource).GetTransaction(idTransaction);
+					IDbTransaction transaction = relSource.GetTransaction(idTransaction);
 					ReferenceData.RaiseUpdateEvent( transaction);
 					relSource.UpdateTable(idTransaction, workTable, false, updateCommand, insertCommand, deleteCommand, workTable.Columns);
 				} finally {

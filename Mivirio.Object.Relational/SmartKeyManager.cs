@@ -38,7 +38,7 @@ namespace Mivirio.Object.Relational
         }
         public virtual EntityData GetActualEntityData(string oid, bool throwIfNotFound)
         {
-            int discriminatorValue = int.Parse(oid) >> 24;
+            int discriminatorValue = int.Parse(oid) >> SmartKeyFactory.MaskLength;
             IOidData oidData = (IOidData)oidDatas[discriminatorValue];
             if (oidData == null)
             {

@@ -300,8 +300,7 @@ namespace Mivirio.Object.Relational {
 				ReferenceData.SourceData.EntityType.Name, correlation, 
 				JoinHint.None);
 
-		    RelationalOperator subquery = q;
-			RelationalQuery query = subquery.Project(
+			RelationalQuery query = q.Project(
 				new SelectExpression(TargetForeignKey, new ExpressionName(correlation, TargetForeignKey)),
 				new SelectExpression(SourceForeignKey, new ExpressionName(correlation, SourceForeignKey))
 			);

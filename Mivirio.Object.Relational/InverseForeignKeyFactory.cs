@@ -134,9 +134,9 @@ namespace Mivirio.Object.Relational
 			
             DataSetObjectStorage storage = (DataSetObjectStorage)(sourceEntity.State.Storage);
 
-            string mulitplicity = ReferenceData.SourceToTargetMultiplicity;
+            string multiplicity = ReferenceData.SourceToTargetMultiplicity;
 
-            if (mulitplicity == "1")
+            if (multiplicity == "1")
             {
                 string foreignKeyColumn = parentFactory.ReferenceData.TargetRole;
 
@@ -207,8 +207,8 @@ namespace Mivirio.Object.Relational
 
         public Mivirio.Relational.RelationalOperator Join(bool isOuterJoin, Mivirio.Relational.RelationalOperator source, Mivirio.Relational.RelationalQuery targetQuery, IKeyMappingStrategy targetKey, string selector, string alias, Mivirio.Relational.JoinHint joinHint)
         {
-            IEntityMappingStrategyProvider entityMappingStrategy = (IEntityMappingStrategyProvider)parentFactory.ReferenceData.TargetData.GetService(typeof(IEntityMappingStrategyProvider));
-            IEntityMappingStrategy remoteStrategy = entityMappingStrategy.GetMappingStrategy(MappingStrategyEnum.Remote2);
+            IEntityMappingStrategyProvider entityMappingStrategyProvider = (IEntityMappingStrategyProvider)parentFactory.ReferenceData.TargetData.GetService(typeof(IEntityMappingStrategyProvider));
+            IEntityMappingStrategy remoteStrategy = entityMappingStrategyProvider.GetMappingStrategy(MappingStrategyEnum.Remote2);
             
 
            

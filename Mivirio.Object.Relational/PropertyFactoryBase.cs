@@ -94,7 +94,7 @@ namespace Mivirio.Object.Relational
             {
                 return System.Data.SqlTypes.SqlBoolean.Null;
             }
-            return (SqlBoolean) Convert.ToBoolean(o);
+            return Convert.ToBoolean(o);
         }
 
         public int GetInt32(IEntity sourceEntity)
@@ -109,7 +109,7 @@ namespace Mivirio.Object.Relational
             {
                 return System.Data.SqlTypes.SqlInt32.Null;
             }
-            return (SqlInt32) Convert.ToInt32(o);
+            return Convert.ToInt32(o);
         }
 
         public short GetInt16(IEntity sourceEntity)
@@ -124,7 +124,7 @@ namespace Mivirio.Object.Relational
             {
                 return System.Data.SqlTypes.SqlInt16.Null;
             }
-            return (SqlInt16) Convert.ToInt16(o);
+            return Convert.ToInt16(o);
         }
 
         public double GetDouble(IEntity sourceEntity)
@@ -169,7 +169,7 @@ namespace Mivirio.Object.Relational
             {
                 return System.Data.SqlTypes.SqlDateTime.Null;
             }
-            return (SqlDateTime) Convert.ToDateTime(o);
+            return Convert.ToDateTime(o);
         }
 
         public decimal GetDecimal(IEntity sourceEntity)
@@ -184,7 +184,7 @@ namespace Mivirio.Object.Relational
             {
                 return System.Data.SqlTypes.SqlDecimal.Null;
             }
-            return (SqlDecimal) Convert.ToDecimal(o);
+            return Convert.ToDecimal(o);
         }
 
         public byte[] GetByteArray(IEntity sourceEntity)

@@ -8,10 +8,10 @@ namespace Mivirio.Object.Relational {
 		protected string backRole;
 		public InverseReferenceMapping(ReferenceData referenceData, XmlNode metadata) {
 			this.referenceData = referenceData;
-			XmlNamespaceManager metaNode = new XmlNamespaceManager(new NameTable());
-			metaNode.AddNamespace("typing", "urn:xmd-typing");
-			metaNode.AddNamespace("mapping", "urn:xmd-mapping");
-			backRole = metadata.ParentNode.SelectSingleNode("typing:reference/@parent", metaNode).Value;
+			XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
+			nsmgr.AddNamespace("typing", "urn:xmd-typing");
+			nsmgr.AddNamespace("mapping", "urn:xmd-mapping");
+			backRole = metadata.ParentNode.SelectSingleNode("typing:reference/@parent", nsmgr).Value;
 			ReferenceData.RegisterService(typeof(IInverseReference), this);
 		}
 		public void Initialize() {

@@ -49,8 +49,8 @@ namespace Mivirio.Object.Relational
 
                 // recuperer l'entity Factory
                 IEntityMappingStrategyProvider entityFactoryProvider = (IEntityMappingStrategyProvider) c.EntityData.GetService(typeof(IEntityMappingStrategyProvider));
-                IEntityMappingStrategy entryFactory = entityFactoryProvider.GetMappingStrategy(mappingKind);
-				result = entryFactory.KeyMappingStrategy.GetOidExpression(entityName); 
+                IEntityMappingStrategy entityMappingStrategy = entityFactoryProvider.GetMappingStrategy(mappingKind);
+				result = entityMappingStrategy.KeyMappingStrategy.GetOidExpression(entityName); 
 			}
 			else
 				if (n.Value == "*" )
@@ -59,8 +59,8 @@ namespace Mivirio.Object.Relational
 
                 // recuperer l'entity Factory
                 IEntityMappingStrategyProvider entityFactoryProvider = (IEntityMappingStrategyProvider)c.EntityData.GetService(typeof(IEntityMappingStrategyProvider));
-                IEntityMappingStrategy entryFactory = entityFactoryProvider.GetMappingStrategy(mappingKind);
-                ExpressionName[] columnNames = entryFactory.KeyMappingStrategy.GetKeyColumns(n.Qualifier);
+                IEntityMappingStrategy entityMappingStrategy = entityFactoryProvider.GetMappingStrategy(mappingKind);
+                ExpressionName[] columnNames = entityMappingStrategy.KeyMappingStrategy.GetKeyColumns(n.Qualifier);
                 if (columnNames.Length != 1)
                     throw new Exception("compound keys cannot be specified in select clause");
                 result = columnNames[0];

@@ -43,12 +43,12 @@ namespace Mivirio.Object.Relational {
         Dictionary<string, Dictionary<string, ReferenceList>> destOidedReferenceListCache;
 				if (collectionCache.TryGetValue(destKey, out destOidedReferenceListCache)
 						&& collectionCache.TryGetValue(sourceKey, out sourceOidedReferenceListCache)) {
-          foreach(KeyValuePair<string, Dictionary<string, ReferenceList>> sourceEntry in destOidedReferenceListCache) {
-            Dictionary<string, ReferenceList> destReferenceListCache;
-            if(sourceOidedReferenceListCache.TryGetValue(sourceEntry.Key, out destReferenceListCache)) {
-              Dictionary<string, ReferenceList> sourceReferenceListCache = destOidedReferenceListCache[sourceEntry.Key];
-							foreach(KeyValuePair<string, ReferenceList> sourceReferenceListEntry in destReferenceListCache) {
-                sourceReferenceListCache[sourceReferenceListEntry.Key] = sourceReferenceListEntry.Value;
+          foreach(KeyValuePair<string, Dictionary<string, ReferenceList>> destEntry in destOidedReferenceListCache) {
+            Dictionary<string, ReferenceList> sourceReferenceListCache;
+            if(sourceOidedReferenceListCache.TryGetValue(destEntry.Key, out sourceReferenceListCache)) {
+              Dictionary<string, ReferenceList> destReferenceListCache = destOidedReferenceListCache[destEntry.Key];
+							foreach(KeyValuePair<string, ReferenceList> sourceReferenceListEntry in sourceReferenceListCache) {
+                destReferenceListCache[sourceReferenceListEntry.Key] = sourceReferenceListEntry.Value;
               }
             }
           }

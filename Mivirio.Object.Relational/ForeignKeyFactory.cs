@@ -47,7 +47,7 @@ namespace Mivirio.Object.Relational
                 {
                     throw new Exception("storage mismatch source '" + sourceEntity.State.Storage.Name + "' target '" + targetEntity.State.Storage.Name + "'");
                 }
-                value = ((KeyValue) targetKey).Values[0];
+                value = targetKey.Values[0];
             }
             IRelationalEntityState sourceState = (IRelationalEntityState) sourceEntity.State;
             if (!sourceState[ForeignKey].Equals(value))

@@ -227,7 +227,7 @@ namespace Mivirio.Object.Relational
 			}
 			DataTable dataTable = DataUtils.CreateCaseInsesitiveDataTable();
 
-			((IRelationalSource) objectSource.RelationalSource).Fill(query, args2, dataTable);
+			objectSource.RelationalSource.Fill(query, args2, dataTable);
 
 			DataSetObjectStorage local = (DataSetObjectStorage) context.LocalStorage;
 			DataView dataView = new DataView(dataTable);
@@ -254,7 +254,7 @@ namespace Mivirio.Object.Relational
 			RelationalOperator op = RelationalQueryGenerator.GenerateOperator(MappingStrategyEnum.Remote2, path);
 			DataTable dataTable = DataUtils.CreateCaseInsesitiveDataTable();
 
-			((IRelationalSource) objectSource.RelationalSource).Fill(op.AsQuery(), args, dataTable);
+			objectSource.RelationalSource.Fill(op.AsQuery(), args, dataTable);
 
 			DataSetObjectStorage local = (DataSetObjectStorage) context.LocalStorage;
 
@@ -454,7 +454,7 @@ namespace Mivirio.Object.Relational
 			int pos = index.Find(key.Values);
 			EntityRow entityRow = (EntityRow) index[pos].Row;
 
-			if (((DataRow) entityRow).RowState == DataRowState.Deleted)
+			if (entityRow.RowState == DataRowState.Deleted)
 			{
 				return false;
 			}

@@ -155,7 +155,7 @@ namespace Mivirio.Object.Relational
 		}
 		public void Fill(DataSet dataset, string tableName, Type type)
 		{
-			DataTable table = (DataTable) dataset.Tables[tableName];
+			DataTable table = dataset.Tables[tableName];
 			if(table == null)
 			{
 				table = new DataTable(tableName);
@@ -166,7 +166,7 @@ namespace Mivirio.Object.Relational
 		}
 		public void Fill(DataSet dataset, string tableName, string query, params object[] args)
 		{
-			DataTable table = (DataTable) dataset.Tables[tableName];
+			DataTable table = dataset.Tables[tableName];
 			if(table == null)
 			{
 				table = new DataTable(tableName);
@@ -176,7 +176,7 @@ namespace Mivirio.Object.Relational
 		}
 		public void Fill(DataSet dataset, string tableName, ObjectQuery query, params object[] args)
 		{
-			DataTable table = (DataTable) dataset.Tables[tableName];
+			DataTable table = dataset.Tables[tableName];
 			if(table == null)
 			{
 				table = new DataTable(tableName);

@@ -67,17 +67,17 @@ namespace Mivirio.Object.Relational
                 SetObject(sourceEntity, DBNull.Value);
                 return;
             }
-            string val = old.IsNull ? null : old.Value;
-            string val2 = value.Value;
-            if (MaxLength > 0 && val2.Length > MaxLength)
+            string oldText = old.IsNull ? null : old.Value;
+            string newText = value.Value;
+            if (MaxLength > 0 && newText.Length > MaxLength)
             {
-                val2 = val2.Substring(0, MaxLength);
+                newText = newText.Substring(0, MaxLength);
             }
-            if (val2.Equals(val))
+            if (newText.Equals(oldText))
             {
                 return;
             }
-            SetObject(sourceEntity, val2);
+            SetObject(sourceEntity, newText);
         }
 
         public void SetBoolean(IEntity sourceEntity, bool value)

@@ -431,7 +431,7 @@ namespace Mivirio.Object.Relational
 			if (CUtilTypeOID.TypeOID== ETypeOID.Old)
 				suffix = EntityData.ClassId.PadLeft(12, '0');
 			else
-				suffix = EntityData.ClassId.PadLeft(3, '0');
+				suffix = EntityData.ClassId.PadLeft(SUFFIX_LENGTH, '0');
 
 			if (log.IsDebugEnabled) log.Debug((" registering guidKeyFactory to parents " + entityData.EntityType.Name));
 			for (EntityData data = EntityData.ParentData; data != null; data = data.ParentData)

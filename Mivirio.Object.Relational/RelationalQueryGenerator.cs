@@ -214,10 +214,10 @@ namespace Mivirio.Object.Relational
 			ArrayList insertFieldColumns = new ArrayList();
 			foreach(ExpressionName propertyName in query.InsertFields)
 			{
-				ExpressionNode enMapped = (ExpressionNode) ExpressionMapper.Evaluate(propertyName, properties);
+				ExpressionNode enMapped = ExpressionMapper.Evaluate(propertyName, properties);
 				ExpressionName enExpanded = (ExpressionName)ExpressionExpander.Evaluate(enMapped, properties, mappingKind, out IList dummy);
 				DataColumnInfo dci = new DataColumnInfo();
-				dci.ColumnName = ((ExpressionName) enExpanded).Value;
+				dci.ColumnName = enExpanded.Value;
 
 				insertFieldColumns.Add(dci);
 			}
@@ -633,7 +633,7 @@ namespace Mivirio.Object.Relational
 		{
 			for(int i = 0; i < groupBy.Length; i++)
 			{
-				ExpressionNode n = (ExpressionNode) ExpressionMapper.Evaluate(groupBy[i].Expr, path);
+				ExpressionNode n = ExpressionMapper.Evaluate(groupBy[i].Expr, path);
 				IList dummy;
 				ExpressionNode n2 = ExpressionExpander.Evaluate(n, path, mappingKind, out dummy);
 				groupBy[i].Expr = n2;
