@@ -2374,7 +2374,7 @@ namespace Mivirio.Relational.SqlDriver
                 CommonSqlDriver driver = this.driver.Clone();
                 string[] results;
 
-                driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)(object)j.SubQuery, null, null, -1, "", null, null, out results);
+                driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)j.SubQuery, null, null, -1, "", null, null, out results);
                 this.driver.paramCount = driver.paramCount;
                 Result.Append(results[0]);
                 Result.Append(" )");
@@ -2386,7 +2386,7 @@ namespace Mivirio.Relational.SqlDriver
                 CommonSqlDriver driver = this.driver.Clone();
                 string[] results;
 
-                driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)(object)j.SubQuery, null, null, -1, "", null, null, out results);
+                driver.Evaluate(CommonSqlDriver.SqlMode.Select, (RelationalQuery)j.SubQuery, null, null, -1, "", null, null, out results);
                 this.driver.paramCount = driver.paramCount;
                 Result.Append(results[0]);
                 Result.Append(" )");

@@ -108,23 +108,23 @@ namespace Mivirio.Relational
     public class ProjectQuery : RelationalQuery
     {
         private RelationalOperator source;
-        private ICollection columns2;
+        private ICollection columns;
 
         public ProjectQuery() : base()
         {
         }
 
-        public ProjectQuery(RelationalOperator source, ICollection columns2) : base()
+        public ProjectQuery(RelationalOperator source, ICollection columns) : base()
         {
             this.source = source;
             if (Source != null) source.Parent = this;
-            this.columns2 = columns2;
+            this.columns = columns;
         }
 
         [XmlIgnore]
         public ICollection Columns
         {
-            get { return columns2; }
+            get { return columns; }
         }
 
         [XmlIgnore]
@@ -132,15 +132,15 @@ namespace Mivirio.Relational
         {
             get
             {
-                DataColumn[] dataColumnsa = new DataColumn[columns2.Count];
+                DataColumn[] dataColumns = new DataColumn[columns.Count];
                 int i = 0;
-                foreach (SelectExpression se in columns2)
+                foreach (SelectExpression se in columns)
                 {
                     if (se.Alias == string.Empty)
                     {
                         if (se.Expr is ExpressionName)
                         {
-                            dataColumnsa[i++] = new DataColumn(
+                            dataColumns[i++] = new DataColumn(
                                 ((ExpressionName)se.Expr).Value);
                         }
                         else
@@ -150,9 +150,9 @@ namespace Mivirio.Relational
                         }
                     }
                     else
-                        dataColumnsa[i++] = new DataColumn(se.Alias);
+                        dataColumns[i++] = new DataColumn(se.Alias);
                 }
-                return dataColumnsa;
+                return dataColumns;
             }
         }
 
@@ -162,9 +162,9 @@ namespace Mivirio.Relational
         {
             get
             {
-                object[] result = new object[columns2.Count];
+                object[] result = new object[columns.Count];
                 int j = 0;
-                foreach (object o in columns2)
+                foreach (object o in columns)
                     result[j++] = o;
                 return result;
             }
@@ -173,7 +173,7 @@ namespace Mivirio.Relational
                 IList list = new System.Collections.ArrayList();
                 for (int j = 0; j < value.Length; j++)
                     list.Add(value[j]);
-                columns2 = list;
+                columns = list;
             }
         }
 

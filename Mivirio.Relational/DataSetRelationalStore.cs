@@ -19,7 +19,7 @@ namespace Mivirio.Relational
 			
 			protected static log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 			
-			private QueryEventHandler t;
+			private QueryEventHandler onQuery;
 
             private DataSet dataSet;
 
@@ -47,12 +47,12 @@ namespace Mivirio.Relational
 				[MethodImpl(MethodImplOptions.Synchronized)]
 				add
 				{
-					t += value;
+					onQuery += value;
 				}
 				[MethodImpl(MethodImplOptions.Synchronized)]
 				remove
 				{
-					t -= value;
+					onQuery -= value;
 				}
 			}
 
@@ -128,10 +128,10 @@ namespace Mivirio.Relational
 
 			public void ExecuteUpdate(RelationalQuery query, ICollection args)
 			{
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -142,10 +142,10 @@ namespace Mivirio.Relational
 			
 			public IDataReader ExecuteReader(RelationalQuery query, ICollection args)
             {
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -157,10 +157,10 @@ namespace Mivirio.Relational
 
 			public IDataReader ExecuteReader(RelationalQuery query, IDictionary args)
             {
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -170,10 +170,10 @@ namespace Mivirio.Relational
 
 			public long ExecuteCount(RelationalQuery query, ICollection args)
 			{
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -185,10 +185,10 @@ namespace Mivirio.Relational
 
 			public long ExecuteCount(RelationalQuery query, IDictionary args)
 			{
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -201,13 +201,13 @@ namespace Mivirio.Relational
             
             public EntityRow CreateRow(string tableName, ICollection dataColumns)
             {
-                EntityDataTable EntityDataTable = GetTable(tableName, dataColumns);
-                EntityRow row = (EntityRow)EntityDataTable.NewRow();
+                EntityDataTable table = GetTable(tableName, dataColumns);
+                EntityRow row = (EntityRow)table.NewRow();
 
-                if (EntityDataTable.DataSet != null)
-                    EntityDataTable.DataSet.EnforceConstraints = false;
+                if (table.DataSet != null)
+                    table.DataSet.EnforceConstraints = false;
 
-                EntityDataTable.Rows.Add(row);
+                table.Rows.Add(row);
                 return row;
             }
 
@@ -334,10 +334,10 @@ namespace Mivirio.Relational
 
 			public void Fill(RelationalQuery query, IDictionary args, DataTable result)
 			{
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -358,10 +358,10 @@ namespace Mivirio.Relational
 
 			public void Fill(RelationalQuery query, ICollection args, DataTable result)
 			{
-				if( t != null )
+				if( onQuery != null )
 				{
 					QueryEventArgs e = new QueryEventArgs(query, ExpressionKind.Aggregate);
-					t(this, e);
+					onQuery(this, e);
 
 					query = e.Query;				
 				}
@@ -1284,8 +1284,7 @@ namespace Mivirio.Relational
 					if (a is DBNull || b is DBNull)   //Only one is null
 						return false;
 
-					bool result = Equals(a, b);
-					return result;
+					return Equals(a, b);
 				}
 
 				private object Min(object a, object b)

@@ -30,8 +30,7 @@ namespace Mivirio.Relational.RelationalSource
 
 		public override IDbConnection CreateNewConnection()
 		{
-			OdbcConnection conn = new OdbcConnection(connectionString);
-			return conn;
+			return new OdbcConnection(connectionString);
 		}
 
 		public override IDbCommand CreateNewCommand()

@@ -32,8 +32,7 @@ namespace Mivirio.Relational.SqlDriver
 		/// <returns>Cloned object</returns>
 		protected override CommonSqlDriver Clone()
 		{
-			TransactSqlDriver retVal = new TransactSqlDriver(this.paramCount);
-			return(retVal);
+			return new TransactSqlDriver(this.paramCount);
 		}
 
 		/// <summary>

@@ -22,7 +22,7 @@ namespace Mivirio.Relational
 		public virtual RelationalOperator Filter(string condition)
 		{
 			ExpressionParser p = new ExpressionParser();
-			return new FilterOperator(this, (ExpressionNode)p.ParseCondition(condition));
+			return new FilterOperator(this, p.ParseCondition(condition));
 		}
 		public virtual RelationalOperator Filter(ExpressionNode condition)
 		{

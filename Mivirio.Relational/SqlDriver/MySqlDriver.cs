@@ -464,12 +464,9 @@ namespace Mivirio.Relational.SqlDriver
 						{
 							if (str.Length != 0)
 								str.Append(',');
-							string val = "";
-							val += GenerateExpression(sexpr.Expr);
-
-							str.Append(val);
+							str.Append(GenerateExpression(sexpr.Expr));
 							if (sexpr.Alias != "" && sexpr.Alias != null)
-								str.AppendFormat(" {0}", Escape((string)sexpr.Alias));
+								str.AppendFormat(" {0}", Escape(sexpr.Alias));
 						}
 					}
 					else
@@ -713,11 +710,11 @@ namespace Mivirio.Relational.SqlDriver
 				}
 				else
 				{
-					foreach (ExpressionName var in j.Columns)
+					foreach (ExpressionName name in j.Columns)
 					{
 						if (str != "")
 							str += ",";
-						str += FullName(var);
+						str += FullName(name);
 					}
 				}
 
@@ -838,11 +835,11 @@ namespace Mivirio.Relational.SqlDriver
 				}
 				else
 				{
-					foreach (ExpressionName var in j.Columns)
+					foreach (ExpressionName name in j.Columns)
 					{
 						if (str != "")
 							str += ",";
-						str += FullName(var);
+						str += FullName(name);
 					}
 				}
 
@@ -953,11 +950,11 @@ namespace Mivirio.Relational.SqlDriver
 				}
 				else
 				{
-					foreach (ExpressionName var in s.Columns)
+					foreach (ExpressionName name in s.Columns)
 					{
 						if (str != "")
 							str += ",";
-						str += FullName(var);
+						str += FullName(name);
 					}
 				}
 
@@ -1048,11 +1045,11 @@ namespace Mivirio.Relational.SqlDriver
 				}
 				else
 				{
-					foreach (ExpressionName var in j.Columns)
+					foreach (ExpressionName name in j.Columns)
 					{
 						if (str != "")
 							str += ",";
-						str += FullName(var);
+						str += FullName(name);
 					}
 				}
 

@@ -84,13 +84,13 @@ namespace Mivirio.Relational
 				ExpressionName en;
 				foreach (ExpressionName original in source1.Columns)
 				{
-					en = (ExpressionName)original;
+					en = original;
                     columns.Add(en);
 				}
 
 				foreach (ExpressionName original in source2.Columns)
 				{
-					en = (ExpressionName)original;
+					en = original;
                     columns.Add(new ExpressionName(this.Alias, en.Value));
 				}
 				return columns;
