@@ -25,6 +25,6 @@ if [ -z "$($SQL -N -e "SHOW DATABASES LIKE 'norverex'")" ]; then
         CREATE USER IF NOT EXISTS 'norverex'@'127.0.0.1' IDENTIFIED BY 'norverex';
         GRANT ALL ON norverex.* TO 'norverex'@'127.0.0.1';"
     $SQL norverex < 009_Apps4Core/src/DataProvider/Norverex.sql
-    $SQL norverex < 006_Norvatro/src/NorvatroData/Norvatro.sql
+    $SQL norverex < Norvatro/Norvatro.sql
 fi
 echo "MariaDB: 127.0.0.1:$DB_PORT, database norverex"

@@ -295,9 +295,7 @@ namespace Norvatro
 			Mivirio.Object.Entity.IOidFactory	oidFactory		= (Mivirio.Object.Entity.IOidFactory)(entityData.OidData.GetService(typeof(Mivirio.Object.Entity.IOidFactory)));
 			Mivirio.Object.Relational.GuidKeyFactory	keyFactory		= (Mivirio.Object.Relational.GuidKeyFactory)oidFactory;
 
-			long cle = keyFactory.GetCleFromOID(Convert.ToString(entity));
-
-			return cle;
+			return keyFactory.GetCleFromOID(Convert.ToString(entity));
         }
 
 		#endregion
@@ -361,7 +359,7 @@ namespace Norvatro
 
 			T entity = ObjectContext.Current.Find<T>(oid);
 
-			if (null == (object) entity)
+			if (entity == null)
             {
 				entity = ObjectContext.Current.LocalStorage.Create<T>();
                 AssignOIDToEntity(entity, oid);

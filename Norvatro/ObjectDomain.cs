@@ -10,7 +10,7 @@ using log4net.Config;
 namespace Norvatro
 {
     /// <summary>
-    /// Point d'accès au GomaDomain.
+    /// Point d'accès à l'ObjectDomain de Mivirio.
     /// </summary>
     public class ObjectDomain
     {
@@ -63,7 +63,7 @@ namespace Norvatro
         }
 
         /// <summary>
-        /// Charge un GomaDomain à partir d'une assembly
+        /// Charge un ObjectDomain de Mivirio à partir d'une assembly
         /// </summary>
         /// <param name="assembly"></param>
         /// <returns></returns>

@@ -21,7 +21,7 @@ namespace Norvatro
 		{
 			this.storage = storage;
 			this.rootDomain = rootDomain;
-			remoteSource = new RemoteSource[1] {new RemoteSource((IObjectSource)null)};
+			remoteSource = new RemoteSource[1] {new RemoteSource(null)};
 		}
 
         /// <summary>

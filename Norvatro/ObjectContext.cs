@@ -246,8 +246,7 @@ namespace Norvatro
                 {
                     ensureRootContext();
 
-                    ObjectContext ret = (ObjectContext)TransactionStack.Peek();
-                    return ret;
+                    return (ObjectContext)TransactionStack.Peek();
                 }
                 finally
                 {
@@ -276,24 +275,24 @@ namespace Norvatro
             }
         }
 
-        private static EventHandler h;
+        private static EventHandler beginTransactionContext;
 
         /// <summary>
         /// Notification de début de transaction
         /// </summary>
         public static event EventHandler BeginTransactionContext {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { h += value; }
+            add { beginTransactionContext += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { h -= value; }
+            remove { beginTransactionContext -= value; }
         }
 
         /// <summary>
         /// Déclenchement de l'événement de début de transaction
         /// </summary>
         protected static void OnBeginTransactionContext() {
-            if (h != null)
-                h(null, EventArgs.Empty);
+            if (beginTransactionContext != null)
+                beginTransactionContext(null, EventArgs.Empty);
         }
 
         /// <summary>
@@ -562,8 +561,7 @@ namespace Norvatro
                 ec.LocalStorage = storage;
                 clearExtendedProperties(((DataSetObjectStorage)ec.LocalStorage).DataSet);
                 ((DataSetObjectStorage)ec.LocalStorage).DataSet.DataSetName = aContextName;
-                ObjectContext ret = new ObjectContext(aContextName, ec);
-                return ret;
+                return new ObjectContext(aContextName, ec);
             }
             finally
             {

@@ -1,6 +1,6 @@
 namespace Norvatro.Shared.Framework.Web
 {
-    public partial class WebObjectContextHolder
+    public class WebObjectContextHolder
     {
         public WebObjectContextHolder() { }
 

@@ -115,8 +115,8 @@ namespace Norvatro.Relational.Sql
                 sb.Append(", CreePar, CreeLe");
             }
 
-            bool moduit = table.Columns.Contains("ModifiePar");
-            if (moduit)
+            bool modifAudit = table.Columns.Contains("ModifiePar");
+            if (modifAudit)
             {
                 sb.Append(", ModifiePar, ModifieLe");
             }
@@ -135,7 +135,7 @@ namespace Norvatro.Relational.Sql
                 sb.AppendFormat(", '{0}', GETDATE() ", Thread.CurrentPrincipal.Identity.Name.Replace("'", "''"));
             }
 
-            if (moduit)
+            if (modifAudit)
             {
                 sb.AppendFormat(", '{0}', GETDATE() ", Thread.CurrentPrincipal.Identity.Name.Replace("'", "''"));
             }

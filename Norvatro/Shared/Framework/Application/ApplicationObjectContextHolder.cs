@@ -1,6 +1,6 @@
 namespace Norvatro.Shared.Framework.Application
 {
-    public partial class ApplicationObjectContextHolder
+    public class ApplicationObjectContextHolder
     {
         public ApplicationObjectContextHolder() { }
 

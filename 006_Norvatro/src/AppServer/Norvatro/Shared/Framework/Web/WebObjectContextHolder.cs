@@ -1,9 +1,0 @@
-namespace Norvatro.Shared.Framework.Web
-{
-	public partial class WebObjectContextHolder
-	{
-        #region Norvatro Code Generation - "Norvatro Container Holder Postfix"
-        // Fin du code généré par Norvatro
-        #endregion
-	}
-}
