@@ -14,7 +14,7 @@ using Xunit;
 namespace Backend.Tests.Acces
 {
     /// <summary>
-    /// Le service Acces (007_ACCESMAN/Service.Acces) lancé dans un dossier temporaire sur la base des tests, relié au
+    /// Le service Acces (Service.Acces) lancé dans un dossier temporaire sur la base des tests, relié au
     /// serveur GCM que joue ce fixture sur 127.0.0.1:19004 ; points de contrôle 500 à 599 aux adresses 127.0.5.n.
     /// </summary>
     public sealed class ServiceAcces : IDisposable
@@ -50,7 +50,7 @@ namespace Backend.Tests.Acces
             }
 
             Directory.CreateDirectory(Dossier);
-            foreach (string fichier in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../007_ACCESMAN/Service.Acces/bin/Debug/net48")))
+            foreach (string fichier in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Service.Acces/bin/Debug/net48")))
             {
                 File.Copy(fichier, Path.Combine(Dossier, Path.GetFileName(fichier)));
             }

@@ -68,7 +68,7 @@ namespace Norvatro.Acces.Managers.Managers
                 if (donnees.Length > 0)
                     iSiteKey = int.Parse(donnees[0]);
 
-                string DataBaseDateConsultation = donnees[1].ToString().Trim();
+                string DataBaseDateConsultation = donnees[1].Trim();
 
                 if (donnees.Length > 1 && DataBaseDateConsultation.Length == 17)
                 {

@@ -261,7 +261,7 @@ namespace Norvatro.Acces.Managers
                 // socket neuf : celui d'une connexion fermée ou manquée ne se reconnecte pas
                 client.Close();
                 client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                client.Connect(hostIP, 19004);
+                client.Connect(hostIP, AxProtocole.port);
                 this.connected = true;
                 LoggerAccesManagerAX500.Current.Log("CONNECTION OK ! IP DU SERVEUR : " + hostIP, "Information");
                 this.InitAllGates();
@@ -495,7 +495,7 @@ namespace Norvatro.Acces.Managers
                     try
                     {
                         string sEvent = datas["nEventType"];
-                        if (sEvent == "101")
+                        if (sEvent == AxProtocole.EVT_DONNEES_OFFLINE)
                         {
                             LoggerAccesManagerAX500.Current.Log("EVT 101 : OFFLINE (" + sIp + ")", "Exception_" + sIp);
                             SendAck(datas);
@@ -531,7 +531,7 @@ namespace Norvatro.Acces.Managers
 
                     switch (sEvent)
                     {
-                        case "1":
+                        case AxProtocole.EVT_TICKET_LU:
                             {
                                 #region lecture code barre
                                 //Lecture du code barre
@@ -559,28 +559,28 @@ namespace Norvatro.Acces.Managers
                                 #endregion lecture code barre
                                 break;
                             }
-                        case "9":
+                        case AxProtocole.EVT_ENTREE_FORCEE:
                             #region entree forcée
                             LoggerAccesManagerAX500.Current.Log("EVT 9 : ENTREE FORCEE", "Debug_" + sIp);
                             SendAck(datas);
                             #endregion entree forcée
                             break;
-                        case "10":
+                        case AxProtocole.EVT_SORTIE_FORCEE:
                             #region sorte forcée
                             LoggerAccesManagerAX500.Current.Log("EVT 10 : SORTIE FORCEE", "Debug_" + sIp);
                             SendAck(datas);
                             #endregion sortie forcée
                             break;
-                        case "40":
-                        case "30":
+                        case AxProtocole.EVT_FRANCHISSEMENT_TOURNIQUET:
+                        case AxProtocole.EVT_SORTIE_LIBRE:
                             #region franchissement OK
-                            if (sEvent == "40")
+                            if (sEvent == AxProtocole.EVT_FRANCHISSEMENT_TOURNIQUET)
                             {
                                 LoggerAccesManagerAX500.Current.Log("EVT 40 : FRANCHISSEMENT DU TOURNIQUET OK", "Debug_" + sIp);
                             }
                             else
                             {
-                                if (sEvent == "30")
+                                if (sEvent == AxProtocole.EVT_SORTIE_LIBRE)
                                 {
                                     LoggerAccesManagerAX500.Current.Log("EVT 30 : SORTIE LIBRE", "Debug_" + sIp);
                                 }
@@ -602,24 +602,24 @@ namespace Norvatro.Acces.Managers
                             Send(datas, AxStates.Welcome);
                             #endregion franchissement OK
                             break;
-                        case "41":
-                        case "31":
+                        case AxProtocole.EVT_SORTIE_CONTROLEE:
+                        case AxProtocole.EVT_SORTIE_LIBRE_31:
                             #region franchissement dépassé
-                            if (sEvent == "41")
+                            if (sEvent == AxProtocole.EVT_SORTIE_CONTROLEE)
                             {
                                 LoggerAccesManagerAX500.Current.Log("EVT 41 : SORTIE CONTROLEE", "Debug_" + sIp);
                             }
-                            if (sEvent == "31")
+                            if (sEvent == AxProtocole.EVT_SORTIE_LIBRE_31)
                             {
                                 LoggerAccesManagerAX500.Current.Log("EVT 31 : SORTIE LIBRE 31", "Debug_" + sIp);
                             }
-                            int nbDepasssemetn = createAcces(datas, false, sIp);
+                            int nbDepassement = createAcces(datas, false, sIp);
                             SendAck(datas);
                             Send(datas, AxStates.Welcome);
-                            LoggerAccesManagerAX500.Current.Log("Nb acces créé = " + nbDepasssemetn.ToString(), "Debug_" + sIp);
+                            LoggerAccesManagerAX500.Current.Log("Nb acces créé = " + nbDepassement.ToString(), "Debug_" + sIp);
                             #endregion franchissement dépassé
                             break;
-                        case "101":
+                        case AxProtocole.EVT_DONNEES_OFFLINE:
                             LoggerAccesManagerAX500.Current.Log("EVT 101 : OFFLINE", "Debug_" + sIp);
                             break;
                         default:
@@ -1125,19 +1125,19 @@ namespace Norvatro.Acces.Managers
             switch (eType)
             {
                 case AxTypeSons.Aucun:
-                    sType = "0";
+                    sType = AxProtocole.SOUND_OFF;
                     break;
                 case AxTypeSons.Valide:
-                    sType = "1";
+                    sType = AxProtocole.SOUND_VALIDE;
                     break;
                 case AxTypeSons.Invalide:
-                    sType = "2";
+                    sType = AxProtocole.SOUND_NON_VALIDE;
                     break;
                 case AxTypeSons.Alarme:
-                    sType = "3";
+                    sType = AxProtocole.SOUND_ALARME;
                     break;
                 default:
-                    sType = "0";
+                    sType = AxProtocole.SOUND_OFF;
                     break;
             }
 
@@ -1174,16 +1174,16 @@ namespace Norvatro.Acces.Managers
             switch (eTypeClignottement)
             {
                 case AxDiodesClignotement.Off:
-                    sClignotement = "0";
+                    sClignotement = AxProtocole.CST_TEMOIN_OFF;
                     break;
                 case AxDiodesClignotement.Fixe:
-                    sClignotement = "1";
+                    sClignotement = AxProtocole.CST_TEMOIN_ON;
                     break;
                 case AxDiodesClignotement.ClignotementLent:
-                    sClignotement = "3";
+                    sClignotement = AxProtocole.CST_CLIGNOTEMENT_LENT;
                     break;
                 default:
-                    sClignotement = "0";
+                    sClignotement = AxProtocole.CST_TEMOIN_OFF;
                     break;
             }
             datas[sCouleur] = sClignotement;
@@ -1215,26 +1215,26 @@ namespace Norvatro.Acces.Managers
             {
                 case AxCommandes.Afficher:
                     {
-                        datas["nTSOperation"] = "2";
+                        datas["nTSOperation"] = AxProtocole.CMD_DISPlAY;
                         datas["cMode"] = "C";
                         break;
                     }
                 case AxCommandes.Ack:
                     {
                         datas["cMode"] = "A";
-                        datas["nAck"] = "1";
+                        datas["nAck"] = AxProtocole.CST_ACKNOWLEDGED;
                         break;
                     }
                 case AxCommandes.Fermer:
                     {
-                        datas["nTSOperation"] = "0";
+                        datas["nTSOperation"] = AxProtocole.CMD_KEEPCLOSED;
                         datas["cMode"] = "C";
                         break;
                     }
 
                 case AxCommandes.Ouvrir:
                     {
-                        datas["nTSOperation"] = "1";
+                        datas["nTSOperation"] = AxProtocole.CMD_OPEN;
                         datas["cMode"] = "C";
                         break;
                     }

@@ -1,4 +1,4 @@
-namespace Norvatro.Access.Manager
+namespace Norvatro.Acces.Managers
 {
     public enum TypesPointControle
     {

@@ -134,7 +134,7 @@ namespace Norvatro.Acces.Managers
         public static extern int Compt(int comId, int UTId, string client, ref int nbEntrees, ref int nbSorties, ref int nbIndeterm);
 
         [DllImport("QfLComFTP.dll", EntryPoint = "RapatrierRes_VC")]
-        public static extern int ReppatrierRes(int comId, int UTId, string client, string date,
+        public static extern int RapatrierRes(int comId, int UTId, string client, string date,
                                                       string path, string retName, ref int progress, ref long taille);
 
         [DllImport("QfLComFTP.dll", EntryPoint = "ConvertASCII_VC")]
@@ -177,13 +177,13 @@ namespace Norvatro.Acces.Managers
                         int utid = Int32.Parse(donnees[0]);
                         string numero = donnees[1];
                         int totalEntree = 0;
-                        int totalSortie = 0;
-                        int totalIndeterminee = 0;
+                        int entreesPrecedentes = 0;
+                        int sortiesPrecedentes = 0;
                         if (donnees.Length > 2)
                         {
                             totalEntree = Int32.Parse(donnees[2]);
-                            totalSortie = Int32.Parse(donnees[3]);
-                            totalIndeterminee = Int32.Parse(donnees[4]);
+                            entreesPrecedentes = Int32.Parse(donnees[3]);
+                            sortiesPrecedentes = Int32.Parse(donnees[4]);
                         }
                         int entrees = 0;
                         int sorties = 0;
@@ -197,14 +197,14 @@ namespace Norvatro.Acces.Managers
                         switch (result)
                         {
                             case 0:
-                                if (entrees < totalSortie)
-                                    totalSortie = entrees;
-                                if (sorties < totalIndeterminee)
-                                    totalIndeterminee = sorties;
+                                if (entrees < entreesPrecedentes)
+                                    entreesPrecedentes = entrees;
+                                if (sorties < sortiesPrecedentes)
+                                    sortiesPrecedentes = sorties;
 
                                 pointControleInfos.TransactionStart();
                                 pointControleInfos.Data = string.Format("{0}:{1}:{2}:{3}:{4}", utid, numero, totalEntree, entrees, sorties);
-                                pointControleInfos.UpdateCounters(entrees - totalSortie, sorties - totalIndeterminee);
+                                pointControleInfos.UpdateCounters(entrees - entreesPrecedentes, sorties - sortiesPrecedentes);
                                 pointControleInfos.TransactionCommit();
 
                                 break;

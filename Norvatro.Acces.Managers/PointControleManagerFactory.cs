@@ -1,4 +1,3 @@
-using Norvatro.Access.Manager;
 using System;
 
 namespace Norvatro.Acces.Managers
