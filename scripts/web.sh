@@ -8,7 +8,7 @@ RUN=$PWD/.run
 SITE=$RUN/site
 PORT=${NORVEREX_PORT:-8080}
 FCGI_PORT=${NORVEREX_FCGI_PORT:-9081}
-SRC=008_NorvatroNorverexApps4Maintenance/src
+SRC=Norvatro.Norverex.Apps4
 
 scripts/db.sh
 dotnet build Backend.sln -nologo -v q -clp:ErrorsOnly
@@ -20,9 +20,9 @@ done
 
 rm -rf "$SITE"
 mkdir -p "$SITE/bin" "$SITE/ws" "$RUN/tmp"
-cp "$SRC/Norvatro.Norverex.Apps4/Index.aspx" "$SRC/Norvatro.Norverex.Batch.Apps4/Global.asax" "$SRC"/Norvatro.Norverex.Apps4.Maintenance/*.aspx "$SITE/"
+cp "$SRC/Index.aspx" "$SRC/Global.asax" "$SRC"/Maintenance/*.aspx "$SITE/"
 sed -e "s/127.0.0.1:8080/127.0.0.1:$PORT/" -e "s/Port=3307/Port=${NORVEREX_DB_PORT:-3307}/" "$SRC/Web.config" >"$SITE/Web.config"
-cp 008_NorvatroNorverexApps4Maintenance/bin/Debug/net48/*.dll "$SITE/bin/"
+cp "$SRC"/bin/Debug/net48/*.dll "$SITE/bin/"
 cp stubs/wsacces.asmx "$SITE/ws/"
 
 fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" >"$RUN/fastcgi.log" 2>&1 &

@@ -67,10 +67,10 @@ namespace Norvatro.Norverex.Apps4
             try
             {
                 string base64Req = Request.Params[global::Common.NorverexConstant.Norverex_QueryKey_d];
-                var requestWithSpace = base64Req.Replace(" ", "+");
-                byte[] data = System.Convert.FromBase64String(requestWithSpace);
-                string thisChanged = System.Text.ASCIIEncoding.ASCII.GetString(data);
-                Logger.LoggerPerformances.Info(string.Format("IP:{0} -{1}- Query Recieved :{2}", Context.Request.UserHostAddress, DateTime.Now.ToLongTimeString(), thisChanged));
+                var encodedRequest = base64Req.Replace(" ", "+");
+                byte[] data = System.Convert.FromBase64String(encodedRequest);
+                string decodedRequest = System.Text.ASCIIEncoding.ASCII.GetString(data);
+                Logger.LoggerPerformances.Info(string.Format("IP:{0} -{1}- Query Recieved :{2}", Context.Request.UserHostAddress, DateTime.Now.ToLongTimeString(), decodedRequest));
             }
             catch (Exception ex)
             {
