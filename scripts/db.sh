@@ -24,7 +24,7 @@ if [ -z "$($SQL -N -e "SHOW DATABASES LIKE 'norverex'")" ]; then
     $SQL -e "CREATE DATABASE norverex;
         CREATE USER IF NOT EXISTS 'norverex'@'127.0.0.1' IDENTIFIED BY 'norverex';
         GRANT ALL ON norverex.* TO 'norverex'@'127.0.0.1';"
-    $SQL norverex < 009_Apps4Core/src/DataProvider/Norverex.sql
+    $SQL norverex < Norvatro.Norverex.Apps4.Core/Norvatro.Norverex.DataProvider/Norverex.sql
     $SQL norverex < Norvatro/Norvatro.sql
 fi
 echo "MariaDB: 127.0.0.1:$DB_PORT, database norverex"

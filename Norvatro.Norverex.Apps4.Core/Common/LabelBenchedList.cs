@@ -1,27 +1,26 @@
 using System;
 using System.Collections.Generic;
-
 using Norvatro.Norverex.Apps4.Core.Common;
 using Norvatro.Norverex.Apps4.Core.Acces;
 
 namespace Norvatro.Norverex.Apps4.Core.Common
 {
     /// <summary>
-    /// Liste de Tarif pour dictionnaire benched
+    /// Liste de Label pour dictionnaire benched
     /// </summary>
-    public class ListTarif : Norvatro.Norverex.Apps4.Core.Commons.GeneriqueBenchedList<ITarif>
+    public class LabelBenchedList : GeneriqueBenchedList<ILabel>
     {
-        public ListTarif(bool pCompress)
+        public LabelBenchedList(bool pCompress)
             : base(pCompress, false)
         {
         }
 
-        public ListTarif(bool pCompress, bool pBenched)
+        public LabelBenchedList(bool pCompress, bool pBenched)
             : base(pCompress, pBenched)
         {
         }
 
-        public override void Add(ITarif item)
+        public override void Add(ILabel item)
         {
             if (item == null)
             {
@@ -34,11 +33,11 @@ namespace Norvatro.Norverex.Apps4.Core.Common
 
         public override void Add(Object item)
         {
-            if (!(item is ITarif))
+            if (!(item is ILabel))
             {
                 return;
             }
-            this.Add((ITarif)item);
+            this.Add((ILabel)item);
         }
 
         public override void Add(string itemValeur)
@@ -49,25 +48,25 @@ namespace Norvatro.Norverex.Apps4.Core.Common
                 return;
             }
             // Si il est déjà dans la liste on quitte
-            ITarif tlabel = Get(itemValeur);
+            ILabel tlabel = Get(itemValeur);
             if (tlabel != null && !_BenchList)
             {
                 return;
             }
 
-            this.Add((ITarif)new Norvatro.Norverex.Apps4.Core.Acces.Tarif(itemValeur));
+            this.Add(new LabelBase(itemValeur));
         }
 
         /// <summary>
-        /// Positionne la propriété benched sur les Tarif
+        /// Positionne la propriété benched sur les Label
         /// </summary>
         /// <param name="SortedkeyColl"></param>
-        protected override void InternalProcess(System.Collections.Generic.SortedDictionary<ITarif, int>.KeyCollection SortedkeyColl)
+        protected override void InternalProcess(System.Collections.Generic.SortedDictionary<ILabel, int>.KeyCollection SortedkeyColl)
         {
             // La nouvelle liste trié
             this._innerList.Clear();
             //in memory compressed compares uncompressed
-            foreach (ITarif label in SortedkeyColl)
+            foreach (ILabel label in SortedkeyColl)
             {
                 this._innerList.Add(label);
 
@@ -93,10 +92,10 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             }
         }
 
-        public ITarif Get(string pValeur)
+        public ILabel Get(string pValeur)
         {
             string tClean = DumpHelper.Clean(pValeur, true);
-            foreach (ITarif label in base._innerValues.Keys)
+            foreach (ILabel label in base._innerValues.Keys)
             {
                 if (label.Valeur.Equals(tClean))
                 {

@@ -45,14 +45,14 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             //Dat004
             byte[] Date4 = new byte[4];
             int Year = DumpHelper.GetDateA(pDateTime) << 4;
-            byte ByteMonth = System.Convert.ToByte(Year);
-            byte ByteYearMonth = System.Convert.ToByte(pDateTime.Month);
-            ByteMonth = System.Convert.ToByte(ByteMonth | ByteYearMonth);
+            byte ByteYearMonth = System.Convert.ToByte(Year);
+            byte ByteMonth = System.Convert.ToByte(pDateTime.Month);
+            ByteYearMonth = System.Convert.ToByte(ByteYearMonth | ByteMonth);
 
             int second = ((((((pDateTime.Day) * 24 * 60) + (pDateTime.Hour) * 60) + (pDateTime.Minute)) * 60) + (pDateTime.Second));
 
             byte[] BytesTime20 = BitConverter.GetBytes(second);
-            Date4[0] = ByteMonth;
+            Date4[0] = ByteYearMonth;
             Date4[1] = BytesTime20[0];
             Date4[2] = BytesTime20[1];
             Date4[3] = BytesTime20[2];
@@ -64,15 +64,15 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             //Dat005
             byte[] Date3 = new byte[3];
             int Year = DumpHelper.GetDateA(pDateTime) << 4;
-            byte ByteMonth = System.Convert.ToByte(Year);
-            byte ByteYearMonth = System.Convert.ToByte(pDateTime.Month);
-            ByteMonth = System.Convert.ToByte(ByteMonth | ByteYearMonth);
+            byte ByteYearMonth = System.Convert.ToByte(Year);
+            byte ByteMonth = System.Convert.ToByte(pDateTime.Month);
+            ByteYearMonth = System.Convert.ToByte(ByteYearMonth | ByteMonth);
 
             int minut = ((((pDateTime.Day) * 24 * 60) + (pDateTime.Hour) * 60) + (pDateTime.Minute));
             short ShortTime = (short)minut;
 
             byte[] Bytes = BitConverter.GetBytes(ShortTime);
-            Date3[0] = ByteMonth;
+            Date3[0] = ByteYearMonth;
             Date3[1] = Bytes[0];
             Date3[2] = Bytes[1];
             return Date3;
@@ -105,10 +105,10 @@ namespace Norvatro.Norverex.Apps4.Core.Common
         #endregion
 
         #region Bytes Convert
-        public static byte GetByte1(short pInt)
+        public static byte GetByte1(short pShort)
         {
             byte tByte;
-            byte[] tBytes = BitConverter.GetBytes(pInt);
+            byte[] tBytes = BitConverter.GetBytes(pShort);
             tByte = tBytes[0];
             return tByte;
         }
@@ -168,7 +168,6 @@ namespace Norvatro.Norverex.Apps4.Core.Common
         {
             System.Security.Cryptography.MD5 md5Hash = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] data = md5Hash.ComputeHash(pBytes, 0, pBytes.Length);
-            byte[] Hash = md5Hash.Hash;
             return data;
         }
 
@@ -176,8 +175,6 @@ namespace Norvatro.Norverex.Apps4.Core.Common
         {
             try
             {
-                System.Security.Cryptography.MD5 md5Hash = new System.Security.Cryptography.MD5CryptoServiceProvider();
-
                 byte[] Hash = GetMD5HashBytes(pBytes);
 
                 string StringHash = "";
@@ -590,14 +587,14 @@ namespace Norvatro.Norverex.Apps4.Core.Common
 
         public static string GetIdRepIdRepCaisseFromCodeBarre(string pCodeBarre)
         {
-            string CleNorverex = string.Empty;
+            string idRepCaisse = string.Empty;
             // si la longueur du code barre est inférieure 14
             if (pCodeBarre.Length < 14)
             {
                 return null;
             }
-            CleNorverex = pCodeBarre.Substring(2, 12);
-            return CleNorverex;
+            idRepCaisse = pCodeBarre.Substring(2, 12);
+            return idRepCaisse;
         }
 
         #endregion
@@ -662,7 +659,6 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             byte[] data = null;
             try
             {
-                System.Security.Cryptography.MD5 md5Hash = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 data = GetMD5HashBytes(pBytes);
 
                 return data;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Norvatro.Norverex.Apps4.Core.Acces;
 using Norvatro.Norverex.Apps4.Core.Common;
 using System.Collections;
-namespace Norvatro.Norverex.Apps4.Core.Commons
+namespace Norvatro.Norverex.Apps4.Core.Common
 {
     /// <summary>
     /// Les listes benched sont des collection d'objet bas sur le design "property benched lists".

@@ -102,7 +102,7 @@ namespace Norvatro.Norverex.Apps4.Core.Actions
                 }
 
                 DataTable lListeBillets = (lNeedFlush && Cypher.Full) || Cypher.ListeSeancesOids == null || Cypher.ListeSeancesOids.Count == 0 ? new DataTable() : DataProviderFactory.GetDataProvider(Cypher.Id).GetBillets(Cypher.ClePointControl, Cypher.MinDate, Cypher.MaxDate, Cypher.BilletDuJour, Cypher.RepresentationDuJour, Cypher.CleNorverex, String.Join(",", Cypher.ListeSeancesOids.ToArray()), actualDateLowLimit);
-                using (DataTable lListeBillets2 = lListeBillets)
+                using (lListeBillets)
                 {
 
                     LogWatch("GetBillets");

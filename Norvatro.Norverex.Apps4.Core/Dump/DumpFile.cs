@@ -1141,12 +1141,11 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
 
                     _tmpBytes.Add(DumpHelper.GetByte1((short)index));
 
-                    int valueOne = representations.IndexOf(representation);
+                    int indexRepresentation = representations.IndexOf(representation);
                     ITarif tarif = tarifs.Get(ticket.ValeurTarif);
-                    int tarif1 = representation.Tarifs.IndexOf(tarif);
-                    int valueTwo = tarif.Index;
+                    int indexTarif = tarif.Index;
 
-                    int index_tarifs = ListeRepTarif.IndexOf((valueOne << 16) + valueTwo);
+                    int index_tarifs = ListeRepTarif.IndexOf((indexRepresentation << 16) + indexTarif);
                     _tmpBytes.AddRange(DumpHelper.GetByte2((short)index_tarifs));
 
                     // Index dans le lot des versions
@@ -1372,7 +1371,7 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
             int offset = 0;
             int index = -1;
             int fileId = 1;
-            int caisseOffset = -1;
+            int caisseId = -1;
             Caisse caisse = null;
             foreach (IRepresentationCaisse idrepcaisse in representationsCaisses.Values)
             {
@@ -1381,8 +1380,8 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
                     lnbTicketDegradeEffaces = lnbTicketDegradeCompostes = l_lnbTicketDegradeValides = 0;
                     index++;
 
-                    caisseOffset = Convert.ToInt32(idrepcaisse.IdRepCaisse.Substring(7, 5));
-                    caisse = caissesById[caisseOffset] as Caisse;
+                    caisseId = Convert.ToInt32(idrepcaisse.IdRepCaisse.Substring(7, 5));
+                    caisse = caissesById[caisseId] as Caisse;
 
                     if (caisse.FileId == 0 && caisse.Tickets.Count > 0 && fileId < 128)
                     {
@@ -1408,7 +1407,7 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
                         foreach (TicketOffline ticket in idrepcaisse.Tickets)
                         {
                             int index1 = 0;
-                            int nbPlaces = (int)ticket.Increment;
+                            int nbPlaces = ticket.Increment;
 
                             if (ticket.Supprimer)
                             {
@@ -1555,7 +1554,7 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
                         foreach (TicketOffline ticket in idrepcaisse.Tickets)
                         {
                             int index1 = 0;
-                            int index2 = (int)ticket.Increment;
+                            int index2 = ticket.Increment;
                             if (ticket.Supprimer)
                             {
                                 index1 += 4;    // (4) T
@@ -1627,8 +1626,7 @@ namespace Norvatro.Norverex.Apps4.Core.Dump
             {
                 _tmpBytes.AddRange(DumpHelper.GetByte3(_tmpBytesTicketsFile.Count));
                 _tmpBytes.Add(DumpHelper.GetByte1(1));
-                byte[] values3 = (byte[])_tmpBytesTicketsFile.ToArray(typeof(byte));
-                _tmpBytes.AddRange(values3);
+                _tmpBytes.AddRange(_tmpBytesTicketsFile);
 
                 AddBloc(_tmpBytes, Type_Bloc.BILLETS_MODE_DEGRADE);
                 AddBloc(_tmpBytesOffset, Type_Bloc.ID_REPRESENTATION_CAISSE);

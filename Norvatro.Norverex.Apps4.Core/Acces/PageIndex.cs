@@ -384,14 +384,14 @@ namespace Norvatro.Norverex.Apps4.Core.Acces
 
                 foreach (string paramQuery in aDecodedQuery)
                 {
-                    string[] downlevel = paramQuery.Split('=');
-                    if (!queryParams.ContainsKey(downlevel[0]))
+                    string[] paire = paramQuery.Split('=');
+                    if (!queryParams.ContainsKey(paire[0]))
                     {
-                        queryParams.Add(downlevel[0], downlevel[1]);
+                        queryParams.Add(paire[0], paire[1]);
                     }
                     else
                     {
-                        queryParams[downlevel[0]] = downlevel[1];
+                        queryParams[paire[0]] = paire[1];
                     }
                 }
             }

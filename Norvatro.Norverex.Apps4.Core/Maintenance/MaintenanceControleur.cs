@@ -9,7 +9,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
     public class MaintenanceControleur
     {
         private const string CACHE_MAINTENACE_KEY = "CACHE_MAINTENACE_KEY";
-        private string _lastException;
+        private string _lastError;
         private WSAcces WebServiceAcces
         {
             get
@@ -24,7 +24,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
 
         public string LastError
         {
-            get { return _lastException; }
+            get { return _lastError; }
         }
 
         public bool TestConnectionWs()
@@ -36,7 +36,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
             }
             catch (Exception e)
             {
-                _lastException = e.Message;
+                _lastError = e.Message;
                 return false;
             }
         }
@@ -50,7 +50,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
             }
             catch (Exception e)
             {
-                _lastException = e.Message;
+                _lastError = e.Message;
                 return false;
             }
         }
@@ -64,7 +64,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
             }
             catch (Exception e)
             {
-                _lastException = e.Message;
+                _lastError = e.Message;
                 return false;
             }
         }
@@ -78,7 +78,7 @@ namespace Norvatro.Norverex.Apps4.Core.Maintenance
             }
             catch (Exception e)
             {
-                _lastException = e.Message;
+                _lastError = e.Message;
                 return false;
             }
         }

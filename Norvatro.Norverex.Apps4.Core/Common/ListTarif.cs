@@ -1,26 +1,27 @@
 using System;
 using System.Collections.Generic;
+
 using Norvatro.Norverex.Apps4.Core.Common;
 using Norvatro.Norverex.Apps4.Core.Acces;
 
 namespace Norvatro.Norverex.Apps4.Core.Common
 {
     /// <summary>
-    /// Liste de Label pour dictionnaire benched
+    /// Liste de Tarif pour dictionnaire benched
     /// </summary>
-    public class LabelBenchedList : Norvatro.Norverex.Apps4.Core.Commons.GeneriqueBenchedList<ILabel>
+    public class ListTarif : GeneriqueBenchedList<ITarif>
     {
-        public LabelBenchedList(bool pCompress)
+        public ListTarif(bool pCompress)
             : base(pCompress, false)
         {
         }
 
-        public LabelBenchedList(bool pCompress, bool pBenched)
+        public ListTarif(bool pCompress, bool pBenched)
             : base(pCompress, pBenched)
         {
         }
 
-        public override void Add(ILabel item)
+        public override void Add(ITarif item)
         {
             if (item == null)
             {
@@ -33,11 +34,11 @@ namespace Norvatro.Norverex.Apps4.Core.Common
 
         public override void Add(Object item)
         {
-            if (!(item is ILabel))
+            if (!(item is ITarif))
             {
                 return;
             }
-            this.Add((ILabel)item);
+            this.Add((ITarif)item);
         }
 
         public override void Add(string itemValeur)
@@ -48,25 +49,25 @@ namespace Norvatro.Norverex.Apps4.Core.Common
                 return;
             }
             // Si il est déjà dans la liste on quitte
-            ILabel tlabel = Get(itemValeur);
+            ITarif tlabel = Get(itemValeur);
             if (tlabel != null && !_BenchList)
             {
                 return;
             }
 
-            this.Add((ILabel)new LabelBase(itemValeur));
+            this.Add(new Norvatro.Norverex.Apps4.Core.Acces.Tarif(itemValeur));
         }
 
         /// <summary>
-        /// Positionne la propriété benched sur les Label
+        /// Positionne la propriété benched sur les Tarif
         /// </summary>
         /// <param name="SortedkeyColl"></param>
-        protected override void InternalProcess(System.Collections.Generic.SortedDictionary<ILabel, int>.KeyCollection SortedkeyColl)
+        protected override void InternalProcess(System.Collections.Generic.SortedDictionary<ITarif, int>.KeyCollection SortedkeyColl)
         {
             // La nouvelle liste trié
             this._innerList.Clear();
             //in memory compressed compares uncompressed
-            foreach (ILabel label in SortedkeyColl)
+            foreach (ITarif label in SortedkeyColl)
             {
                 this._innerList.Add(label);
 
@@ -92,10 +93,10 @@ namespace Norvatro.Norverex.Apps4.Core.Common
             }
         }
 
-        public ILabel Get(string pValeur)
+        public ITarif Get(string pValeur)
         {
             string tClean = DumpHelper.Clean(pValeur, true);
-            foreach (ILabel label in base._innerValues.Keys)
+            foreach (ITarif label in base._innerValues.Keys)
             {
                 if (label.Valeur.Equals(tClean))
                 {
